@@ -21,7 +21,7 @@ namespace ValheimHUD;
 /// </summary>
 internal static class LevelingCompat
 {
-    public const string Guid = "SampleAuthor.LevelingSystemRevival";
+    public const string Guid = "ZenouvIX.LevelingSystemRevival";
 
     // ---- reflexão (lida uma vez) ----
     private static bool _tried, _ok;

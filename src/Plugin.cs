@@ -343,7 +343,7 @@ public class Plugin : BaseUnityPlugin
         // Both use null checks because WatchConfig may have failed, or Awake may have stopped
         // before Harmony was created.
         _watcher?.Dispose();
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(GUID);
     }
 
 }

@@ -1,0 +1,18 @@
+// Stand-in for Unity's UnityEngine.UI.LayoutElement: holds the values layout groups read (no layout group runs here).
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    [RequireComponent(typeof(RectTransform))]
+    public partial class LayoutElement : UIBehaviour
+    {
+        public virtual bool ignoreLayout { get; set; }
+        public virtual float minWidth { get; set; } = -1f;
+        public virtual float minHeight { get; set; } = -1f;
+        public virtual float preferredWidth { get; set; } = -1f;
+        public virtual float preferredHeight { get; set; } = -1f;
+        public virtual float flexibleWidth { get; set; } = -1f;
+        public virtual float flexibleHeight { get; set; } = -1f;
+        public virtual int layoutPriority { get; set; } = 1;
+    }
+}
