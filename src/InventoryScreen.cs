@@ -724,7 +724,7 @@ namespace ValheimHUD
         {
             // Undoes every Move and Pin. The sibling index is clamped because the original parent
             // may now hold fewer children than when the object was recorded.
-            foreach (var kv in MovedOrig)
+            foreach (var kv in System.Linq.Enumerable.Reverse(MovedOrig))
             {
                 RectTransform rt = kv.Key;
                 if (rt == null || kv.Value.Parent == null)
@@ -770,7 +770,10 @@ namespace ValheimHUD
                         // each SetParent removes the child from this anchor's list.
                         for (int i = anchor.childCount - 1; i >= 0; i--)
                         {
-                            anchor.GetChild(i).SetParent(panel, false);
+                            RectTransform cell = (RectTransform)anchor.GetChild(i);
+                            cell.SetParent(panel, false);
+                            // ExtraSlots sets a cell's top-left anchors and unit scale only when it changes parent.
+                            cell.anchorMin = cell.anchorMax = new Vector2(0f, 1f); cell.localScale = Vector3.one;
                         }
                     }
                 }

@@ -55,8 +55,8 @@ internal static class PovCompat
 
     private static bool Resolve()
     {
-        if (_tried) return true;
         if (!Installed) return false;
+        if (_tried) return true;
         _tried = true;
         try
         {
@@ -131,7 +131,8 @@ internal static class PovCompat
         kind != null && ByKind.TryGetValue(kind, out var l) ? l : None;
 
     // ---- células no inventário do jogador ----
-    private static float _hostAt = -1f;
+    // Validades dos caches: 0 (também depois de zerar os estáticos) = ler de novo.
+    private static float _hostUntil, _readUntil;
     private static bool _hosting;
     private static Player _hostP;
 
@@ -142,14 +143,18 @@ internal static class PovCompat
         {
             Player p = Player.m_localPlayer;
             if (!CanHost || p == null) return false;
-            float now = Time.unscaledTime;
-            if (p != _hostP || _hostAt < 0f || now - _hostAt >= CacheTime)
+            if (p != _hostP || Time.unscaledTime >= _hostUntil)
             {
-                _hostP = p; _hostAt = now;
-                try { _hosting = (bool)_hasM.Invoke(null, new object[] { p }); } catch { _hosting = false; }
+                _hostP = p; _hostUntil = Time.unscaledTime + CacheTime;
+                _hosting = HasCells(p);
             }
             return _hosting;
         }
+    }
+
+    private static bool HasCells(Player p)
+    {
+        try { return _hasM != null && (bool)_hasM.Invoke(null, new object[] { p }); } catch { return false; }
     }
 
     public static int BackpackRows(Player p)
@@ -186,16 +191,14 @@ internal static class PovCompat
 
     // ---- nível, XP e pontos (cache de CacheTime) ----
     private const float CacheTime = 0.2f;
-    private static float _readAt = -1f;
     private static bool _hasLevel;
     private static int _level, _points;
     private static float _progress;
 
     private static void Read()
     {
-        float now = Time.unscaledTime;
-        if (_readAt >= 0f && now - _readAt < CacheTime) return;
-        _readAt = now;
+        if (Time.unscaledTime < _readUntil) return;
+        _readUntil = Time.unscaledTime + CacheTime;
         _hasLevel = false; _points = 0;
         try
         {
@@ -245,9 +248,20 @@ internal static class PovCompat
 
     // ---- barra de nível dele: some por alpha enquanto PovHideLevel, volta quando desliga ----
     private static CanvasGroup _hiddenBar;
+    private static bool _equipWas;
 
     public static void Tick()
     {
+        // O interruptor de equipamento dele mudou: nossos slots extras seguem (Compat.OtherInventory).
+        // Ao desligar, espera ele devolver as linhas dele, senão a altura "normal" sairia errada.
+        bool equip = EquipmentOn;
+        Player lp = Player.m_localPlayer;
+        if (equip != _equipWas && (equip || lp == null || !HasCells(lp)))
+        {
+            _equipWas = equip;
+            ExtraSlots.Reevaluate();
+        }
+
         bool hide = Active && _barF != null && Plugin.PovHideLevel.Value && Plugin.Enabled.Value;
         if (!hide)
         {

@@ -61,6 +61,7 @@ public partial class Player : Humanoid
         SetHealth(m_baseHP);
         m_maxStamina = m_stamina = m_baseStamina;
         m_inventory.m_onChanged += OnInventoryChanged;
+        if (transform.Find("Head") == null) { var head = new GameObject("Head").transform; head.SetParent(transform, false); head.localPosition = new Vector3(0f, 1.7f, 0f); }
     }
 
     protected override void OnDestroy()

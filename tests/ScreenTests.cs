@@ -1,0 +1,263 @@
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Logging;
+using HarmonyLib;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace ValheimHUD.Tests;
+
+/// J21-J24: the inventory skin, the new screen, the character stage and the Tomo, run through the loaded plugin.
+public class ScreenTests : World
+{
+    readonly List<string> _errors = new();
+    public ScreenTests() { Plugin.Log.LogEvent += OnLog; }
+    void OnLog(object s, LogEventArgs e) { if (e.Level <= LogLevel.Warning) _errors.Add(e.ToString()); }
+    public override void Dispose()
+    {
+        Plugin.Log.LogEvent -= OnLog;
+        base.Dispose();
+        Assert.Empty(_errors);
+    }
+
+    static InventoryGui Gui => InventoryGui.instance;
+    static void Press(KeyCode k) { Input.Press(k); Engine.Run(2); }
+    static void OpenInventory() => Press(KeyCode.Tab);
+    static Transform Under(Transform root, string name) =>
+        root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
+    static Transform Screen => Under(Gui.m_inventoryRoot, "ValheimHUD_TelaInventario");
+    static Transform TomoRoot => Under(Gui.m_inventoryRoot, "ValheimHUD_Tomo");
+    static string Text(Transform root, string name) => Under(root, name).GetComponent<TMP_Text>().text;
+    static string SpriteOf(Component c) => c.GetComponent<Image>().sprite?.name;
+    static int Count(Transform root, string name) => root.GetComponentsInChildren<Transform>(true).Count(t => t.name == name);
+
+    static void Click(Transform t, int clicks = 1) =>
+        Assert.True(ExecuteEvents.Execute(t.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = clicks }, ExecuteEvents.pointerClickHandler));
+
+    static Vector3 Centre(Transform t)
+    {
+        var c = new Vector3[4];
+        ((RectTransform)t).GetWorldCorners(c);
+        return (c[0] + c[2]) / 2f;
+    }
+
+    /// What Estilizar/TelaNova may change on a game object, read back to compare.
+    static string State(Component c)
+    {
+        var s = "";
+        if (c is RectTransform rt)
+            s += $"{rt.parent?.name}#{(rt.parent == ExtraSlots.Panel ? 0 : rt.GetSiblingIndex())} {rt.anchorMin}{rt.anchorMax}{rt.pivot} {rt.anchoredPosition} {rt.sizeDelta} {rt.localScale}";
+        if (c is Image i) s += $"{i.sprite?.name} {i.type} {i.color} {i.pixelsPerUnitMultiplier} {i.material}";
+        if (c is Selectable b) s += $"{b.transition} {b.spriteState.highlightedSprite?.name} {b.spriteState.pressedSprite?.name} {b.colors.normalColor} {b.colors.colorMultiplier}";
+        if (c is InventoryGrid g) s += g.m_tooltipAnchor?.name;
+        return s;
+    }
+
+    static Dictionary<Component, string> Snapshot<T>() where T : Component =>
+        Gui.GetComponentsInChildren<T>(true).ToDictionary(c => (Component)c, State);
+
+    static void AssertSame(Dictionary<Component, string> before)
+    {
+        foreach (var kv in before) Assert.Equal(kv.Key.name + " " + kv.Value, kv.Key.name + " " + State(kv.Key));
+    }
+
+    // ---- J21 skin ----
+
+    [Fact]
+    public void J21_skin_themes_panels_cells_buttons_tabs_and_scrollbars_and_Estilizar_off_gives_every_state_back()
+    {
+        Set(Plugin.NewScreen, false);
+        Set(Plugin.VanillaArt, false);
+        Set(Plugin.SkinInventory, false);
+        GameScene.SpawnChest().Interact(P, false, false);
+        Engine.Run(2);
+        var images = Snapshot<Image>();
+        var buttons = Snapshot<Selectable>();
+
+        Set(Plugin.SkinInventory, true);
+        Engine.Run(70, 1f / 30f);    // several one-second sweeps
+        Assert.Equal("ValheimHUD_ui_panel", SpriteOf(Gui.m_player));
+        Assert.Equal("ValheimHUD_ui_panel_glow", SpriteOf(Under(Gui.m_player, "Bkg_mask")));
+        Assert.Equal("ValheimHUD_ui_cell", SpriteOf(Gui.m_playerGrid.m_gridRoot.GetChild(0)));
+        Assert.Equal("ValheimHUD_ui_button", SpriteOf(Gui.m_takeAllButton));
+        Assert.Equal(Selectable.Transition.ColorTint, Gui.m_takeAllButton.transition);
+        Assert.Null(Gui.m_takeAllButton.spriteState.pressedSprite);
+        Assert.Equal("ValheimHUD_ui_tab", SpriteOf(Gui.m_tabCraft));
+        Assert.Equal("ValheimHUD_ui_tab_on", SpriteOf(Under(Gui.m_tabCraft.transform, "Selected")));
+        Assert.Equal("ValheimHUD_ui_select", SpriteOf(Under(Gui.m_recipeListRoot, "selected")));
+        Assert.Equal("ValheimHUD_ui_scroll_track", SpriteOf(Gui.m_containerGrid.m_scrollbar));
+        Assert.Equal("ValheimHUD_ui_scroll_handle", SpriteOf(Gui.m_containerGrid.m_scrollbar.handleRect));
+        Assert.Equal(Color.white, Gui.m_player.GetComponent<Image>().color);
+        Assert.Equal(1, Count(Gui.m_player, "VHUD_ui_emblem_l"));
+        Assert.Equal(1, Count(Gui.m_crafting, "VHUD_ui_emblem_r"));
+
+        Set(Plugin.SkinInventory, false);
+        Engine.Run(1);
+        AssertSame(images);
+        AssertSame(buttons);
+        Assert.Equal(0, Count(Gui.transform, "VHUD_ui_emblem_l"));
+    }
+
+    [Fact]
+    public void J21_ArteVanilla_keeps_the_games_art_and_adds_the_emblems_once()
+    {
+        Set(Plugin.NewScreen, false);
+        Set(Plugin.VanillaArt, false);
+        OpenInventory();
+        Engine.Run(2);
+        Assert.Equal("ValheimHUD_ui_panel", SpriteOf(Gui.m_player));
+
+        Set(Plugin.VanillaArt, true);
+        Engine.Run(70, 1f / 30f);
+        Assert.Equal("woodpanel_playerinventory", SpriteOf(Gui.m_player));
+        Assert.Equal("item_background", SpriteOf(Gui.m_playerGrid.m_gridRoot.GetChild(0)));
+        Assert.Equal(Selectable.Transition.SpriteSwap, Gui.m_takeAllButton.transition);
+        Assert.Equal(1, Count(Gui.m_player, "VHUD_ui_emblem_l"));
+        Assert.Equal(1, Count(Gui.m_player, "VHUD_ui_emblem_r"));
+        Assert.Equal(1, Count(Gui.m_infoPanel, "VHUD_ui_emblem_l"));
+    }
+
+    // ---- J22 new screen ----
+
+    [Fact]
+    public void J22_new_screen_is_built_when_the_inventory_opens_and_TelaNova_off_restores_every_object()
+    {
+        Set(Plugin.NewScreen, false);
+        var chest = GameScene.SpawnChest("$piece_chestwood");
+        chest.GetInventory().AddItem("Wood", 10, 1, 0, 0, "");
+        chest.Interact(P, false, false);
+        Engine.Run(2);
+        var rects = Snapshot<RectTransform>();
+        var grids = Snapshot<InventoryGrid>();
+
+        Set(Plugin.NewScreen, true);
+        Engine.Run(20);
+        var screen = Screen;
+        Assert.NotNull(screen);
+        foreach (var col in new[] { "Esquerda", "Personagem", "Direita", "BarraRapida", "BandejaMochila" }) Assert.NotNull(Under(screen, col));
+        Assert.Same(Under(screen, "Mochila"), Gui.m_playerGrid.transform.parent);
+        var bau = Under(screen, "Bau");
+        Assert.True(bau.gameObject.activeSelf);
+        Assert.Same(bau, Gui.m_containerGrid.transform.parent);
+        Assert.Equal(Gui.m_containerName.text, Text(bau, "Titulo"));
+        Assert.Equal("20", Text(bau, "Peso"));
+        Assert.Equal("Ragnar", Text(screen, "Nome"));
+        Assert.Equal(Mathf.CeilToInt(P.GetMaxHealth()).ToString(), Text(screen, "ValA0"));
+        Assert.Equal(Mathf.CeilToInt(P.GetInventory().GetTotalWeight()) + " / " + Mathf.CeilToInt(P.GetMaxCarryWeight()), Text(screen, "ValC2"));
+        Assert.Equal(Vector3.zero, Gui.m_infoPanel.localScale);
+
+        Click(Under(screen, "Botao_Trophies"));
+        Assert.True(Tomo.IsOpen);
+        Assert.Equal("Trophies", Text(TomoRoot, "Titulo"));
+        Click(Under(TomoRoot, "Fechar"));
+        Click(Under(screen, "Botao_PvP"));
+        Engine.Run(2);
+        Assert.True(Gui.m_pvp.isOn);
+        Assert.True(P.IsPVPEnabled());
+
+        Set(Plugin.NewScreen, false);
+        Engine.Run(1);
+        Assert.Null(Screen);
+        AssertSame(rects.Where(kv => kv.Key != null).ToDictionary(kv => kv.Key, kv => kv.Value));
+        AssertSame(grids);
+        Assert.Equal(1, Count(Gui.m_container, "TakeAll"));
+    }
+
+    // ---- J23 character stage ----
+
+    [Fact]
+    public void J23_stage_turns_on_drag_zooms_on_wheel_resets_on_double_click_and_equips_a_dragged_item()
+    {
+        OpenInventory();
+        var stage = Gui.GetComponentInChildren<CharacterStage>();
+        Assert.NotNull(stage);
+        Engine.Run(5);
+        var cam = GameObject.Find("ValheimHUD_PersonagemCam").transform;
+        Engine.Run(60);
+        Vector3 home = cam.position;
+        float Yaw() => Mathf.Atan2(cam.position.x, cam.position.z) * Mathf.Rad2Deg;
+        float Dist() => new Vector2(cam.position.x, cam.position.z).magnitude;
+        float yaw0 = Yaw(), dist0 = Dist();
+
+        Vector3 at = Centre(stage.transform);
+        Input.SetMousePosition(at);
+        Engine.Run(1);
+        Input.SetKey(KeyCode.Mouse0, true);
+        Engine.Run(1);
+        for (int i = 1; i <= 10; i++) { Input.SetMousePosition(at + new Vector3(10 * i, 0)); Engine.Run(1); }
+        Input.SetKey(KeyCode.Mouse0, false);
+        Engine.Run(60);
+        Assert.Equal(yaw0 - 45f, Yaw(), 1);
+
+        Input.SetMousePosition(at);
+        Input.SetScroll(new Vector2(0, 3));
+        Engine.Run(60);
+        Assert.True(Dist() < dist0 * 0.9f);
+
+        for (int i = 0; i < 2; i++) { Input.Press(KeyCode.Mouse0); Engine.Run(1); }
+        Engine.Run(60);
+        Assert.True((cam.position - home).magnitude < 0.01f);
+
+        var helmet = P.GetInventory().GetAllItems().First(it => it.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Helmet);
+        var cell = Gui.m_playerGrid.GetElement(helmet.m_gridPos.x, helmet.m_gridPos.y, P.GetInventory().GetWidth());
+        Click(cell.transform);
+        Assert.Same(helmet, Traverse.Create(Gui).Field("m_dragItem").GetValue());
+        Click(stage.transform);
+        Assert.Null(Traverse.Create(Gui).Field("m_dragItem").GetValue());
+        Engine.Run(90);    // the equip action takes its second
+        Assert.True(P.IsItemEquiped(helmet));
+    }
+
+    // ---- J24 Tomo ----
+
+    [Fact]
+    public void J24_the_games_pages_open_Tomo_on_their_tab_with_entries_counter_and_hover_footer()
+    {
+        OpenInventory();
+        Gui.OnOpenSkills();
+        Assert.True(Tomo.IsOpen);
+        var tomo = TomoRoot;
+        Assert.Equal("Skills", Text(tomo, "Titulo"));
+        Assert.Equal("Total levels: 23", Text(tomo, "Contador"));
+        Assert.Equal(P.GetSkills().GetSkillList().Count, Count(tomo, "Hab_0") + Count(tomo, "Hab_1"));
+        Assert.False(Gui.m_skillsDialog.gameObject.activeSelf);
+        ExecuteEvents.Execute(Under(tomo, "Hab_0").gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerEnterHandler);
+        Assert.Contains("Swords", Text(tomo, "Descricao"));
+
+        Gui.OnOpenTexts();
+        Assert.Equal("Compendium", Text(tomo, "Titulo"));
+        Assert.Equal("2", Text(tomo, "Contador"));
+        Gui.OnOpenTrophies();
+        Assert.Equal("1 / 2", Text(tomo, "Contador"));
+        Assert.False(Gui.m_trophiesPanel.activeSelf);
+        Gui.OnOpenAchievements();
+        Assert.Equal("1 / 3", Text(tomo, "Contador"));
+        Engine.Run(1);
+        Assert.Equal(3, Enumerable.Range(0, 3).Count(i => Under(tomo, "Conq_" + i) != null));
+    }
+
+    [Fact]
+    public void J24_Esc_B_and_the_inventory_key_close_Tomo_only_as_does_its_button_and_Tomo_off_gives_the_games_pages()
+    {
+        OpenInventory();
+        foreach (var key in new[] { KeyCode.Escape, KeyCode.JoystickButton1, KeyCode.Tab })
+        {
+            Gui.OnOpenSkills();
+            Press(key);
+            Assert.False(Tomo.IsOpen);
+            Assert.True(InventoryGui.IsVisible());
+            Assert.False(Menu.IsVisible());
+        }
+        Gui.OnOpenTexts();
+        Click(Under(TomoRoot, "Fechar"));
+        Assert.False(Tomo.IsOpen);
+
+        Set(Plugin.TomoEnabled, false);
+        Gui.OnOpenSkills();
+        Assert.False(Tomo.IsOpen);
+        Assert.True(Gui.m_skillsDialog.gameObject.activeSelf);
+    }
+}
