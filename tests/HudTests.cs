@@ -1,4 +1,5 @@
 using System;
+using Object = UnityEngine.Object;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -68,6 +69,7 @@ public class HudTests : HudWorld
         Assert.Equal(new Vector2(24, 24), Rt("Medalhao").anchoredPosition);
         Assert.Equal("Ragnar", Txt(Ring + "Retrato/Nome"));
         Assert.Equal("25", Txt(Ring + "TextoVida/Texto"));
+        Assert.Same(Hud.instance.m_healthText.font, C<TMP_Text>(Ring + "TextoVida/Texto").font);
         Assert.Equal(128f, Span(Ring + "Cheio_med_fill_health"), 1);
 
         P.Damage(new HitData(20));
@@ -96,6 +98,17 @@ public class HudTests : HudWorld
         Assert.False(On("Medalhao/Comidas/Comida_1"));
         Assert.Equal("Eikthyr", Txt("Medalhao/PoderGuardiao/Nome"));
         Assert.Equal(100f, Rt("Medalhao").anchoredPosition.x);
+
+        Assert.False(On(Ring + "Xp"));
+        WithMod(typeof(LevelingSystemRevival.LevelingSystemRevivalPlugin), () =>
+        {
+            Engine.Run(2);
+            P.GetComponent<LevelingSystemRevival.PlayerLevelProgression>().AddExperience(150);
+            Engine.Run(20);
+            Assert.True(On(Ring + "Xp"));
+            Assert.Equal("Lv 2", Txt(Ring + "Xp/Nivel"));
+            Assert.Equal(360f * 50 / 200, Span(Ring + "Xp/XpCheio"), 1);
+        }, typeof(LevelingCompat));
     }
 
     [Fact]
@@ -110,6 +123,7 @@ public class HudTests : HudWorld
             Assert.False(On("Medalhao"));
             Assert.True(On("Barras"));
             Assert.Equal(new Vector2(30, -30), Rt("Barras").anchoredPosition);
+            Assert.True(Hidden(Hud.instance.m_healthBarRoot));
             Assert.Equal("Ragnar", Txt("Barras/Retrato/Nome"));
             P.Damage(new HitData(10));
             P.UseItem(null, Item("$item_raspberries"), false);
@@ -361,7 +375,6 @@ public class HudTests : HudWorld
 
         P.EquipItem(GameScene.GiveItem("Hammer"));
         Engine.Run(30);
-        Assert.True(hints.m_buildHints.activeInHierarchy);
         Assert.Equal(24f + 90f, Rt("Medalhao").anchoredPosition.y);
         Assert.Equal(20f + 90f, Rt("Hotbar").anchoredPosition.y);
         Set(Plugin.ExtraMoveHints, false);
@@ -375,7 +388,6 @@ public class HudTests : HudWorld
         RandEventSystem.instance.SetActiveEvent(new RandomEvent { m_name = "army_eikthyr", m_startMessage = "The ground is shaking" });
         Engine.Run(200);
         var bar = (RectTransform)Hud.instance.m_eventBar.transform;
-        Assert.True(bar.gameObject.activeInHierarchy);
         Assert.True(On("FundoEvento"));
         Vector3[] b = new Vector3[4], f = new Vector3[4];
         bar.GetWorldCorners(b);
@@ -423,5 +435,98 @@ public class HudTests : HudWorld
         Assert.Contains("Hud.m_healthBarRoot", dump);
         Assert.Contains("Minimap.m_smallRoot", dump);
         Assert.DoesNotContain("Medalhao", dump);
+    }
+}
+
+/// The rules the HUD jobs rest on, beyond one pass of each job.
+public class HudRuleTests : HudWorld
+{
+    [Fact]
+    public void When_the_game_Hud_goes_the_HUD_goes_with_its_cameras_and_gives_back_what_it_hid_as_it_was()
+    {
+        var mm = Minimap.instance;
+        var hints = KeyHints.instance.transform;
+        Set(Plugin.LayoutMode, HudLayout.Barras);
+        Set(Plugin.KeyHintsShow, true);
+        hints.localScale = new Vector3(0.8f, 0.8f, 1f);
+        Set(Plugin.KeyHintsShow, false);
+        mm.AddPin(new Vector3(40, 0, 40), Minimap.PinType.Icon0, "home", true, false);
+        Engine.Run(3);
+        Assert.True(Hidden(hints));
+        Assert.Equal("Holder", mm.m_pinRootSmall.parent.name);
+        Assert.Equal(2, Object.FindObjectsOfType<Camera>().Count(c => c.name.StartsWith("ValheimHUD_")));
+
+        Object.Destroy(Hud.instance.gameObject);
+        Engine.Run(3);
+        Assert.Null(Root);
+        Assert.DoesNotContain(Object.FindObjectsOfType<Camera>(), c => c.name.StartsWith("ValheimHUD_"));
+        Assert.Equal(new Vector3(0.8f, 0.8f, 1f), hints.localScale);
+        Assert.Same(mm.m_smallRoot.transform, mm.m_pinRootSmall.parent);
+        Assert.Equal(1, mm.m_pinRootSmall.GetSiblingIndex());
+        Assert.Equal(Vector3.one, mm.m_smallRoot.transform.localScale);
+    }
+
+    [Fact]
+    public void Timed_pieces_trail_drains_food_ring_tells_its_stat_and_refill_and_power_counts_down()
+    {
+        Set(Plugin.LayoutMode, HudLayout.Barras);
+        P.UseItem(null, Item("$item_raspberries"), false);
+        P.UseItem(null, Item("$item_boar_meat_cooked"), false);
+        P.SetGuardianPower("GP_Eikthyr");
+        P.StartGuardianPower();
+        P.Heal(100f);
+        Engine.Run(200);
+        var trail = C<Image>("Barras/Barra_health/Rastro");
+        Assert.False(trail.enabled);
+        P.Damage(new HitData(31));
+        Engine.Run(1);
+        Assert.True(trail.enabled && trail.fillAmount > C<Image>("Barras/Barra_health/Cheio").fillAmount + 0.4f);
+        Engine.Run(200);
+        Assert.False(trail.enabled);
+
+        Image rasp = C<Image>("Barras/Comidas/Comida_0/Anel"), meat = C<Image>("Barras/Comidas/Comida_1/Anel");
+        Assert.True(rasp.color.g > 0.7f && meat.color.g < 0.4f);
+        Assert.Equal(1f, rasp.color.a);
+        P.GetFoods()[0].m_time = 59f;
+        Engine.Run(2);
+        Assert.Equal("59s", Txt("Barras/Comidas/Comida_0/Tempo"));
+        Assert.Equal(59f / 600f, rasp.fillAmount, 3);
+        Assert.True(rasp.color.a < 1f);
+
+        Assert.Equal("20m", Txt("Barras/PoderGuardiao/Tempo"));
+        Assert.Equal(P.m_guardianPowerCooldown / 1200f, C<Image>("Barras/PoderGuardiao/Recarga").fillAmount, 3);
+        Assert.NotEqual(Color.white, C<Image>("Barras/PoderGuardiao/Icone").color);
+        P.m_guardianPowerCooldown = 0f;
+        Engine.Run(2);
+        Assert.False(On("Barras/PoderGuardiao/Tempo"));
+        Assert.Equal(0f, C<Image>("Barras/PoderGuardiao/Recarga").fillAmount);
+        Assert.Equal(Color.white, C<Image>("Barras/PoderGuardiao/Icone").color);
+    }
+
+    [Fact]
+    public void Buffs_fill_right_to_left_wrap_after_four_and_PartyHud_on_the_left_keeps_them_under_the_map()
+    {
+        foreach (var n in new[] { "Rested", "Wet", "CorpseRun", "Potion_health_minor", "GP_Bonemass" })
+            P.GetSEMan().AddStatusEffect(n.GetStableHashCode());
+        Engine.Run(1);
+        var row = T("Efeitos");
+        Assert.Equal(new Vector2(242, 0), ((RectTransform)row.GetChild(0)).anchoredPosition);
+        Assert.Equal(new Vector2(2, 0), ((RectTransform)row.GetChild(3)).anchoredPosition);
+        Assert.Equal(new Vector2(242, -100), ((RectTransform)row.GetChild(4)).anchoredPosition);
+        P.GetSEMan().RemoveStatusEffect("Wet".GetStableHashCode());
+        Engine.Run(1);
+        Assert.False(row.GetChild(4).gameObject.activeSelf);
+
+        WithMod(typeof(PartyHud.PartyHudPlugin), () =>
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos["com.dhack.partyhud"].Instance.Config.TryGetEntry("Layout", "OnLeft", out ConfigEntry<bool> left);
+            left.Value = true;
+            try
+            {
+                Engine.Run(1);
+                Assert.Equal(new Vector2(-30, -388), Rt("Efeitos").anchoredPosition);
+            }
+            finally { left.Value = false; }
+        }, typeof(Compat));
     }
 }

@@ -185,6 +185,7 @@ public class ModsTests : World
                 Set(Plugin.EpicMmoHideHud, false);
                 Assert.Equal(1f, Alpha(MyUI.Exp));
                 Set(Plugin.NewScreen, false);
+                Engine.Run(1);
                 Assert.Equal(1f, Alpha(MyUI.navigationPanel));
             }
             finally { MyUI.invites.Clear(); MyUI.friends.Clear(); }

@@ -33,9 +33,10 @@ public class ScreenTests : World
     static string Text(Transform root, string name) => Under(root, name).GetComponent<TMP_Text>().text;
     static string SpriteOf(Component c) => c.GetComponent<Image>().sprite?.name;
     static int Count(Transform root, string name) => root.GetComponentsInChildren<Transform>(true).Count(t => t.name == name);
+    static int Tiles(Transform root, string prefix) => root.GetComponentsInChildren<Transform>(true).Count(t => t.name.StartsWith(prefix));
 
-    static void Click(Transform t, int clicks = 1) =>
-        Assert.True(ExecuteEvents.Execute(t.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = clicks }, ExecuteEvents.pointerClickHandler));
+    static void Click(Transform t) =>
+        Assert.True(ExecuteEvents.Execute(t.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1 }, ExecuteEvents.pointerClickHandler));
 
     static Vector3 Centre(Transform t)
     {
@@ -44,7 +45,8 @@ public class ScreenTests : World
         return (c[0] + c[2]) / 2f;
     }
 
-    /// What Estilizar/TelaNova may change on a game object, read back to compare.
+    /// What Estilizar/TelaNova may change on a game object, read back to compare (the order inside the
+    /// extra slots' side panel is that panel's own business).
     static string State(Component c)
     {
         var s = "";
@@ -74,6 +76,7 @@ public class ScreenTests : World
         Set(Plugin.SkinInventory, false);
         GameScene.SpawnChest().Interact(P, false, false);
         Engine.Run(2);
+        Gui.m_player.GetComponent<Image>().color = new Color(0.8f, 0.7f, 0.6f, 0.9f);    // a tinted panel of the game
         var images = Snapshot<Image>();
         var buttons = Snapshot<Selectable>();
 
@@ -126,6 +129,11 @@ public class ScreenTests : World
     public void J22_new_screen_is_built_when_the_inventory_opens_and_TelaNova_off_restores_every_object()
     {
         Set(Plugin.NewScreen, false);
+        var items = P.GetInventory().GetAllItems();
+        var sword = items.First(it => it.m_shared.m_name == "$item_sword_bronze");
+        var shield = items.First(it => it.m_shared.m_name == "$item_shield_wood");
+        P.EquipItem(sword);
+        P.EquipItem(shield);
         var chest = GameScene.SpawnChest("$piece_chestwood");
         chest.GetInventory().AddItem("Wood", 10, 1, 0, 0, "");
         chest.Interact(P, false, false);
@@ -147,12 +155,19 @@ public class ScreenTests : World
         Assert.Equal("Ragnar", Text(screen, "Nome"));
         Assert.Equal(Mathf.CeilToInt(P.GetMaxHealth()).ToString(), Text(screen, "ValA0"));
         Assert.Equal(Mathf.CeilToInt(P.GetInventory().GetTotalWeight()) + " / " + Mathf.CeilToInt(P.GetMaxCarryWeight()), Text(screen, "ValC2"));
+        Assert.Equal(Mathf.RoundToInt(sword.GetDamage().GetTotalDamage()).ToString(), Text(screen, "ValC0"));
+        Assert.Equal(Mathf.RoundToInt(shield.GetBlockPower(P.GetSkillFactor(Skills.SkillType.Blocking))).ToString(), Text(screen, "ValC1"));
         Assert.Equal(Vector3.zero, Gui.m_infoPanel.localScale);
 
-        Click(Under(screen, "Botao_Trophies"));
-        Assert.True(Tomo.IsOpen);
-        Assert.Equal("Trophies", Text(TomoRoot, "Titulo"));
-        Click(Under(TomoRoot, "Fechar"));
+        Assert.NotNull(Under(screen, "Equip_0").GetComponentInChildren<InventoryElement>());
+        Assert.Equal("Helmet", Text(screen, "Rotulo_0"));
+        foreach (var page in new[] { "Compendium", "Skills", "Trophies", "Achievements" })
+        {
+            Click(Under(screen, "Botao_" + page));
+            Assert.True(Tomo.IsOpen);
+            Assert.Equal(page, Text(TomoRoot, "Titulo"));
+            Click(Under(TomoRoot, "Fechar"));
+        }
         Click(Under(screen, "Botao_PvP"));
         Engine.Run(2);
         Assert.True(Gui.m_pvp.isOn);
@@ -161,7 +176,8 @@ public class ScreenTests : World
         Set(Plugin.NewScreen, false);
         Engine.Run(1);
         Assert.Null(Screen);
-        AssertSame(rects.Where(kv => kv.Key != null).ToDictionary(kv => kv.Key, kv => kv.Value));
+        Assert.Null(GameObject.Find("ValheimHUD_PersonagemCam"));
+        AssertSame(rects);
         AssertSame(grids);
         Assert.Equal(1, Count(Gui.m_container, "TakeAll"));
     }
@@ -222,10 +238,14 @@ public class ScreenTests : World
         var tomo = TomoRoot;
         Assert.Equal("Skills", Text(tomo, "Titulo"));
         Assert.Equal("Total levels: 23", Text(tomo, "Contador"));
-        Assert.Equal(P.GetSkills().GetSkillList().Count, Count(tomo, "Hab_0") + Count(tomo, "Hab_1"));
+        Assert.Equal(P.GetSkills().GetSkillList().Count, Tiles(tomo, "Hab_"));
         Assert.False(Gui.m_skillsDialog.gameObject.activeSelf);
-        ExecuteEvents.Execute(Under(tomo, "Hab_0").gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerEnterHandler);
+        string idle = Text(tomo, "Descricao");
+        var tile = Under(tomo, "Hab_0").gameObject;
+        ExecuteEvents.Execute(tile, new PointerEventData(EventSystem.current), ExecuteEvents.pointerEnterHandler);
         Assert.Contains("Swords", Text(tomo, "Descricao"));
+        ExecuteEvents.Execute(tile, new PointerEventData(EventSystem.current), ExecuteEvents.pointerExitHandler);
+        Assert.Equal(idle, Text(tomo, "Descricao"));
 
         Gui.OnOpenTexts();
         Assert.Equal("Compendium", Text(tomo, "Titulo"));
@@ -236,7 +256,7 @@ public class ScreenTests : World
         Gui.OnOpenAchievements();
         Assert.Equal("1 / 3", Text(tomo, "Contador"));
         Engine.Run(1);
-        Assert.Equal(3, Enumerable.Range(0, 3).Count(i => Under(tomo, "Conq_" + i) != null));
+        Assert.Equal(3, Tiles(tomo, "Conq_"));
     }
 
     [Fact]
@@ -259,5 +279,128 @@ public class ScreenTests : World
         Gui.OnOpenSkills();
         Assert.False(Tomo.IsOpen);
         Assert.True(Gui.m_skillsDialog.gameObject.activeSelf);
+    }
+
+    // ---- the rules these rest on ----
+
+    [Fact]
+    public void Skin_themes_the_hidden_tree_before_the_first_opening_and_catches_cells_built_later_within_a_second()
+    {
+        Set(Plugin.NewScreen, false);
+        Set(Plugin.VanillaArt, false);
+        Assert.False(InventoryGui.IsVisible());
+        Assert.Equal("ValheimHUD_ui_panel", SpriteOf(Gui.m_container));
+        OpenInventory();
+        Engine.Run(70, 1f / 30f);
+        GameScene.SpawnChest().Interact(P, false, false);
+        Engine.Run(2);
+        var cell = Gui.m_containerGrid.m_gridRoot.GetChild(0);
+        Assert.Equal("item_background", SpriteOf(cell));
+        Engine.Run(35, 1f / 30f);
+        Assert.Equal("ValheimHUD_ui_cell", SpriteOf(cell));
+    }
+
+    [Fact]
+    public void Screen_is_rebuilt_for_a_new_look_hides_the_chest_panel_when_it_closes_and_reddens_the_weight_bar_when_overloaded()
+    {
+        GameScene.SpawnChest().Interact(P, false, false);
+        Engine.Run(2);
+        Assert.Equal("woodpanel_playerinventory", SpriteOf(Under(Screen, "Mochila")));
+        Set(Plugin.VanillaArt, false);
+        Engine.Run(2);
+        Assert.Equal("ValheimHUD_ui_panel", SpriteOf(Under(Screen, "Mochila")));
+        Assert.True(Under(Screen, "Bau").gameObject.activeSelf);
+
+        Gui.CloseContainer();
+        for (int i = 0; i < 3; i++) GameScene.GiveItem("Wood", 50);
+        Engine.Run(20);
+        Assert.False(Under(Screen, "Bau").gameObject.activeSelf);
+        var bar = Under(Screen, "PesoBarra").GetComponent<Image>();
+        Assert.Equal(new Color(0.85f, 0.25f, 0.18f, 1f), bar.color);
+        Assert.Equal(Under(Screen, "PesoFundo").GetComponent<RectTransform>().sizeDelta.x - 2f, bar.rectTransform.sizeDelta.x, 1);
+    }
+
+    [Fact]
+    public void Stage_equips_only_the_players_own_equipables_ignores_the_middle_button_and_borrows_the_body_only_while_filming()
+    {
+        var body = new GameObject("Body");
+        body.transform.SetParent(P.transform, false);
+        body.AddComponent<SkinnedMeshRenderer>().localBounds = new Bounds(new Vector3(0, 0.9f, 0), new Vector3(0.6f, 1.8f, 0.4f));
+        var chest = GameScene.SpawnChest();
+        var helmet = chest.GetInventory().AddItem("HelmetLeather", 1, 1, 0, 0, "");
+        chest.Interact(P, false, false);
+        Engine.Run(30);
+        var stage = Gui.GetComponentInChildren<CharacterStage>();
+        var cam = GameObject.Find("ValheimHUD_PersonagemCam").GetComponent<Camera>();
+        int filmed = -1;
+        void Watch(Camera c) { if (c == cam) filmed = body.layer; }
+        Camera.onPreCull += Watch;
+        try { Engine.Run(1); } finally { Camera.onPreCull -= Watch; }
+        Assert.NotEqual(0, filmed);
+        Assert.Equal(1 << filmed, cam.cullingMask);
+        Assert.Equal(0, body.layer);
+
+        var food = P.GetInventory().GetAllItems().First(it => it.m_shared.m_name == "$item_raspberries");
+        foreach (var (item, grid) in new[] { (helmet, Gui.m_containerGrid), (food, Gui.m_playerGrid) })
+        {
+            Click(grid.GetElement(item.m_gridPos.x, item.m_gridPos.y, grid.GetInventory().GetWidth()).transform);
+            Click(stage.transform);
+            Engine.Run(90);
+            Assert.Same(item, Traverse.Create(Gui).Field("m_dragItem").GetValue());
+            Assert.False(P.IsItemEquiped(item));
+            Press(KeyCode.Mouse1);    // the game drops the drag on a right click
+        }
+        Assert.Equal(10, food.m_stack);
+
+        Vector3 before = cam.transform.position;
+        ExecuteEvents.Execute(stage.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Middle, delta = new Vector2(200, 0) }, ExecuteEvents.dragHandler);
+        Engine.Run(30);
+        Assert.Equal(before, cam.transform.position);
+    }
+
+    [Fact]
+    public void Tomo_tabs_switch_pages_and_it_closes_with_the_inventory_or_when_switched_off_while_open()
+    {
+        OpenInventory();
+        Gui.OnOpenTexts();
+        var tomo = TomoRoot;
+        Click(Under(tomo, "Topico_1"));
+        Assert.Equal(Localization.instance.Localize("$tutorial_start_label"), Text(tomo, "Topico"));
+        Click(Under(tomo, "Aba_Conquistas"));
+        Assert.Equal("Achievements", Text(tomo, "Titulo"));
+        Engine.Run(1);
+        Assert.Equal("???", Text(Under(tomo, "Conq_2"), "Nome"));
+
+        Gui.Hide();
+        Assert.False(Tomo.IsOpen);
+        OpenInventory();
+        Assert.False(Tomo.IsOpen);
+
+        Gui.OnOpenSkills();
+        Set(Plugin.TomoEnabled, false);
+        Assert.False(Tomo.IsOpen);
+        Assert.True(InventoryGui.IsVisible());
+    }
+
+    [Fact]
+    public void Tomo_takes_the_games_art_under_ArteVanilla_with_the_amber_active_tab_and_is_rebuilt_when_the_look_changes()
+    {
+        OpenInventory();
+        Gui.OnOpenSkills();
+        var tomo = TomoRoot;
+        Assert.Equal("woodpanel_playerinventory", SpriteOf(Under(tomo, "Fundo")));
+        Assert.Equal("button_tab", SpriteOf(Under(tomo, "Aba_Habilidades")));
+        Assert.Equal(new Color(1f, 0.82f, 0.55f, 1f), Under(tomo, "Aba_Habilidades").GetComponent<Image>().color);
+        Assert.Equal(Gui.m_tabCraft.image.color, Under(tomo, "Aba_Compendio").GetComponent<Image>().color);
+        Assert.Equal("ValheimHUD_ui_divider", SpriteOf(Under(tomo, "Divisor")));
+
+        Press(KeyCode.Escape);
+        Set(Plugin.VanillaArt, false);
+        Gui.OnOpenSkills();
+        Engine.Run(1);    // the old window goes at the end of the frame
+        tomo = TomoRoot;
+        Assert.Equal("ValheimHUD_ui_panel", SpriteOf(Under(tomo, "Fundo")));
+        Assert.Equal("ValheimHUD_ui_tab_on", SpriteOf(Under(tomo, "Aba_Habilidades")));
+        Assert.Equal(Color.white, Under(tomo, "Aba_Habilidades").GetComponent<Image>().color);
     }
 }

@@ -64,13 +64,16 @@ public class SlotsTests : World
         Place(berries, 4, Quick);
         Set(Plugin.QuickFood2, new KeyboardShortcut(KeyCode.K));
 
-        Chat.instance.m_focused = true;
+        Input.Press(KeyCode.Return);
+        Engine.Run(1);
+        Assert.True(Chat.instance.HasFocus());
         Input.Press(KeyCode.Z);
         Engine.Run(2);
         Assert.Equal(5, meat.m_stack);
         Assert.Empty(P.GetFoods());
 
-        Chat.instance.m_focused = false;
+        Input.Press(KeyCode.Return);
+        Engine.Run(1);
         Input.Press(KeyCode.Z);
         Engine.Run(2);
         Input.Press(KeyCode.K);
