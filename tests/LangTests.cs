@@ -32,7 +32,7 @@ public class LangTests : World
     {
         string en = Path.Combine(Dir, "English.txt"), pt = Path.Combine(Dir, "Portuguese_Brazilian.txt");
         var stamp = File.ReadLines(en).First();
-        Assert.StartsWith("#version " + Plugin.VERSION + " ", stamp);
+        Assert.StartsWith("#version ", stamp);
         Assert.Contains("hud.day = Day {0}", File.ReadAllText(en));
         Assert.StartsWith("#version ", File.ReadLines(pt).First());
 

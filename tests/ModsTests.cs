@@ -8,7 +8,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using EpicMMOSystem;
 using LevelingSystemRevival;
-using LevelingSystemRevival.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -120,7 +119,7 @@ public class ModsTests : World
             Click(level);
             Engine.Run(2);
             Assert.False(InventoryGui.IsVisible());
-            Assert.True(LevelingRuntimeUI.LocalInstance.IsSkillsOpen);
+            Assert.NotNull(GameObject.Find("LevelingSkillsWindow"));
 
             Set(Plugin.LevelingHideBar, false);
             Assert.Equal(1f, Alpha(bar));
@@ -207,7 +206,7 @@ public class ModsTests : World
             Assert.Equal("2", Text(level, "Pontos"));
             Click(level);
             Engine.Run(2);
-            Assert.True(LevelingRuntimeUI.LocalInstance.IsSkillsOpen);
+            Assert.NotNull(GameObject.Find("LevelingSkillsWindow"));
             Assert.Null(GameObject.Find("LevelSystemPanel"));
 
             Set(Plugin.LevelingOn, false);
