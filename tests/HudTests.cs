@@ -1,6 +1,5 @@
 using System;
 using Object = UnityEngine.Object;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -15,33 +14,15 @@ namespace ValheimHUD.Tests;
 /// The HUD jobs (J4-J17): the plugin loaded once, the game's Hud woken by each boot, the HUD read back.
 public abstract class HudWorld : World
 {
-    // A field: it starts listening before the base constructor boots the scene.
-    readonly LogCatch _log = new LogCatch();
-
-    public override void Dispose()
-    {
-        base.Dispose();
-        _log.Dispose();
-        Assert.Empty(_log.Errors);
-    }
-
-    sealed class LogCatch : IDisposable
-    {
-        public readonly List<string> Errors = new List<string>();
-        public LogCatch() { Plugin.Log.LogEvent += On; }
-        void On(object s, LogEventArgs e) { if (e.Level <= LogLevel.Warning) Errors.Add(e.ToString()); }
-        public void Dispose() => Plugin.Log.LogEvent -= On;
-    }
+    protected override LogLevel? FailAt => LogLevel.Warning;
 
     protected const string Ring = "Medalhao/Aneis/";
-    protected static Transform Root => GameScene.GUI.transform.Find("ValheimHUD");
     protected static Transform T(string path) => Root.Find(path) ?? throw new Exception("no " + path);
     protected static TC C<TC>(string path) where TC : Component => T(path).GetComponent<TC>();
     protected static RectTransform Rt(string path) => (RectTransform)T(path);
     protected static string Txt(string path) => C<TMP_Text>(path).text;
     protected static bool On(string path) => T(path).gameObject.activeInHierarchy;
     protected static bool Hidden(Component c) => c.transform.localScale == Vector3.zero;
-    protected ItemDrop.ItemData Item(string name) => P.GetInventory().GetAllItems().First(i => i.m_shared.m_name == name);
 
     /// Degrees an ArcGraphic covers, read from the mesh it builds (0 when it builds none).
     protected static float Span(string path)
@@ -91,7 +72,7 @@ public class HudTests : HudWorld
         Set(Plugin.EitrAlways, true);
         Assert.True(On(Ring + "TrilhoEitr") && On(Ring + "TextoEitr"));
 
-        P.UseItem(null, Item("$item_boar_meat_cooked"), false);
+        P.UseItem(null, Item("CookedMeat"), false);
         P.SetGuardianPower("GP_Eikthyr");
         Set(Plugin.MedalX, 100f);
         Assert.Equal("20m", Txt("Medalhao/Comidas/Comida_0/Tempo"));
@@ -126,7 +107,7 @@ public class HudTests : HudWorld
             Assert.True(Hidden(Hud.instance.m_healthBarRoot));
             Assert.Equal("Ragnar", Txt("Barras/Retrato/Nome"));
             P.Damage(new HitData(10));
-            P.UseItem(null, Item("$item_raspberries"), false);
+            P.UseItem(null, Item("Raspberry"), false);
             Engine.Run(1);
             Assert.Equal("15 / 32", Txt("Barras/Barra_health/Texto"));
             Assert.Equal(Mathf.Lerp(0.025f, 0.96428573f, 15f / 32f), C<Image>("Barras/Barra_health/Cheio").fillAmount, 3);
@@ -162,7 +143,7 @@ public class HudTests : HudWorld
     {
         var inv = P.GetInventory();
         var sword = inv.GetItemAt(0, 0);
-        var rasp = Item("$item_raspberries");
+        var rasp = Item("Raspberry");
         inv.MoveItemToThis(inv, rasp, rasp.m_stack, 4, 0);
         sword.m_durability = 20f;
         P.EquipItem(sword);
@@ -198,8 +179,8 @@ public class HudTests : HudWorld
     public void J7_quick_slots_show_the_quick_row_with_the_food_keys()
     {
         var inv = P.GetInventory();
-        var arrows = Item("$item_arrow_wood");
-        var jam = Item("$item_queensjam");
+        var arrows = Item("ArrowWood");
+        var jam = Item("QueensJam");
         inv.MoveItemToThis(inv, arrows, arrows.m_stack, 0, ExtraSlots.QuickRow);
         inv.MoveItemToThis(inv, jam, jam.m_stack, 3, ExtraSlots.QuickRow);
         Engine.Run(1);
@@ -329,7 +310,7 @@ public class HudTests : HudWorld
     {
         const string A = Ring + "Retrato/Adrenalina/";
         Assert.False(On(A));
-        P.EquipItem(Item("$item_trinket_bronzehealth"));
+        P.EquipItem(Item("TrinketBronzeHealth"));
         P.Damage(new HitData(1));
         P.Damage(new HitData(1));
         Engine.Run(60);
@@ -470,8 +451,8 @@ public class HudRuleTests : HudWorld
     public void Timed_pieces_trail_drains_food_ring_tells_its_stat_and_refill_and_power_counts_down()
     {
         Set(Plugin.LayoutMode, HudLayout.Barras);
-        P.UseItem(null, Item("$item_raspberries"), false);
-        P.UseItem(null, Item("$item_boar_meat_cooked"), false);
+        P.UseItem(null, Item("Raspberry"), false);
+        P.UseItem(null, Item("CookedMeat"), false);
         P.SetGuardianPower("GP_Eikthyr");
         P.StartGuardianPower();
         P.Heal(100f);
@@ -519,7 +500,7 @@ public class HudRuleTests : HudWorld
 
         WithMod(typeof(PartyHud.PartyHudPlugin), () =>
         {
-            BepInEx.Bootstrap.Chainloader.PluginInfos["com.dhack.partyhud"].Instance.Config.TryGetEntry("Layout", "OnLeft", out ConfigEntry<bool> left);
+            var left = ModCfg<bool>("com.dhack.partyhud", "Layout", "OnLeft");
             left.Value = true;
             try
             {

@@ -18,9 +18,9 @@ public class LangTests : World
         Set(Plugin.Language, "Portuguese_Brazilian");
         Engine.Run(40);
         Assert.True(Shows("Dia "));
-        InventoryGui.instance.Show(null);
+        Gui.Show(null);
         Engine.Run(2);
-        InventoryGui.instance.OnOpenSkills();
+        Gui.OnOpenSkills();
         Engine.Run(1);
         Assert.True(Shows("Habilidades"));
         Assert.Contains("## Liga/desliga todo o HUD viking", Cfg);

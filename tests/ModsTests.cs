@@ -1,16 +1,8 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using EpicMMOSystem;
 using LevelingSystemRevival;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -20,26 +12,9 @@ namespace ValheimHUD.Tests;
 /// so the mod builds its parts, and reads what the HUD and the inventory screen then hold.
 public class ModsTests : World
 {
-    readonly List<string> _log = new();
-    public ModsTests() { Plugin.Log.LogEvent += OnLog; }
-    void OnLog(object s, LogEventArgs e) => _log.Add(e.Level + " " + e.Data);
-    public override void Dispose()
-    {
-        Plugin.Log.LogEvent -= OnLog;
-        base.Dispose();
-        Assert.DoesNotContain(_log, l => l.StartsWith("Error"));
-    }
+    protected override LogLevel? FailAt => LogLevel.Error;
 
-    static Transform Hud => GameScene.GUI.transform.Find("ValheimHUD");
-    static Transform Screen => Under(InventoryGui.instance.m_inventoryRoot, "ValheimHUD_TelaInventario");
-    static Transform Under(Transform root, string name) =>
-        root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
-    static string Text(Transform root, string path) => Under(root, path).GetComponentInChildren<TMP_Text>(true).text;
     static bool Shown(Transform root, string name) => Under(root, name) is Transform t && t.gameObject.activeInHierarchy;
-    static void Seconds(float s) => Engine.Run(Mathf.CeilToInt(s * 60f));
-    static void OpenInventory() { Input.Press(KeyCode.Tab); Engine.Run(2); Assert.True(InventoryGui.IsVisible()); }
-    static void Click(Transform t) =>
-        Assert.True(ExecuteEvents.Execute(t.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler));
 
     /// The alpha a UI object is drawn with: its canvas groups and its parents'.
     static float Alpha(Component c)
@@ -53,7 +28,7 @@ public class ModsTests : World
     /// The medallion's XP ring: the share of the circle its fill covers, read from the mesh it builds.
     static float Ring()
     {
-        var g = Under(Hud, "XpCheio").GetComponent<Graphic>();
+        var g = Under(Root, "XpCheio").GetComponent<Graphic>();
         Assert.True(g.gameObject.activeInHierarchy);
         var m = g.mesh;
         if (m.currentVertCount == 0) return 0f;
@@ -65,40 +40,14 @@ public class ModsTests : World
         return (float)((m.currentVertCount / 2 - 1) * (Ang(b) - Ang(a)) / 360);
     }
 
-    static Rect OnScreen(string name)
-    {
-        var w = new Vector3[4];
-        ((RectTransform)Under(Hud, name)).GetWorldCorners(w);
-        return new Rect(w[0].x, w[0].y, w[2].x - w[0].x, w[2].y - w[0].y);
-    }
-
-    /// WithMod, with the mod's own cfg entries set back afterwards (its file outlives the test).
-    static void Mod(Type plugin, Action body, params Type[] compats) => WithMod(plugin, () =>
-    {
-        try { body(); }
-        finally
-        {
-            var cfg = Chainloader.PluginInfos[plugin.GetCustomAttribute<BepInPlugin>().GUID].Instance.Config;
-            foreach (var def in cfg.Keys.ToList())
-                if (!Equals(cfg[def].BoxedValue, cfg[def].DefaultValue)) cfg[def].BoxedValue = cfg[def].DefaultValue;
-        }
-    }, compats);
-
-    static ConfigEntry<T> ModCfg<T>(string guid, string section, string key)
-    {
-        Assert.True(Chainloader.PluginInfos[guid].Instance.Config.TryGetEntry(section, key, out ConfigEntry<T> e));
-        return e;
-    }
-
-    /// The game's world loaded again, as it is after the mods: Player.Awake sees the mod in place.
-    static Player Reboot() { var p = GameScene.Boot(); Engine.Run(2); return p; }
+    static Rect OnScreen(string name) => Box(Under(Root, name));
 
     // ---- J25 Leveling System Revival ----
 
     [Fact]
     public void J25_Leveling_level_on_ring_and_plate_points_badge_Level_button_opens_its_skills_and_its_bar_hidden_until_the_option_goes_off()
     {
-        Mod(typeof(LevelingSystemRevivalPlugin), () =>
+        WithMod(typeof(LevelingSystemRevivalPlugin), () =>
         {
             Seconds(1.5f);
             var bar = GameObject.Find("LevelingXpBar");
@@ -106,9 +55,9 @@ public class ModsTests : World
             P.GetComponent<PlayerLevelProgression>().AddExperience(140);   // level 2 spans 100..300: 40 of 200
             Seconds(1f);
             Assert.Equal(0.2f, Ring(), 2);
-            Assert.Equal("Lv 2", Text(Hud, "Nivel"));
+            Assert.Equal("Lv 2", Text(Root, "Nivel"));
             Set(Plugin.LayoutMode, HudLayout.Barras);
-            Assert.Equal("Ragnar  Lv 2", Text(Under(Hud, "Barras").Find("Retrato"), "Nome"));
+            Assert.Equal("Ragnar  Lv 2", Text(Under(Root, "Barras").Find("Retrato"), "Nome"));
 
             OpenInventory();
             var level = Under(Screen, "Botao_Level");
@@ -129,17 +78,17 @@ public class ModsTests : World
     [Fact]
     public void Leveling_at_its_top_level_fills_the_ring_and_LevelingSystem_off_takes_the_ring_away_and_gives_the_bar_back()
     {
-        Mod(typeof(LevelingSystemRevivalPlugin), () =>
+        WithMod(typeof(LevelingSystemRevivalPlugin), () =>
         {
             Seconds(1.5f);
             ModCfg<int>(LevelingSystemRevivalPlugin.Guid, "Leveling", "MaxLevel").Value = 3;
             P.GetComponent<PlayerLevelProgression>().AddExperience(5000);
             Seconds(2f);
             Assert.Equal(1f, Ring(), 2);
-            Assert.Equal("Lv 3", Text(Hud, "Nivel"));
+            Assert.Equal("Lv 3", Text(Root, "Nivel"));
 
             Set(Plugin.LevelingOn, false);
-            Assert.False(Shown(Hud, "Xp"));
+            Assert.False(Shown(Root, "Xp"));
             Assert.Equal(1f, Alpha(GameObject.Find("LevelingXpBar")));
         }, typeof(LevelingCompat));
     }
@@ -149,7 +98,7 @@ public class ModsTests : World
     [Fact]
     public void J26_EpicMMO_level_on_ring_points_and_invite_badges_Level_and_Friends_open_its_windows_its_bars_and_menu_hidden()
     {
-        Mod(typeof(EpicMMOSystemPlugin), () =>
+        WithMod(typeof(EpicMMOSystemPlugin), () =>
         {
             try
             {
@@ -158,7 +107,7 @@ public class ModsTests : World
                 MyUI.ReceiveInvite("Bjorn");
                 Seconds(1f);
                 Assert.Equal(0.25f, Ring(), 2);
-                Assert.Equal("Lv 2", Text(Hud, "Nivel"));
+                Assert.Equal("Lv 2", Text(Root, "Nivel"));
                 foreach (var b in new Component[] { MyUI.Exp.transform, MyUI.hp.transform, MyUI.stamina.transform, MyUI.EitrTran })
                     Assert.Equal(0f, Alpha(b));
                 Assert.Equal(1f, Alpha(MyUI.navigationPanel));
@@ -194,7 +143,7 @@ public class ModsTests : World
     [Fact]
     public void With_Leveling_and_EpicMMO_both_in_Leveling_gives_level_and_points_and_screen_until_it_is_switched_off()
     {
-        Mod(typeof(LevelingSystemRevivalPlugin), () => Mod(typeof(EpicMMOSystemPlugin), () =>
+        WithMod(typeof(LevelingSystemRevivalPlugin), () => WithMod(typeof(EpicMMOSystemPlugin), () =>
         {
             Seconds(1.5f);
             P.GetComponent<PlayerLevelProgression>().AddExperience(300);   // Leveling: level 3, 2 points
@@ -211,7 +160,7 @@ public class ModsTests : World
 
             Set(Plugin.LevelingOn, false);
             Seconds(0.5f);
-            Assert.Equal("Lv 2", Text(Hud, "Nivel"));
+            Assert.Equal("Lv 2", Text(Root, "Nivel"));
             OpenInventory();
             Seconds(0.5f);
             Assert.Equal("2", Text(level, "Numero"));
@@ -223,44 +172,44 @@ public class ModsTests : World
 
     // ---- J28 other inventory add-ons ----
 
+    /// An inventory add-on in place before the world loads again (Player.Awake sees it): it is named in a warning,
+    /// the bag keeps its 4 rows, and the inventory is open through the skin's sweeps when opened() runs.
+    void WithInventoryMod(Type plugin, string name, Action opened) => WithMod(plugin, () =>
+    {
+        var p = BootScene();
+        Assert.Contains(Logged, l => l.StartsWith("Warning") && l.Contains(name));
+        Assert.Equal(4, p.GetInventory().GetHeight());
+        OpenInventory();
+        Engine.Run(70, 1f / 30f);
+        opened();
+    }, typeof(Compat));
+
     [Fact]
     public void J28_GlitnirInventory_switches_the_extra_slots_off_with_the_warning_and_leaves_skin_and_screen_to_the_game()
     {
-        Mod(typeof(GlitnirInventory.GlitnirInventoryPlugin), () =>
+        WithInventoryMod(typeof(GlitnirInventory.GlitnirInventoryPlugin), "GlitnirInventory", () =>
         {
-            var p = Reboot();
-            Assert.Contains(_log, l => l.StartsWith("Warning") && l.Contains("GlitnirInventory"));
-            Assert.Equal(4, p.GetInventory().GetHeight());
-            OpenInventory();
-            Engine.Run(70, 1f / 30f);
             Assert.Null(Screen);
-            Assert.Null(Under(InventoryGui.instance.m_player, "VHUD_ui_emblem_l"));
-        }, typeof(Compat));
+            Assert.Null(Under(Gui.m_player, "VHUD_ui_emblem_l"));
+        });
     }
 
     [Fact]
     public void AzuExtendedPlayerInventory_switches_the_extra_slots_off_but_keeps_skin_and_new_screen()
     {
-        Mod(typeof(AzuExtendedPlayerInventory.AzuExtendedPlayerInventoryPlugin), () =>
+        WithInventoryMod(typeof(AzuExtendedPlayerInventory.AzuExtendedPlayerInventoryPlugin), "AzuExtendedPlayerInventory", () =>
         {
-            var p = Reboot();
-            Assert.Contains(_log, l => l.StartsWith("Warning") && l.Contains("AzuExtendedPlayerInventory"));
-            Assert.Equal(4, p.GetInventory().GetHeight());
-            OpenInventory();
-            Engine.Run(70, 1f / 30f);
             Assert.NotNull(Screen);
-            Assert.NotNull(Under(InventoryGui.instance.m_player, "VHUD_ui_emblem_l"));
-        }, typeof(Compat));
+            Assert.NotNull(Under(Gui.m_player, "VHUD_ui_emblem_l"));
+        });
     }
 
     // ---- J29 ValheimProgressionLock ----
 
-    ItemDrop.ItemData Item(string prefab) => P.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab);
-
     [Fact]
     public void J29_a_locked_utility_in_an_extra_cell_gives_no_effect_while_BlockUse_is_on()
     {
-        Mod(typeof(ValheimProgressionLock.ValheimProgressionLockPlugin), () =>
+        WithMod(typeof(ValheimProgressionLock.ValheimProgressionLockPlugin), () =>
         {
             P.EquipItem(Item("Wishbone"));
             Assert.True(P.EquipItem(Item("BeltStrength")));      // the second utility goes to an extra cell
@@ -275,7 +224,7 @@ public class ModsTests : World
     [Fact]
     public void An_earned_boss_key_unlocks_the_extra_utility_while_BlockUse_stays_on()
     {
-        Mod(typeof(ValheimProgressionLock.ValheimProgressionLockPlugin), () =>
+        WithMod(typeof(ValheimProgressionLock.ValheimProgressionLockPlugin), () =>
         {
             P.EquipItem(Item("Wishbone"));
             P.EquipItem(Item("BeltStrength"));
@@ -290,7 +239,7 @@ public class ModsTests : World
     [Fact]
     public void J8_the_NPC_clock_is_hidden_while_the_round_minimap_shows_its_day_line()
     {
-        Mod(typeof(ValheimNPCs.ValheimNPCsPlugin), () =>
+        WithMod(typeof(ValheimNPCs.ValheimNPCsPlugin), () =>
         {
             Seconds(2.5f);
             var clock = GameObject.Find("ValheimNPCs_Clock");
@@ -312,7 +261,7 @@ public class ModsTests : World
     [Fact]
     public void J9_the_buffs_row_sits_beside_the_minimap_while_PartyHud_is_on_the_right()
     {
-        Mod(typeof(PartyHud.PartyHudPlugin), () =>
+        WithMod(typeof(PartyHud.PartyHudPlugin), () =>
         {
             Engine.Run(2);
             Rect map = OnScreen("Minimapa"), row = OnScreen("Efeitos");
@@ -329,7 +278,7 @@ public class ModsTests : World
     [Fact]
     public void PartyHud_at_the_bottom_or_switched_off_leaves_the_buffs_under_the_minimap()
     {
-        Mod(typeof(PartyHud.PartyHudPlugin), () =>
+        WithMod(typeof(PartyHud.PartyHudPlugin), () =>
         {
             Engine.Run(2);
             Rect map = OnScreen("Minimapa");

@@ -1,8 +1,6 @@
 using System.Linq;
 using PathOfValheiman;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -11,26 +9,14 @@ namespace ValheimHUD.Tests;
 /// J27: Path of Valheiman (the stand-in in stubs/Mods) loaded for one test, read back through the HUD and the inventory screen.
 public class PovTests : HudWorld
 {
-    static InventoryGui Gui => InventoryGui.instance;
-    static Transform Under(Transform root, string name) =>
-        root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
-    static Transform Screen => Under(Gui.m_inventoryRoot, "ValheimHUD_TelaInventario");
-
     static void Pov(System.Action body) => WithMod(typeof(PathOfValheimanPlugin), body, typeof(PovCompat), typeof(Compat));
 
     static void Open() { Gui.Show(null); Engine.Run(20); }
 
-    static Rect Box(Transform t)
-    {
-        var c = new Vector3[4];
-        ((RectTransform)t).GetWorldCorners(c);
-        return new Rect(c[0].x, c[0].y, c[2].x - c[0].x, c[2].y - c[0].y);
-    }
-
     InventoryElement Cell(string id)
     {
         Vector2i g = EquipmentGrid.GetCellPosition(P, id);
-        return Gui.m_playerGrid.GetElement(g.x, g.y, P.GetInventory().GetWidth());
+        return Cell(Gui.m_playerGrid, g.x, g.y);
     }
 
     [Fact]
@@ -88,7 +74,7 @@ public class PovTests : HudWorld
                 Assert.True((Box(anchor).center - Box(el.transform).center).magnitude < 0.5f, d.Id);
                 Assert.Equal(Box(anchor).width, Box(el.transform).width, 1);
             }
-            Assert.Equal("Z", Under(center, "Tecla_food1").GetComponent<TMP_Text>().text);
+            Assert.Equal("Z", Text(center, "Tecla_food1"));
 
             ExileProgress.Local.SetSlotUnlocked("trinket", true);
             Engine.Run(20);
@@ -98,9 +84,9 @@ public class PovTests : HudWorld
             ExileProgress.Local.AddExperience(100);     // level 2 with a point to spend
             Engine.Run(30);
             Transform level = Under(center, "Botao_Level");
-            Assert.Equal("2", Under(level, "Numero").GetComponent<TMP_Text>().text);
+            Assert.Equal("2", Text(level, "Numero"));
             Assert.True(Under(level, "TemPontos").gameObject.activeSelf);
-            Assert.True(ExecuteEvents.Execute(level.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler));
+            Click(level);
             Engine.Run(3);
             Assert.False(InventoryGui.IsVisible());
             Assert.True(PathOfValheimanPlugin.PassiveTreeRoot.activeInHierarchy);

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -13,37 +12,12 @@ namespace ValheimHUD.Tests;
 /// J21-J24: the inventory skin, the new screen, the character stage and the Tomo, run through the loaded plugin.
 public class ScreenTests : World
 {
-    readonly List<string> _errors = new();
-    public ScreenTests() { Plugin.Log.LogEvent += OnLog; }
-    void OnLog(object s, LogEventArgs e) { if (e.Level <= LogLevel.Warning) _errors.Add(e.ToString()); }
-    public override void Dispose()
-    {
-        Plugin.Log.LogEvent -= OnLog;
-        base.Dispose();
-        Assert.Empty(_errors);
-    }
+    protected override LogLevel? FailAt => LogLevel.Warning;
 
-    static InventoryGui Gui => InventoryGui.instance;
-    static void Press(KeyCode k) { Input.Press(k); Engine.Run(2); }
-    static void OpenInventory() => Press(KeyCode.Tab);
-    static Transform Under(Transform root, string name) =>
-        root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
-    static Transform Screen => Under(Gui.m_inventoryRoot, "ValheimHUD_TelaInventario");
     static Transform TomoRoot => Under(Gui.m_inventoryRoot, "ValheimHUD_Tomo");
-    static string Text(Transform root, string name) => Under(root, name).GetComponent<TMP_Text>().text;
     static string SpriteOf(Component c) => c.GetComponent<Image>().sprite?.name;
     static int Count(Transform root, string name) => root.GetComponentsInChildren<Transform>(true).Count(t => t.name == name);
     static int Tiles(Transform root, string prefix) => root.GetComponentsInChildren<Transform>(true).Count(t => t.name.StartsWith(prefix));
-
-    static void Click(Transform t) =>
-        Assert.True(ExecuteEvents.Execute(t.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1 }, ExecuteEvents.pointerClickHandler));
-
-    static Vector3 Centre(Transform t)
-    {
-        var c = new Vector3[4];
-        ((RectTransform)t).GetWorldCorners(c);
-        return (c[0] + c[2]) / 2f;
-    }
 
     /// What Estilizar/TelaNova may change on a game object, read back to compare (the order inside the
     /// extra slots' side panel is that panel's own business).
@@ -129,9 +103,8 @@ public class ScreenTests : World
     public void J22_new_screen_is_built_when_the_inventory_opens_and_TelaNova_off_restores_every_object()
     {
         Set(Plugin.NewScreen, false);
-        var items = P.GetInventory().GetAllItems();
-        var sword = items.First(it => it.m_shared.m_name == "$item_sword_bronze");
-        var shield = items.First(it => it.m_shared.m_name == "$item_shield_wood");
+        var sword = Item("SwordBronze");
+        var shield = Item("ShieldWood");
         P.EquipItem(sword);
         P.EquipItem(shield);
         var chest = GameScene.SpawnChest("$piece_chestwood");
@@ -198,7 +171,7 @@ public class ScreenTests : World
         float Dist() => new Vector2(cam.position.x, cam.position.z).magnitude;
         float yaw0 = Yaw(), dist0 = Dist();
 
-        Vector3 at = Centre(stage.transform);
+        Vector3 at = Box(stage.transform).center;
         Input.SetMousePosition(at);
         Engine.Run(1);
         Input.SetKey(KeyCode.Mouse0, true);
@@ -217,9 +190,8 @@ public class ScreenTests : World
         Engine.Run(60);
         Assert.True((cam.position - home).magnitude < 0.01f);
 
-        var helmet = P.GetInventory().GetAllItems().First(it => it.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Helmet);
-        var cell = Gui.m_playerGrid.GetElement(helmet.m_gridPos.x, helmet.m_gridPos.y, P.GetInventory().GetWidth());
-        Click(cell.transform);
+        var helmet = Item("HelmetLeather");
+        Click(Cell(Gui.m_playerGrid, helmet.m_gridPos.x, helmet.m_gridPos.y));
         Assert.Same(helmet, Traverse.Create(Gui).Field("m_dragItem").GetValue());
         Click(stage.transform);
         Assert.Null(Traverse.Create(Gui).Field("m_dragItem").GetValue());
@@ -340,10 +312,10 @@ public class ScreenTests : World
         Assert.Equal(1 << filmed, cam.cullingMask);
         Assert.Equal(0, body.layer);
 
-        var food = P.GetInventory().GetAllItems().First(it => it.m_shared.m_name == "$item_raspberries");
+        var food = Item("Raspberry");
         foreach (var (item, grid) in new[] { (helmet, Gui.m_containerGrid), (food, Gui.m_playerGrid) })
         {
-            Click(grid.GetElement(item.m_gridPos.x, item.m_gridPos.y, grid.GetInventory().GetWidth()).transform);
+            Click(Cell(grid, item.m_gridPos.x, item.m_gridPos.y));
             Click(stage.transform);
             Engine.Run(90);
             Assert.Same(item, Traverse.Create(Gui).Field("m_dragItem").GetValue());

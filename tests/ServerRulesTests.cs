@@ -36,7 +36,7 @@ public class ServerRulesTests : World
     {
         Client();
         var inv = P.GetInventory();
-        var helmet = inv.GetAllItems().First(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Helmet);
+        var helmet = Item("HelmetLeather");
         P.EquipItem(helmet);
         Engine.Run(1);
         Assert.Equal(BagRows, helmet.m_gridPos.y);

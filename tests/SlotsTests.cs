@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -12,29 +11,20 @@ namespace ValheimHUD.Tests;
 public class SlotsTests : World
 {
     const int Bag = 4, Equip = 4, Quick = 5;
-    readonly List<string> _errors = new();
 
-    public SlotsTests() { Plugin.Log.LogEvent += OnLog; }
-
-    void OnLog(object s, LogEventArgs e) { if (e.Level <= LogLevel.Error && e.Level != LogLevel.None) _errors.Add(e.Data.ToString()); }
+    protected override LogLevel? FailAt => LogLevel.Error;
 
     public override void Dispose()
     {
-        try { Plugin.Log.LogEvent -= OnLog; base.Dispose(); Assert.Empty(_errors); }
+        try { base.Dispose(); }
         finally { ExtraSlots.NormalRows = Bag; }
     }
 
     Inventory Inv => Player.m_localPlayer.GetInventory();
-    ItemDrop.ItemData Item(string prefab) => Inv.GetAllItems().First(i => i.m_dropPrefab.name == prefab);
     static Vector2i At(int x, int y) => new(x, y);
-    static void Seconds(float s) => Engine.Run(Mathf.CeilToInt(s * 20f), 0.05f);
     // Frames until the game has done it: what moved in that frame was moved by the equip itself, not by the 0.4 s tick.
     static void Until(System.Func<bool> done) { for (int i = 0; i < 200 && !done(); i++) Engine.Run(1); Assert.True(done()); }
-    static InventoryGrid Grid => InventoryGui.instance.m_playerGrid;
-    static InventoryElement Cell(InventoryGrid g, int x, int y) => g.GetElement(x, y, g.GetInventory().GetWidth());
-    static void Click(Component c, PointerEventData.InputButton b = PointerEventData.InputButton.Left)
-        => ExecuteEvents.Execute(c.gameObject, new PointerEventData(EventSystem.current) { button = b }, ExecuteEvents.pointerClickHandler);
-    static void OpenInventory() { Input.Press(KeyCode.Tab); Engine.Run(2); Assert.True(InventoryGui.IsVisible()); }
+    static InventoryGrid Grid => Gui.m_playerGrid;
     void Place(ItemDrop.ItemData it, int x, int y) => Assert.True(Inv.MoveItemToThis(Inv, it, it.m_stack, x, y));
 
     [Fact]
@@ -67,17 +57,14 @@ public class SlotsTests : World
         Input.Press(KeyCode.Return);
         Engine.Run(1);
         Assert.True(Chat.instance.HasFocus());
-        Input.Press(KeyCode.Z);
-        Engine.Run(2);
+        Press(KeyCode.Z);
         Assert.Equal(5, meat.m_stack);
         Assert.Empty(P.GetFoods());
 
         Input.Press(KeyCode.Return);
         Engine.Run(1);
-        Input.Press(KeyCode.Z);
-        Engine.Run(2);
-        Input.Press(KeyCode.K);
-        Engine.Run(2);
+        Press(KeyCode.Z);
+        Press(KeyCode.K);
         Assert.Equal(4, meat.m_stack);
         Assert.Equal(9, berries.m_stack);
         Assert.Equal(new[] { "CookedMeat", "Raspberry" }, P.GetFoods().Select(f => f.m_name));
@@ -99,7 +86,7 @@ public class SlotsTests : World
 
         Assert.False(Grid.DropItem(Inv, sword, 1, At(0, Equip)));
         Assert.False(Grid.DropItem(Inv, meat, meat.m_stack, helmetAt));
-        var cgrid = InventoryGui.instance.m_containerGrid;
+        var cgrid = Gui.m_containerGrid;
         Assert.False(cgrid.DropItem(Inv, meat, meat.m_stack, chest.GetInventory().GetAllItems()[0].m_gridPos));
         Assert.Equal(swordAt, sword.m_gridPos);
         Assert.Equal(helmetAt, helmet.m_gridPos);
@@ -138,7 +125,7 @@ public class SlotsTests : World
         chest.GetInventory().AddItem("Raspberry", 5, 1, 0, 0, "");
         chest.Interact(P, false, false);
         Engine.Run(1);
-        Click(InventoryGui.instance.m_stackAllButton);
+        Click(Gui.m_stackAllButton);
         Assert.Equal(40, Inv.CountItems("$item_arrow_wood"));
         Assert.Equal(At(0, Quick), arrows.m_gridPos);
         Assert.Equal(10, chest.GetInventory().CountItems("$item_arrow_wood"));
@@ -184,7 +171,7 @@ public class SlotsTests : World
         p2.GetInventory().MoveItemToThis(grave, helmet);
         Assert.InRange(helmet.m_gridPos.y, 0, Bag - 1);
         Assert.True(tomb.Interact(p2, false, false));
-        Seconds(0.5f);
+        Seconds(0.5f, 20);
         Assert.Equal(At(0, Equip), helmet.m_gridPos);
         Assert.Equal(At(1, Equip), chestArmor.m_gridPos);
         Assert.True(p2.IsItemEquiped(helmet));
@@ -200,7 +187,7 @@ public class SlotsTests : World
         Place(arrows, 0, Quick);
         P.SetInventorySize(5);
         Assert.Equal(7, Inv.GetHeight());
-        Seconds(0.5f);
+        Seconds(0.5f, 20);
         Assert.Equal(At(0, 5), helmet.m_gridPos);
         Assert.Equal(At(0, 6), arrows.m_gridPos);
         Assert.True(P.IsItemEquiped(helmet));
@@ -220,7 +207,7 @@ public class SlotsTests : World
         Assert.True(P.IsItemEquiped(helmet));
 
         Set(Plugin.SlotsEnabled, true);
-        Seconds(0.5f);
+        Seconds(0.5f, 20);
         Assert.Equal(Bag + 2, Inv.GetHeight());
         Assert.Equal(At(0, Equip), helmet.m_gridPos);
     }
@@ -242,7 +229,7 @@ public class SlotsTests : World
         Assert.Equal(Bag * 70f, Grid.m_gridRoot.rect.height);
         var card = new Vector3[4];
         var box = new Vector3[4];
-        InventoryGui.instance.m_player.GetWorldCorners(card);
+        Gui.m_player.GetWorldCorners(card);
         panel.GetWorldCorners(box);
         Assert.True(box[0].x > card[2].x);
     }
@@ -259,7 +246,7 @@ public class SlotsTests : World
         arrows.m_gridPos = At(7, 9);
         berries.m_gridPos = At(6, Quick);
         meat.m_gridPos = jam.m_gridPos = At(4, Quick);
-        Seconds(0.5f);
+        Seconds(0.5f, 20);
         Assert.InRange(sword.m_gridPos.y, 0, Bag - 1);
         Assert.Equal(At(0, Quick), arrows.m_gridPos);
         Assert.Equal(new[] { 3, 4, 5 }, new[] { meat, berries, jam }.Select(i => i.m_gridPos.x).OrderBy(x => x));
@@ -278,7 +265,7 @@ public class SlotsTests : World
         chestArmor.m_gridPos = At(5, 2);
         P.EquipItem(cape);
         Inv.RemoveItem(cape);
-        Seconds(0.5f);
+        Seconds(0.5f, 20);
         Assert.True(P.IsItemEquiped(helmet));
         Assert.Equal(At(1, Equip), chestArmor.m_gridPos);
         Assert.False(P.IsItemEquiped(cape));
@@ -286,7 +273,7 @@ public class SlotsTests : World
         P.EquipItem(legs);
         GameScene.GiveItem("Wood", 50 * (Bag * 8 - Inv.GetAllItems().Count(i => i.m_gridPos.y < Bag)));
         P.UnequipItem(legs);
-        Seconds(0.5f);
+        Seconds(0.5f, 20);
         Assert.Equal(At(2, Equip), legs.m_gridPos);
         Assert.False(P.IsItemEquiped(legs));
         Assert.Equal(Localization.instance.Localize("$inventory_full"), MessageHud.instance.m_lastCenterMessage);

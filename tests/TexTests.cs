@@ -36,8 +36,7 @@ public class TexTests : World
         try
         {
             NewStart();
-            GameScene.Boot();
-            Engine.Run(2);
+            BootScene();
             var img = UnityEngine.Object.FindObjectsOfType<Image>().First(i => i.sprite != null && i.sprite.name == "ValheimHUD_med_frame");
             Assert.Equal(new Vector2(200, 120), img.sprite.rect.size);
         }

@@ -318,8 +318,6 @@ namespace BepInEx.Configuration
             return keys.Skip(1).All(k => Input.GetKey(k)) && ModifierKeys.All(k => keys.Contains(k) || !Input.GetKey(k));
         }
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersOk();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersOk();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersOk();
 
         public string Serialize() => _keys == null ? "" : string.Join(" + ", _keys.Select(k => k.ToString()));
         public static KeyboardShortcut Deserialize(string str)

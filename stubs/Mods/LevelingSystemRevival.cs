@@ -101,8 +101,6 @@ namespace LevelingSystemRevival
             _allocated[skill] = GetAllocated(skill) + 1;
             return true;
         }
-
-        public void ResetAllocation() => _allocated.Clear();
     }
 }
 

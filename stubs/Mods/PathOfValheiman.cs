@@ -77,7 +77,6 @@ namespace PathOfValheiman
         public long Experience { get; private set; }
         public long ExperienceToNext => Level >= 100 ? 0 : 100L * Level;
         public int PassivePoints { get; private set; }
-        public readonly List<string> Allocated = new List<string>();
         internal readonly HashSet<string> Unlocked = new HashSet<string>();
         internal int BagRows = -1;
 
@@ -98,13 +97,6 @@ namespace PathOfValheiman
         {
             Experience += xp;
             while (ExperienceToNext > 0 && Experience >= ExperienceToNext) { Experience -= ExperienceToNext; Level++; PassivePoints++; }
-        }
-
-        public bool AllocatePassive(string node)
-        {
-            if (PassivePoints <= 0) return false;
-            PassivePoints--; Allocated.Add(node);
-            return true;
         }
 
         public void SetSlotUnlocked(string id, bool open) { if (open) Unlocked.Add(id); else Unlocked.Remove(id); }

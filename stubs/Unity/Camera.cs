@@ -1,6 +1,5 @@
 // Stand-in for Unity's engine core (Camera, Light, Renderer kinds, Animator): the engine draws nothing; Camera.Render raises onPreCull/onPostRender.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -88,10 +87,8 @@ namespace UnityEngine
 
     public partial class Animator : Behaviour
     {
-        readonly Dictionary<HumanBodyBones, Transform> _bones = new Dictionary<HumanBodyBones, Transform>();
         public float speed { get; set; } = 1f;
-        public bool isHuman => _bones.Count > 0;
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => _bones.TryGetValue(humanBoneId, out var t) && t != null ? t : null;
-        public void SetBoneTransform(HumanBodyBones bone, Transform t) => _bones[bone] = t;
+        public bool isHuman => false;
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
     }
 }

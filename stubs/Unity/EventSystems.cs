@@ -13,7 +13,6 @@ namespace UnityEngine.EventSystems
         protected virtual void OnDisable() { }
         protected virtual void OnDestroy() { }
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => this == null;
     }
 
     public interface IEventSystemHandler { }
@@ -29,20 +28,13 @@ namespace UnityEngine.EventSystems
     public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 
     public partial class BaseEventData
     {
-        readonly EventSystem m_EventSystem;
-        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
+        public BaseEventData(EventSystem eventSystem) { }
         public bool used { get; private set; }
         public void Use() => used = true;
         public void Reset() => used = false;
-        public GameObject selectedObject
-        {
-            get => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null;
-            set { if (m_EventSystem != null) m_EventSystem.SetSelectedGameObject(value, this); }
-        }
     }
 
     public partial struct RaycastResult
@@ -50,7 +42,6 @@ namespace UnityEngine.EventSystems
         public GameObject gameObject;
         public int index, depth, sortingOrder;
         public Vector2 screenPosition;
-        public bool isValid => gameObject != null;
     }
 
     public partial class PointerEventData : BaseEventData
@@ -77,8 +68,6 @@ namespace UnityEngine.EventSystems
         public bool useDragThreshold { get; set; }
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
     }
 
     public static partial class ExecuteEvents
@@ -100,7 +89,6 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, e) => h.OnScroll(P(e));
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, e) => h.OnSelect(e);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, e) => h.OnDeselect(e);
-        public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, e) => h.OnSubmit(e);
 
         static List<T> Handlers<T>(GameObject go)
         {

@@ -31,7 +31,7 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>(), _up = new HashSet<KeyCode>(), _release = new HashSet<KeyCode>();
         static Vector2 _scroll;
-        static Vector3 _mouse, _mouseLast;
+        static Vector3 _mouse;
 
         public static bool GetKey(KeyCode key) => _held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
@@ -41,20 +41,6 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static Vector3 mousePosition => _mouse;
         public static Vector2 mouseScrollDelta => _scroll;
-        public static bool anyKey => _held.Count > 0;
-        public static bool anyKeyDown => _down.Count > 0;
-        public static float GetAxis(string axisName)
-        {
-            switch (axisName)
-            {
-                case "Mouse ScrollWheel": return _scroll.y * 0.1f;
-                case "Mouse X": return (_mouse.x - _mouseLast.x) * 0.05f;
-                case "Mouse Y": return (_mouse.y - _mouseLast.y) * 0.05f;
-                case "Horizontal": return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1f : 0f) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1f : 0f);
-                case "Vertical": return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1f : 0f) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1f : 0f);
-                default: return 0f;
-            }
-        }
 
         public static void SetKey(KeyCode k, bool held)
         {
@@ -66,7 +52,7 @@ namespace UnityEngine
         public static void SetMousePosition(Vector3 position) => _mouse = position;
         public static void SetScroll(Vector2 delta) => _scroll = delta;
 
-        internal static void Reset() { _held.Clear(); _release.Clear(); EndFrame(); _mouse = _mouseLast = Vector3.zero; }
+        internal static void Reset() { _held.Clear(); _release.Clear(); EndFrame(); _mouse = Vector3.zero; }
 
         internal static void EndFrame()
         {
@@ -74,7 +60,6 @@ namespace UnityEngine
             foreach (var k in _release) _held.Remove(k);
             _release.Clear();
             _scroll = Vector2.zero;
-            _mouseLast = _mouse;
         }
     }
 
@@ -108,8 +93,5 @@ namespace UnityEngine
         static readonly Dictionary<string, object> _prefs = new Dictionary<string, object>();
         public static string GetString(string key, string defaultValue = "") => _prefs.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         public static void SetString(string key, string value) => _prefs[key] = value;
-        public static bool HasKey(string key) => _prefs.ContainsKey(key);
-        public static void DeleteKey(string key) => _prefs.Remove(key);
-        public static void DeleteAll() => _prefs.Clear();
     }
 }

@@ -23,7 +23,6 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public int GetInstanceID() => _id;
         public override int GetHashCode() => _id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -147,11 +146,5 @@ namespace UnityEngine
             Engine.SendMessage(so, "Awake"); Engine.SendMessage(so, "OnEnable");
             return so;
         }
-    }
-
-    public static partial class Resources
-    {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.SceneObjects(typeof(T), true).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Engine.SceneObjects(type, true).ToArray();
     }
 }

@@ -4,7 +4,6 @@ namespace UnityEngine
     public partial class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
 
         Vector2 _amin = new Vector2(0.5f, 0.5f), _amax = new Vector2(0.5f, 0.5f), _pivot = new Vector2(0.5f, 0.5f);
         Vector2 _size = new Vector2(100f, 100f), _pos;
@@ -76,17 +75,6 @@ namespace UnityEngine
             var s = _size; s[i] = size - ParentRect.size[i] * (_amax[i] - _amin[i]); sizeDelta = s;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int i = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float a = end ? 1f : 0f;
-            var amin = _amin; amin[i] = a; anchorMin = amin;
-            var amax = _amax; amax[i] = a; anchorMax = amax;
-            var s = _size; s[i] = size; sizeDelta = s;
-            var p = _pos; p[i] = end ? -inset - size * (1f - _pivot[i]) : inset + size * _pivot[i]; _pos = p;
-        }
-
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
             var r = rect;
@@ -101,8 +89,6 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
-
-        public void ForceUpdateRectTransforms() { }
     }
 
     public static partial class RectTransformUtility
@@ -113,12 +99,6 @@ namespace UnityEngine
         {
             var p = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
             localPoint = new Vector2(p.x, p.y);
-            return true;
-        }
-
-        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
-        {
-            worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);
             return true;
         }
 

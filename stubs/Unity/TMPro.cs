@@ -24,8 +24,6 @@ namespace TMPro
     public partial class TMP_FontAsset : ScriptableObject
     {
         HashSet<int> m_Chars;
-        Material m_Material;
-        public Material material { get => m_Material ??= new Material(Shader.Find("TextMeshPro/Distance Field")) { name = name + " Material" }; set => m_Material = value; }
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
 
         public TMP_FontAsset() { }
@@ -59,7 +57,6 @@ namespace TMPro
         static readonly Regex s_Tags = new Regex("<[^<>]*>");
         [SerializeField] protected string m_text = "";
         protected TMP_FontAsset m_fontAsset;
-        protected Material m_fontMaterial;
         float m_fontSize = 36f;
         TextAlignmentOptions m_Alignment = TextAlignmentOptions.TopLeft;
         TextWrappingModes m_Wrapping = TextWrappingModes.Normal;
@@ -67,16 +64,7 @@ namespace TMPro
         public virtual string text { get => m_text; set { if (m_text == value) return; m_text = value; SetVerticesDirty(); SetLayoutDirty(); } }
         public void SetText(string sourceText) => text = sourceText;
 
-        public TMP_FontAsset font { get => m_fontAsset; set { if (m_fontAsset == value) return; m_fontAsset = value; m_fontMaterial = null; SetAllDirty(); } }
-        public virtual Material fontMaterial
-        {
-            get
-            {
-                if (m_fontMaterial == null && font != null && font.material != null) m_fontMaterial = new Material(font.material) { name = font.material.name + " (Instance)" };
-                return m_fontMaterial;
-            }
-            set { m_fontMaterial = value; SetMaterialDirty(); }
-        }
+        public TMP_FontAsset font { get => m_fontAsset; set { if (m_fontAsset == value) return; m_fontAsset = value; SetAllDirty(); } }
         public float fontSize { get => enableAutoSizing ? AutoSize() : m_fontSize; set { m_fontSize = value; SetVerticesDirty(); SetLayoutDirty(); } }
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
@@ -84,25 +72,18 @@ namespace TMPro
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get => m_Alignment; set { m_Alignment = value; SetVerticesDirty(); } }
         public TextWrappingModes textWrappingMode { get => m_Wrapping; set { m_Wrapping = value; SetLayoutDirty(); } }
-        public bool enableWordWrapping
-        {
-            get => m_Wrapping == TextWrappingModes.Normal || m_Wrapping == TextWrappingModes.PreserveWhitespace;
-            set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
-        }
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
         public bool parseCtrlCharacters { get; set; } = true;
         public float characterSpacing { get; set; }
         public float lineSpacing { get; set; }
         public Vector4 margin { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
         public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
         public float outlineWidth { get; set; }
 
         protected override void Awake() { if (m_fontAsset == null) m_fontAsset = TMP_Settings.defaultFontAsset; }
         protected override void OnPopulateMesh(VertexHelper vh) => vh.Clear();
-        public virtual void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => Rebuild();
 
         string Plain(string s)
         {
@@ -164,10 +145,6 @@ namespace TMPro
         public Vector2 GetPreferredValues(string text, float width, float height) => WithMargins(Measure(text, MeasureSize, width - margin.x - margin.z));
         public float preferredWidth => WithMargins(Measure(m_text, MeasureSize, float.PositiveInfinity)).x;
         public float preferredHeight => WithMargins(Measure(m_text, MeasureSize, InnerWidth)).y;
-        public bool isTextOverflowing
-        {
-            get { var m = Measure(m_text, fontSize, InnerWidth); return m.y > InnerHeight + 0.01f || !Wraps && m.x > InnerWidth + 0.01f; }
-        }
     }
 
     public partial class TextMeshProUGUI : TMP_Text { }

@@ -40,22 +40,10 @@ namespace UnityEngine
             _px = new Color32[Math.Max(0, w) * Math.Max(0, h)];
         }
 
-        public Color32[] GetPixels32() => (Color32[])_px.Clone();
         public void SetPixels32(Color32[] colors)
         {
             if (colors == null || colors.Length != _px.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data available");
             Array.Copy(colors, _px, _px.Length);
-        }
-        public Color GetPixel(int x, int y)
-        {
-            if (width == 0 || height == 0) return Color.clear;
-            x = wrapMode == TextureWrapMode.Repeat ? ((x % width) + width) % width : Mathf.Clamp(x, 0, width - 1);
-            y = wrapMode == TextureWrapMode.Repeat ? ((y % height) + height) % height : Mathf.Clamp(y, 0, height - 1);
-            return _px[y * width + x];
-        }
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height) _px[y * width + x] = color;
         }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
@@ -262,11 +250,8 @@ namespace UnityEngine
         }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public bool HasProperty(string name) => _props.ContainsKey(name);
         public void SetColor(string name, Color value) => _props[name] = value;
         public Color GetColor(string name) => _props.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
-        public void SetFloat(string name, float value) => _props[name] = value;
-        public float GetFloat(string name) => _props.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetTexture(string name, Texture value) => _props[name] = value;
         public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
     }

@@ -17,11 +17,8 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public float scaleFactor
         {
             get => isRootCanvas ? m_ScaleFactor : rootCanvas.scaleFactor;
@@ -66,8 +63,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public partial class GraphicRaycaster : UIBehaviour
     {
-        public bool ignoreReversedGraphics { get; set; } = true;
-
         public void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
         {
             var all = new List<RaycastResult>();

@@ -11,9 +11,7 @@ namespace UnityEngine.Events
     public abstract partial class UnityEventBase
     {
         protected readonly List<Delegate> m_Calls = new List<Delegate>();
-        public int GetPersistentEventCount() => 0;
         public void RemoveAllListeners() => m_Calls.Clear();
-        internal int listenerCount => m_Calls.Count;
         protected void Add(Delegate d) { if (d != null) m_Calls.Add(d); }
         protected void Remove(Delegate d) { int i = m_Calls.FindIndex(c => c.Equals(d)); if (i >= 0) m_Calls.RemoveAt(i); }
         protected Delegate[] Calls() => m_Calls.ToArray();

@@ -9,7 +9,7 @@ namespace UnityEngine
         public Vector3 position, normal;
         public Vector4 tangent;
         public Color32 color;
-        public Vector4 uv0, uv1, uv2, uv3;
+        public Vector4 uv0, uv1, uv2;
         public static UIVertex simpleVert = new UIVertex
         { normal = new Vector3(0f, 0f, -1f), tangent = new Vector4(1f, 0f, 0f, -1f), color = new Color32(255, 255, 255, 255) };
     }
@@ -24,14 +24,6 @@ namespace UnityEngine
         public Color GetColor() => m_Color;
         public void SetAlpha(float alpha) => m_Color.a = alpha;
         public float GetAlpha() => m_Color.a;
-        public float GetInheritedAlpha()
-        {
-            float a = 1f;
-            for (var t = transform; t != null; t = t.parent)
-                foreach (var g in t.GetComponents<CanvasGroup>())
-                    if (g.enabled) { a *= g.alpha; if (g.ignoreParentGroups) return a; }
-            return a;
-        }
     }
 }
 
@@ -40,18 +32,15 @@ namespace UnityEngine.UI
     public partial class VertexHelper
     {
         readonly List<UIVertex> m_Verts = new List<UIVertex>();
-        readonly List<int> m_Indices = new List<int>();
         public int currentVertCount => m_Verts.Count;
-        public int currentIndexCount => m_Indices.Count;
-        public void Clear() { m_Verts.Clear(); m_Indices.Clear(); }
+        public void Clear() => m_Verts.Clear();
         public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = m_Verts[i];
         public void AddVert(UIVertex v) => m_Verts.Add(v);
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
         {
             var v = UIVertex.simpleVert; v.position = position; v.color = color; v.uv0 = uv0; m_Verts.Add(v);
         }
-        public void AddTriangle(int idx0, int idx1, int idx2) => m_Indices.AddRange(new[] { idx0, idx1, idx2 });
-        public void GetUIVertexStream(List<UIVertex> stream) { stream.Clear(); foreach (var i in m_Indices) stream.Add(m_Verts[i]); }
+        public void AddTriangle(int idx0, int idx1, int idx2) { }
     }
 
     [RequireComponent(typeof(RectTransform)), RequireComponent(typeof(CanvasRenderer)), DisallowMultipleComponent]
@@ -146,20 +135,12 @@ namespace UnityEngine.UI
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
     }
 
-    public abstract partial class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
+    public abstract partial class MaskableGraphic : Graphic { }
 
     public partial class Image : MaskableGraphic, ICanvasRaycastFilter
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
-        public enum Origin360 { Bottom, Right, Top, Left }
 
         Sprite m_Sprite, m_OverrideSprite;
         Type m_Type;
@@ -216,8 +197,6 @@ namespace UnityEngine.UI
     {
         public RectTransform rectTransform => transform as RectTransform;
         public bool showMaskGraphic { get; set; } = true;
-        public Graphic graphic => GetComponent<Graphic>();
-        public virtual bool MaskEnabled() => IsActive() && graphic != null;
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || GraphicRaycaster.ScreenContains(rectTransform, sp, default);
     }
 

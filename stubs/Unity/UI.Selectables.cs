@@ -35,7 +35,6 @@ namespace UnityEngine.UI
     {
         [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
@@ -118,23 +117,20 @@ namespace UnityEngine.UI
         public virtual void OnDeselect(BaseEventData eventData) { m_Selected = false; Refresh(false); }
     }
 
-    public partial class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public partial class Button : Selectable, IPointerClickHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
         void Press() { if (IsActive() && IsInteractable()) onClick.Invoke(); }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
-    public partial class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    public partial class Toggle : Selectable, IPointerClickHandler
     {
-        public enum ToggleTransition { None, Fade }
         public class ToggleEvent : UnityEvent<bool> { }
 
         bool m_IsOn;
         ToggleGroup m_Group;
-        public ToggleTransition toggleTransition = ToggleTransition.Fade;
         public Graphic graphic;
         public ToggleEvent onValueChanged = new ToggleEvent();
 
@@ -158,7 +154,6 @@ namespace UnityEngine.UI
 
         void Flip() { if (IsActive() && IsInteractable()) isOn = !isOn; }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Flip(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Flip();
     }
 
     public partial class ToggleGroup : UIBehaviour
@@ -171,7 +166,6 @@ namespace UnityEngine.UI
             foreach (var t in m_Toggles.ToArray()) if (t != toggle) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
             allowSwitchOff = old;
         }
-        public bool AnyTogglesOn() => m_Toggles.Exists(t => t != null && t.isOn);
     }
 
     public partial class Scrollbar : Selectable
@@ -219,7 +213,7 @@ namespace UnityEngine.UI
         public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
 
-        Scrollbar m_H, m_V;
+        Scrollbar m_V;
         Vector2 m_Prev;
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
@@ -227,10 +221,8 @@ namespace UnityEngine.UI
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
-        public Scrollbar horizontalScrollbar { get => m_H; set => Hook(ref m_H, value, v => SetNormalized(v, 0)); }
         public Scrollbar verticalScrollbar { get => m_V; set => Hook(ref m_V, value, v => SetNormalized(v, 1)); }
 
         static void Hook(ref Scrollbar field, Scrollbar value, UnityAction<float> call)
@@ -272,8 +264,6 @@ namespace UnityEngine.UI
         }
 
         public Vector2 normalizedPosition { get => new Vector2(GetNormalized(0), GetNormalized(1)); set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); } }
-        public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
-        public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
 
         Vector2 ClampOffset(Vector2 delta)
         {
@@ -319,19 +309,15 @@ namespace UnityEngine.UI
 
         void UpdateBars()
         {
+            if (m_V == null) return;
             Rect cb = Bounds(), vb = View.rect;
-            for (int i = 0; i < 2; i++)
+            if (verticalScrollbarVisibility != ScrollbarVisibility.Permanent)
             {
-                var sb = i == 0 ? m_H : m_V;
-                if (sb == null) continue;
-                if ((i == 0 ? horizontalScrollbarVisibility : verticalScrollbarVisibility) != ScrollbarVisibility.Permanent)
-                {
-                    bool need = cb.size[i] > vb.size[i] + 0.01f;
-                    if (sb.gameObject.activeSelf != need) sb.gameObject.SetActive(need);
-                }
-                sb.size = cb.size[i] > 0f ? Mathf.Clamp01(vb.size[i] / cb.size[i]) : 1f;
-                sb.SetValueWithoutNotify(GetNormalized(i));
+                bool need = cb.size[1] > vb.size[1] + 0.01f;
+                if (m_V.gameObject.activeSelf != need) m_V.gameObject.SetActive(need);
             }
+            m_V.size = cb.size[1] > 0f ? Mathf.Clamp01(vb.size[1] / cb.size[1]) : 1f;
+            m_V.SetValueWithoutNotify(GetNormalized(1));
         }
     }
 }

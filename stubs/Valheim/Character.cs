@@ -1,16 +1,11 @@
 // Stand-in for Valheim's game assembly (assembly_valheim): Character (health, damage, death, status effects) and the Sadle a player rides.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 public partial class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
 
-    static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
-    public Faction m_faction = Faction.AnimalsVeg;
-    public bool m_boss;
     public float m_health = 10f;
     public Action<float, Character> m_onDamaged;
     public Action m_onDeath;
@@ -25,27 +20,24 @@ public partial class Character : MonoBehaviour
 
     protected virtual void Awake()
     {
-        s_characters.Add(this);
         m_seman = new SEMan(this);
         if (m_maxHp <= 0f) m_maxHp = m_health;
         if (m_hp < 0f) m_hp = m_maxHp;
     }
 
-    protected virtual void OnDestroy() { s_characters.Remove(this); }
+    protected virtual void OnDestroy() { }
 
     protected virtual void Update()
     {
         if (!IsDead()) m_seman.Update(Time.deltaTime);
     }
 
-    public static List<Character> GetAllCharacters() => s_characters;
     public virtual bool IsPlayer() => false;
     public SEMan GetSEMan() => m_seman;
     public virtual string GetHoverName() => Localization.instance.Localize(m_name);
     public virtual bool IsDead() => m_dead;
     public float GetHealth() => m_hp;
     public virtual float GetMaxHealth() => m_maxHp;
-    public float GetHealthPercentage() => m_maxHp > 0f ? m_hp / m_maxHp : 0f;
     public void SetMaxHealth(float health) { m_maxHp = health; if (m_hp > health) m_hp = health; }
     public void SetHealth(float health) { m_hp = Mathf.Clamp(health, 0f, Mathf.Max(0f, m_maxHp)); }
     public void Heal(float hp, bool showText = true) { if (hp > 0f && !IsDead()) SetHealth(Mathf.Min(m_hp + hp, m_maxHp)); }
@@ -61,7 +53,6 @@ public partial class Character : MonoBehaviour
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0f) m_lookDir = dir.normalized; }
     public bool IsOnGround() => m_groundContact || IsAttached();
     public virtual bool IsAttached() => false;
-    public bool IsSwimming() => false;
     public virtual bool InAttack() => false;
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 
@@ -94,7 +85,6 @@ public interface IDoodadController
 
 public partial class Sadle : MonoBehaviour, IDoodadController
 {
-    public string m_hoverText = "$hud_saddle";
     public float m_maxStamina = 100f;
     public float m_runStaminaDrain = 10f;
     public float m_staminaRegen = 10f;

@@ -262,7 +262,6 @@ public partial class RandomEvent
 {
     public string m_name = "";
     public string m_startMessage = "";
-    public string m_endMessage = "";
     public float m_time;
     public float m_duration = 60f;
     public string GetHudText() => m_startMessage;

@@ -170,20 +170,6 @@ public partial class Humanoid : Character
         return a;
     }
 
-    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
-    {
-        var drop = go != null ? go.GetComponent<ItemDrop>() : null;
-        if (drop == null || IsDead()) return false;
-        var item = drop.m_itemData;
-        if (m_inventory.ContainsItem(item)) return false;
-        if (!m_inventory.CanAddItem(item)) { Message(MessageHud.MessageType.Center, "$msg_noroom"); return false; }
-        if (!m_inventory.AddItem(item)) return false;
-        Destroy(go);
-        Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, item.m_stack, item.GetIcon());
-        if (autoequip && item.IsWeapon() && m_rightItem == null && m_leftItem == null && m_inventory.ContainsItem(item)) EquipItem(item);
-        return true;
-    }
-
     public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
     {
         if (inventory == null) inventory = m_inventory;

@@ -8,20 +8,17 @@ public partial class Inventory
 {
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public string m_name = "";
-    public Sprite m_bkg;
     public int m_width = 4;
     public int m_height = 4;
     public float m_totalWeight;
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(i => i.m_equipped);
     public int NrOfItems() => m_inventory.Count;
     public float GetTotalWeight() => m_totalWeight;
     public bool ContainsItem(ItemDrop.ItemData item) => item != null && m_inventory.Contains(item);

@@ -158,8 +158,6 @@ public partial class InventoryGrid : MonoBehaviour
 
     public ItemDrop.ItemData GetItem(Vector2i cursorPosition) => m_inventory?.GetItemAt(cursorPosition.x, cursorPosition.y);
 
-    public Vector2 GetWidgetSize() => new Vector2(m_width * m_elementSpace, m_height * m_elementSpace);
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
     {

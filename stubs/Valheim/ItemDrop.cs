@@ -140,8 +140,6 @@ public partial class ItemDrop : MonoBehaviour
 
 public partial class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self }
-
     [Serializable]
     public struct DamageTypes
     {
@@ -176,11 +174,7 @@ public partial class HitData
     }
 
     public DamageTypes m_damage;
-    public Vector3 m_point;
-    public Vector3 m_dir;
-    public float m_pushForce;
     public Skills.SkillType m_skill;
-    public HitType m_hitType;
     public Character m_attacker;
 
     public HitData() { }

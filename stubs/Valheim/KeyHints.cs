@@ -32,8 +32,6 @@ public partial class KeyHints : MonoBehaviour
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    public void SetHintsEnabled(bool on) { m_keyHintsEnabled = on; UpdateHints(); }
-
     private void Update() { UpdateHints(); }
 
     private void UpdateHints()

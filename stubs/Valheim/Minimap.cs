@@ -54,8 +54,6 @@ public partial class Minimap : MonoBehaviour
         m_largeRoot.SetActive(mode == MapMode.Large);
     }
 
-    public List<PinData> GetPins() => m_pins;
-
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0)
     {
         var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_icon = StubUI.Sprite("mapicon_" + type.ToString().ToLower()) };
@@ -67,12 +65,6 @@ public partial class Minimap : MonoBehaviour
         m_pins.Add(pin);
         UpdatePins();
         return pin;
-    }
-
-    public void RemovePin(PinData pin)
-    {
-        if (pin.m_uiElement != null) Destroy(pin.m_uiElement.gameObject);
-        m_pins.Remove(pin);
     }
 
     private void Update()

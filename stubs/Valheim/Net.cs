@@ -22,15 +22,10 @@ public partial class ZPackage
     public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
     public bool ReadBool() => m_reader.ReadBoolean();
-    public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public string ReadString() => m_reader.ReadString();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
-    public void SetPos(int pos) => m_stream.Position = pos;
 }
 
 public partial class ZNetPeer
@@ -48,7 +43,6 @@ public partial class ZNet : MonoBehaviour
     public static ZNet instance => m_instance;
     readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     bool m_isServer = true;
-    bool m_isDedicated;
     double m_netTime = 1500.0;
     long m_uid;
     ZRoutedRpc m_routedRpc;
@@ -69,19 +63,16 @@ public partial class ZNet : MonoBehaviour
     void Update() { m_netTime += Time.deltaTime; }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => m_isDedicated;
     public long GetUID() => m_uid;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
-    public int GetNrOfPlayers() => m_peers.Count + (m_isDedicated ? 0 : 1);
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double time) { m_netTime = time; }
 
     public void SetRole(bool isServer, bool isDedicated)
     {
         m_isServer = isServer;
-        m_isDedicated = isServer && isDedicated;
         if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.m_server = isServer;
     }
 
@@ -119,7 +110,6 @@ public partial class ZRoutedRpc
     public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name.GetStableHashCode(), (s, a) => f(s, (T)a[0]));
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name.GetStableHashCode(), (s, a) => f(s, (T)a[0], (U)a[1]));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions.Add(name.GetStableHashCode(), (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]));
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public long GetServerPeerID()
     {

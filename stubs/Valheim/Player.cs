@@ -23,7 +23,6 @@ public partial class Player : Humanoid
     }
 
     public static Player m_localPlayer;
-    static readonly List<Player> s_players = new List<Player>();
     static long s_lastID;
 
     public float m_baseHP = 25f, m_baseStamina = 50f, m_maxCarryWeight = 300f, m_staminaRegen = 6f, m_staminaRegenDelay = 1f;
@@ -54,7 +53,6 @@ public partial class Player : Humanoid
     protected override void Awake()
     {
         base.Awake();
-        s_players.Add(this);
         if (m_playerID == 0) m_playerID = 76561190000L + ++s_lastID;
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         SetMaxHealth(m_baseHP);
@@ -67,15 +65,12 @@ public partial class Player : Humanoid
     protected override void OnDestroy()
     {
         base.OnDestroy();
-        s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
     public void SetLocalPlayer() { m_localPlayer = this; }
-    public static List<Player> GetAllPlayers() => s_players;
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_playerName;
-    public void SetPlayerName(string name) { m_playerName = name ?? ""; }
     public long GetPlayerID() => m_playerID;
     public override string GetHoverName() => m_playerName;
     public Skills GetSkills() => m_skills;

@@ -5,11 +5,8 @@ using UnityEngine;
 public partial class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public string m_category = "";
     public Sprite m_icon;
     public bool m_flashIcon;
-    public bool m_cooldownIcon;
-    public string m_tooltip = "";
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public string m_startMessage = "";
     public MessageHud.MessageType m_stopMessageType = MessageHud.MessageType.TopLeft;
@@ -40,8 +37,6 @@ public partial class StatusEffect : ScriptableObject
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public void ResetTime() { m_time = 0f; }
     public float GetDuration() => m_time;
-    public float GetRemaningTime() => m_ttl - m_time;
-    public virtual string GetTooltipString() => m_tooltip;
     public virtual string GetIconText() => m_ttl > 0f ? GetTimeString(m_ttl - GetDuration()) : "";
 
     public static string GetTimeString(float time, bool sufix = false, bool alwaysShowMinutes = false)
@@ -160,7 +155,6 @@ public partial class SEMan
     }
 
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-    public bool HaveStatusEffectCategory(string cat) => !string.IsNullOrEmpty(cat) && m_statusEffects.Exists(s => s.m_category == cat);
 
     public StatusEffect GetStatusEffect(int nameHash)
     {

@@ -36,9 +36,7 @@ public partial class GuiBar : MonoBehaviour
 
 public partial class UIGamePad : MonoBehaviour
 {
-    public KeyCode m_keyCode = KeyCode.None;
     public string m_zinputKey = "";
-    public GameObject m_hint;
     private Button m_button;
     private void Awake() { m_button = GetComponent<Button>(); }
     private void Update()
@@ -46,7 +44,6 @@ public partial class UIGamePad : MonoBehaviour
         if (m_button != null && !string.IsNullOrEmpty(m_zinputKey) && m_button.IsInteractable() && ZInput.GetButtonDown(m_zinputKey))
             m_button.onClick.Invoke();
     }
-    public bool IsBlocked() => m_button == null || !m_button.IsInteractable();
 }
 
 public partial class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
@@ -63,15 +60,9 @@ public partial class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerEx
     }
     public void OnPointerEnter(PointerEventData eventData) { m_current = this; s_shown = m_topic; }
     public void OnPointerExit(PointerEventData eventData) { if (m_current == this) { m_current = null; s_shown = null; } }
-    public static void HideTooltip() { m_current = null; s_shown = null; }
 }
 
-public partial class ButtonSfx : MonoBehaviour
-{
-    public GameObject m_sfxPrefab;
-    public GameObject m_selectSfxPrefab;
-    public string m_sfxName = "sfx_gui_button";
-}
+public partial class ButtonSfx : MonoBehaviour { }
 
 public partial class Achievement
 {

@@ -71,7 +71,7 @@ public partial class ObjectDB : MonoBehaviour
         corpse.m_addMaxCarryWeight = 150f;
         m_StatusEffects.Add(corpse);
         var potion = NewEffect<SE_Stats>("Potion_health_minor", "$se_potion_healthminor_name", 10f);
-        potion.m_healthOverTime = 50f; potion.m_healthOverTimeDuration = 10f; potion.m_category = "healthpotion";
+        potion.m_healthOverTime = 50f; potion.m_healthOverTimeDuration = 10f;
         m_StatusEffects.Add(potion);
     }
 }
@@ -98,10 +98,10 @@ public partial class Localization
         "skill_axes=Axes|skill_bows=Bows|skill_elementalmagic=Elemental magic|skill_bloodmagic=Blood magic|skill_unarmed=Unarmed|" +
         "skill_pickaxes=Pickaxes|skill_woodcutting=Wood cutting|skill_crossbows=Crossbows|skill_jump=Jump|skill_sneak=Sneak|skill_run=Run|" +
         "skill_swim=Swim|skill_fishing=Fishing|skill_cooking=Cooking|skill_farming=Farming|skill_crafting=Crafting|skill_dodge=Dodge|skill_ride=Ride|" +
-        "inventory_full=Inventory is full|msg_noroom=Not enough room|msg_added=Added|msg_ate=Ate|msg_nomore=You can't eat more $1|" +
+        "inventory_full=Inventory is full|msg_ate=Ate|msg_nomore=You can't eat more $1|" +
         "msg_isfull=You are too full to eat more|msg_cantconsume=You can't consume this right now|msg_food_done=You feel hungry|" +
         "msg_youdied=You died|msg_skillup=Skill improved|msg_cantuseon=Can't use that here|msg_stackall=Stacked|msg_stackall_none=Nothing to stack|" +
-        "hud_equipping=Equipping|hud_unequipping=Unequipping|hud_powernotready=Power not ready|hud_ready=Ready|hud_saddle=Saddle|" +
+        "hud_equipping=Equipping|hud_unequipping=Unequipping|hud_powernotready=Power not ready|hud_ready=Ready|" +
         "enemy_lox=Lox|enemy_boar=Boar|piece_chestwood=Chest|piece_tombstone=Tombstone|inventory_takeall=Take all|inventory_stackall=Place stacks";
     const string Portuguese =
         "biome_meadows=Prados|biome_blackforest=Floresta Negra|biome_swamp=Pântano|biome_mountain=Montanha|biome_plains=Planícies|" +
@@ -135,7 +135,6 @@ public partial class Localization
 
     public void SetLanguage(string language) { PlatformPrefs.SetString("language", language); SetupLanguage(language); }
     public string GetSelectedLanguage() => m_language;
-    public void AddWord(string key, string text) { m_translations[key] = text; }
     public string Translate(string word) => m_translations.TryGetValue(word, out var s) ? s : "[" + word + "]";
 
     public string Localize(string text)
@@ -193,8 +192,6 @@ public partial class EnvMan : MonoBehaviour
     public float GetDayFraction() => (float)(Now() % m_dayLengthSec / m_dayLengthSec);
     public int GetCurrentDay() => GetDay(Now());
     public int GetDay(double time) => (int)(time / m_dayLengthSec);
-    public bool IsDay() { float f = GetDayFraction(); return f >= 0.25f && f <= 0.75f; }
-    public bool IsNight() => !IsDay();
     public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
 }
 
@@ -251,7 +248,6 @@ public partial class Chat : MonoBehaviour
     }
 
     public bool HasFocus() => m_focused;
-    public bool IsChatDialogWindowVisible() => m_focused;
 }
 
 public partial class Console : MonoBehaviour
@@ -296,28 +292,18 @@ public partial class Menu : MonoBehaviour
     public static bool IsVisible() => m_instance != null && m_instance.m_visible;
 }
 
-public interface TextReceiver
-{
-    string GetText();
-    void SetText(string text);
-}
-
 public partial class TextInput : MonoBehaviour
 {
     static TextInput m_instance;
     public static TextInput instance => m_instance;
     public bool m_visibleFrame;
-    public string m_topic = "";
-    TextReceiver m_queuedSign;
 
     void Awake() { m_instance = this; }
     void OnDestroy() { if (m_instance == this) m_instance = null; }
     void Update() { if (m_visibleFrame && Input.GetKeyDown(KeyCode.Escape)) Hide(); }
 
     public static bool IsVisible() => m_instance != null && m_instance.m_visibleFrame;
-    public void RequestText(TextReceiver sign, string topic, int charLimit) { m_queuedSign = sign; m_topic = topic ?? ""; m_visibleFrame = true; }
-    public void OnEnter(string text) { m_queuedSign?.SetText(text); Hide(); }
-    public void Hide() { m_visibleFrame = false; m_queuedSign = null; }
+    public void Hide() { m_visibleFrame = false; }
 }
 
 public partial class Container : MonoBehaviour
@@ -372,8 +358,6 @@ public partial class TombStone : MonoBehaviour
     }
 
     public void Setup(string ownerName, long ownerUID) { m_ownerName = ownerName ?? ""; m_ownerUID = ownerUID; }
-    public long GetOwner() => m_ownerUID;
-    public string GetOwnerName() => m_ownerName;
     public string GetHoverName() => m_ownerName;
     public bool IsOwner() => Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == m_ownerUID;
     public Container GetContainer() => m_container;

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's game assembly (assembly_valheim): ZInput, the game's named buttons mapped onto Unity's Input (stub-only: SetGamepadActive).
+// Stand-in for Valheim's game assembly (assembly_valheim): ZInput, the game's named buttons mapped onto Unity's Input.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -6,7 +6,6 @@ public partial class ZInput
 {
     static ZInput s_instance;
     public static ZInput instance => s_instance ?? (s_instance = new ZInput());
-    static bool s_gamepadActive;
     static readonly Dictionary<string, int> s_reset = new Dictionary<string, int>();
     static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
     {
@@ -25,7 +24,6 @@ public partial class ZInput
 
     public static bool GetButtonDown(string name) => Key(name, out var k) && !WasReset(name) && Input.GetKeyDown(k);
     public static bool GetButton(string name) => Key(name, out var k) && !WasReset(name) && Input.GetKey(k);
-    public static bool GetButtonUp(string name) => Key(name, out var k) && !WasReset(name) && Input.GetKeyUp(k);
     public static void ResetButtonStatus(string name) { s_reset[name] = Time.frameCount; }
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
@@ -33,9 +31,5 @@ public partial class ZInput
     public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
     public static bool GetMouseButton(int button) => Input.GetMouseButton(button);
     public static Vector3 mousePosition => Input.mousePosition;
-    public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
-    public static bool IsGamepadActive() => s_gamepadActive;
-    public static void SetGamepadActive(bool active) { s_gamepadActive = active; }
     public static string GetBoundKeyString(string name, bool emptyNoKeyString = false) => Key(name, out var k) ? k.ToString() : emptyNoKeyString ? "" : "-";
-    public static bool IsButtonPressed(string name) => GetButton(name);
 }
