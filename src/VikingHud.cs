@@ -288,12 +288,12 @@ namespace ValheimHUD
             var mountOn = on && Plugin.ExtraMount.Value;
             var riding = mountOn ? _mount.Set(p) : Show(_mount.Root, false);
             Pos(_mount.Root, new Vector2(0f, top));
-            _hider.Apply(_hud.m_mountPanel != null ? _hud.m_mountPanel.transform : null, mountOn);
+            _hider.Apply(UI.AsTransform(_hud.m_mountPanel), mountOn);
             var actionOn = on && Plugin.ExtraAction.Value;
             if (actionOn) _action.Set(p);
             else Show(_action.Root, false);
             Pos(_action.Root, new Vector2(0f, top + (riding ? 118f : 0f)));
-            _hider.Apply(_hud.m_actionBarRoot != null ? _hud.m_actionBarRoot.transform : null, actionOn);
+            _hider.Apply(UI.AsTransform(_hud.m_actionBarRoot), actionOn);
 
             // === Vinheta: pulsa com a vida abaixo de 30% ===
             var low = on && Plugin.LowHealthVignette.Value && maxHp > 0f && hp < maxHp * 0.3f;
