@@ -102,7 +102,9 @@ public partial class Localization
         "msg_isfull=You are too full to eat more|msg_cantconsume=You can't consume this right now|msg_food_done=You feel hungry|" +
         "msg_youdied=You died|msg_skillup=Skill improved|msg_cantuseon=Can't use that here|msg_stackall=Stacked|msg_stackall_none=Nothing to stack|" +
         "hud_equipping=Equipping|hud_unequipping=Unequipping|hud_powernotready=Power not ready|hud_ready=Ready|" +
-        "enemy_lox=Lox|enemy_boar=Boar|piece_chestwood=Chest|piece_tombstone=Tombstone|inventory_takeall=Take all|inventory_stackall=Place stacks";
+        "enemy_lox=Lox|enemy_boar=Boar|piece_chestwood=Chest|piece_tombstone=Tombstone|inventory_takeall=Take all|inventory_stackall=Place stacks|" +
+        "achievement_boar=Boar hunter|achievement_boar_desc=Kill a boar|achievement_eikthyr=Eikthyr falls|" +
+        "achievement_eikthyr_desc=Defeat Eikthyr|achievement_secret=Hidden path|achievement_secret_desc=Find the hidden path";
     const string Portuguese =
         "biome_meadows=Prados|biome_blackforest=Floresta Negra|biome_swamp=Pântano|biome_mountain=Montanha|biome_plains=Planícies|" +
         "inventory_full=Inventário cheio|msg_youdied=Você morreu|hud_ready=Pronto|hud_equipping=Equipando|se_rested_name=Descansado|" +
