@@ -3,11 +3,11 @@ using System.Collections.Generic;
 namespace ValheimHUD
 {
     // Regra do servidor para os slots extras: o servidor manda o seu SlotsEnabled a cada cliente
-    // (routed RPC); playing solo or hosting, the local cfg rules.
+    // (routed RPC); jogando solo ou hospedando, vale o cfg local.
     internal static class ServerRules
     {
         const string Rpc = "ValheimHUD_SlotsRule";
-        static ZNet _net;                   // sessão atual (a new ZNet forgets the old rule)
+        static ZNet _net;                   // sessão atual (um ZNet novo esquece a regra antiga)
         static ZRoutedRpc _rpc;             // instância onde o handler está registrado
         static bool? _fromServer;           // última regra recebida; null = nenhuma ainda
         static bool _changed;               // uma regra recebida mudou SlotsAllowed: Tick reavalia
@@ -39,7 +39,7 @@ namespace ValheimHUD
             var net = ZNet.instance;
             if (!ReferenceEquals(net, _net))
             {
-                // Nova sessão: the old server's rule and peer list no longer apply.
+                // Nova sessão: a regra e a lista de peers do servidor antigo não valem mais.
                 _net = net;
                 _fromServer = null;
                 _changed = false;
@@ -57,8 +57,9 @@ namespace ValheimHUD
             if (net.IsServer())
             {
                 var peers = net.GetPeers();
-                // Peers that left are forgotten; a uid of 0 is a peer not yet identified.
-                if (Sent.Count > peers.Count) Sent.RemoveWhere(uid => !peers.Exists(p => p.m_uid == uid));
+                // Peers that left are forgotten, so one that comes back gets the rule again; a uid of 0 is
+                // a peer not yet identified.
+                Sent.RemoveWhere(uid => !peers.Exists(p => p.m_uid == uid));
                 foreach (var p in peers)
                     if (p.m_uid != 0 && Sent.Add(p.m_uid)) rpc.InvokeRoutedRPC(p.m_uid, Rpc, Rule());
             }

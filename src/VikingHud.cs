@@ -6,28 +6,30 @@ using UnityEngine.UI;
 
 namespace ValheimHUD
 {
-    // Disposicao do HUD (setting Layout).
+    // Disposição do HUD (setting Layout).
     public enum HudLayout
     {
-        // Medalhao compacto no canto inferior esquerdo: vida/stamina/eitr em arcos a volta do retrato.
+        // Medalhão compacto no canto inferior esquerdo: vida/stamina/eitr em arcos à volta do retrato.
         Medalhao,
         // Retrato e barras longas no canto superior esquerdo.
         Barras,
     }
 
-    // O HUD viking: uma raiz "ValheimHUD" no canvas do Hud do jogo. Monta as pecas, alimenta-as a cada
-    // frame com o jogador e as settings (lidas ao vivo) e esconde as pecas do jogo que substitui,
-    // devolvendo-as quando a parte desliga, quando o HUD desliga e quando a raiz e destruida.
+    // O HUD viking: uma raiz "ValheimHUD" dentro da raiz do HUD do jogo. Monta as peças, alimenta-as a
+    // cada frame com o jogador e as settings (lidas ao vivo) e esconde as peças do jogo que substitui,
+    // devolvendo-as quando a parte desliga, quando o HUD desliga e quando a raiz é destruída.
     internal class VikingHud : MonoBehaviour
     {
         public static VikingHud Instance;
 
-        // Tabua da hotbar: 8 slots de 96 num passo de 102, com 30 de margem de cada lado.
+        // Tábua da hotbar: 8 slots de 96 num passo de 102, com 30 de margem de cada lado.
         private const float PlankW = 30f + 7 * 102f + 96f + 30f, PlankH = 120f;
-        // Quanto o medalhao e a hotbar sobem quando as dicas de tecla aparecem.
+        // Quanto o medalhão e a hotbar sobem quando as dicas de tecla aparecem.
         private const float HintLift = 90f;
-        // Segundos sem mexer na hotbar ate ela comecar a apagar.
+        // Segundos sem mexer na hotbar até ela começar a apagar.
         private const float IdleDelay = 4f;
+        // Espaço no topo das barras para o número da adrenalina, que o retrato põe 47 acima de si.
+        private const float BarsTop = 47f;
 
         private Hud _hud;
         private RectTransform _root;
@@ -43,7 +45,7 @@ namespace ValheimHUD
         private VBar _eitr;
         private FoodSlot[] _foods;
         private GuardianSlot _guardian;
-        // Hotbar + slots rapidos (3 flechas + 3 comidas)
+        // Hotbar + slots rápidos (3 flechas + 3 comidas)
         private RectTransform _hotbar, _quick;
         private Image _plank;
         private HotSlot[] _slots;
@@ -66,20 +68,17 @@ namespace ValheimHUD
         {
             if (Instance != null) Destroy(Instance.gameObject);
 
-            // Fonte: a primeira utilizavel entre os textos do HUD do jogo.
+            // Fonte: a primeira utilizável entre os textos do HUD do jogo.
             foreach (var t in hud.GetComponentsInChildren<TMP_Text>(true))
                 if (UI.Usable(t.font)) { UI.Font = t.font; break; }
 
-            var canvas = hud.GetComponentInParent<Canvas>();
-            var parent = canvas != null ? canvas.transform : hud.transform;
+            // Dentro da raiz do HUD do jogo: some e volta com ela (tecla de esconder, morte).
+            var parent = hud.m_rootObject != null ? hud.m_rootObject.transform : hud.transform;
             var root = UI.Rect("ValheimHUD", parent, 0f, 0f, 0f, 0f);
             root.anchorMin = root.anchorMax = root.pivot = Vector2.zero;
             root.anchoredPosition = Vector2.zero;
-            // Logo antes do ramo do Hud: o que o jogo desenha por cima (barra de evento, mira,
-            // inventario) continua por cima.
-            var branch = hud.transform;
-            while (branch.parent != null && branch.parent != parent) branch = branch.parent;
-            if (branch.parent == parent && branch != root) root.SetSiblingIndex(branch.GetSiblingIndex());
+            // Primeiro filho: o que o jogo desenha por cima (barra de evento, mira) continua por cima.
+            root.SetAsFirstSibling();
 
             var v = root.gameObject.AddComponent<VikingHud>();
             v._hud = hud;
@@ -93,20 +92,20 @@ namespace ValheimHUD
             _gameHotbars = _hud.GetComponentsInChildren<HotkeyBar>(true);
             FitRoot();
 
-            // Vinheta vermelha de vida baixa: a tela toda, atras de tudo.
+            // Vinheta vermelha de vida baixa: a tela toda, atrás de tudo.
             _vignette = UI.Img("Vinheta", _root, "vignette", 0f, 0f, 0f, 0f);
             UI.Stretch(_vignette.rectTransform);
             _vignette.color = new Color(0.75f, 0.02f, 0.02f, 0f);
             _vignette.enabled = false;
 
-            // Fundo de madeira e ferro da barra de evento (segue o retangulo da barra do jogo).
+            // Fundo de madeira e ferro da barra de evento (segue o retângulo da barra do jogo).
             _eventBg = UI.Img("FundoEvento", _root, null, 0f, 0f, 0f, 0f);
             _eventBg.sprite = Tex.GetSliced("event_frame", new Vector4(32f, 32f, 32f, 32f));
             _eventBg.type = Image.Type.Sliced;
             _eventBg.rectTransform.anchorMin = _eventBg.rectTransform.anchorMax = _eventBg.rectTransform.pivot = Vector2.zero;
             _eventBg.gameObject.SetActive(false);
 
-            // === Medalhao (canto inferior esquerdo) ===
+            // === Medalhão (canto inferior esquerdo) ===
             _medal = Medallion.Create(_root);
 
             // === Barras (canto superior esquerdo) ===
@@ -127,7 +126,7 @@ namespace ValheimHUD
             _plank = UI.Img("Tabua", _hotbar, "hotbar_plank", 0f, 0f, PlankW, PlankH);
             _slots = new HotSlot[8];
             for (var i = 0; i < 8; i++) _slots[i] = HotSlot.Create(_hotbar, i);
-            // Flechas a esquerda da tabua, comidas rapidas a direita.
+            // Flechas à esquerda da tábua, comidas rápidas à direita.
             _quick = UI.Rect("Rapidos", _hotbar, 0f, 0f, PlankW, PlankH);
             _quickSlots = new QuickSlot[6];
             for (var i = 0; i < 3; i++)
@@ -142,7 +141,7 @@ namespace ValheimHUD
             _map.Root.anchorMin = _map.Root.anchorMax = _map.Root.pivot = Vector2.one;
             _status = StatusRow.Create(_root);
 
-            // === Montaria e barra de acao (acima da hotbar) ===
+            // === Montaria e barra de ação (acima da hotbar) ===
             _mount = MountPanel.Create(_root);
             _action = ActionBar.Create(_root);
             _mount.Root.gameObject.SetActive(false);
@@ -155,19 +154,20 @@ namespace ValheimHUD
         private static ConfigEntry<KeyboardShortcut> FoodKey(int i)
             => i == 0 ? Plugin.QuickFood1 : i == 1 ? Plugin.QuickFood2 : Plugin.QuickFood3;
 
-        // Retrato | eitr | barras; comidas e guardiao por baixo. Quem some abre espaco.
+        // Retrato | eitr | barras; comidas e guardião por baixo. Quem some abre espaço.
         private void ArrangeBars(bool face, bool eitr, bool food)
         {
             var x0 = face ? 200f : 0f;
             var bx = x0 + (eitr ? 70f : 0f);
-            Pos(_eitr.Root, new Vector2(x0 - 60f, 0f));
-            Pos(_health.Root, new Vector2(bx, 0f));
-            Pos(_stamina.Root, new Vector2(bx, -96f));
-            Pos(_foodRow, new Vector2(bx + 50f, -214f));
-            Pos(_guardian.Root, new Vector2(bx + 50f + (food ? 3 * 124f + 16f : 0f), -214f));
+            Pos(_portrait.Root, new Vector2(0f, -BarsTop));
+            Pos(_eitr.Root, new Vector2(x0 - 60f, -BarsTop));
+            Pos(_health.Root, new Vector2(bx, -BarsTop));
+            Pos(_stamina.Root, new Vector2(bx, -BarsTop - 96f));
+            Pos(_foodRow, new Vector2(bx + 50f, -BarsTop - 214f));
+            Pos(_guardian.Root, new Vector2(bx + 50f + (food ? 3 * 124f + 16f : 0f), -BarsTop - 214f));
         }
 
-        // Raiz do tamanho do canvas dividido pela escala: os cantos continuam nos cantos da tela.
+        // Raiz do tamanho do pai (a tela) dividido pela escala: os cantos continuam nos cantos da tela.
         private void FitRoot()
         {
             var s = Mathf.Max(0.05f, Plugin.Scale.Value);
@@ -218,7 +218,7 @@ namespace ValheimHUD
             var up = hints && Plugin.ExtraMoveHints.Value && HintsUp(kh);
             _lift = Mathf.MoveTowards(_lift, up ? HintLift : 0f, dt * 600f);
 
-            // === Medalhao ===
+            // === Medalhão ===
             if (Show(_medal.Root, bars && layout == HudLayout.Medalhao))
             {
                 _medal.Set(p, dt, nums, !Plugin.NumbersOnChange.Value, eitr);
@@ -248,7 +248,7 @@ namespace ValheimHUD
             }
             else _portrait.Tick(p, false, dt);
 
-            // Pecas do jogo que as barras substituem (nos dois layouts).
+            // Peças do jogo que as barras substituem (nos dois layouts).
             _hider.Apply(_hud.m_healthBarRoot, bars);
             _hider.Apply(_hud.m_staminaBar2Root, bars);
             _hider.Apply(_hud.m_eitrBarRoot, bars);
@@ -272,7 +272,7 @@ namespace ValheimHUD
             Pos(_map.Root, new Vector2(-Plugin.MapX.Value, -Plugin.MapY.Value));
             Scl(_map.Root, ms);
 
-            // === Buffs: embaixo do minimapa, ou do lado dele com o PartyHud a direita ===
+            // === Buffs: embaixo do minimapa, ou do lado dele com o PartyHud à direita ===
             var st = on && Plugin.ExtraStatus.Value;
             if (Show(_status.Root, st))
             {
@@ -283,7 +283,7 @@ namespace ValheimHUD
             }
             _hider.Apply(_hud.m_statusEffectListRoot, st);
 
-            // === Montaria e acao, acima da hotbar ===
+            // === Montaria e ação, acima da hotbar ===
             var top = Plugin.HotbarY.Value + _lift + (hot ? PlankH * Plugin.HotbarScale.Value : 0f) + 10f;
             var mountOn = on && Plugin.ExtraMount.Value;
             var riding = mountOn ? _mount.Set(p) : Show(_mount.Root, false);
@@ -334,7 +334,7 @@ namespace ValheimHUD
             var pc = _plank.color;
             if (!Mathf.Approximately(pc.a, _deco)) { pc.a = _deco; _plank.color = pc; }
 
-            // Slots rapidos: fileira de atalhos do inventario (0..2 flechas, 3..5 comidas).
+            // Slots rápidos: fileira de atalhos do inventário (0..2 flechas, 3..5 comidas).
             if (!Show(_quick, Plugin.SlotsOnHud.Value && ExtraSlots.Active)) return;
             for (var i = 0; i < 6; i++)
                 _quickSlots[i].Set(inv.GetItemAt(i, ExtraSlots.QuickRow));
@@ -354,7 +354,7 @@ namespace ValheimHUD
                 slots[i].Set(foods != null && i < foods.Count ? foods[i] : null);
         }
 
-        // Dicas grandes (construcao, inventario, pesca) na tela.
+        // Dicas grandes (construção, inventário, pesca) na tela.
         private static bool HintsUp(KeyHints kh)
         {
             return kh != null && (On(kh.m_buildHints) || On(kh.m_inventoryHints)
@@ -363,7 +363,7 @@ namespace ValheimHUD
 
         private static bool On(GameObject g) => g != null && g.activeInHierarchy;
 
-        // Cobre o retangulo de tela de outro RectTransform, com folga.
+        // Cobre o retângulo de tela de outro RectTransform, com folga.
         private void FitTo(RectTransform r, RectTransform target, float pad)
         {
             if (target == null) return;
@@ -416,7 +416,7 @@ namespace ValheimHUD
 
         private void OnDumpChanged(object sender, System.EventArgs e) => CheckDump();
 
-        // Update nao roda com a raiz desligada: e daqui que o HUD volta.
+        // Update não roda com a raiz desligada: é daqui que o HUD volta.
         private void OnEnabledChanged(object sender, System.EventArgs e)
         {
             if (this == null) return;

@@ -125,8 +125,8 @@ public abstract class World : IDisposable
     protected static InventoryGui Gui => InventoryGui.instance;
     protected static InventoryElement Cell(InventoryGrid g, int x, int y) => g.GetElement(x, y, g.GetInventory().GetWidth());
 
-    /// The HUD, under the game's GUI canvas.
-    protected static Transform Root => GameScene.GUI.transform.Find("ValheimHUD");
+    /// The HUD, under the game's hud root.
+    protected static Transform Root => Hud.instance?.m_rootObject.transform.Find("ValheimHUD");
     /// The new inventory screen (null while it is not built).
     protected static Transform Screen => Under(Gui.m_inventoryRoot, "ValheimHUD_TelaInventario");
 

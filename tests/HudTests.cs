@@ -46,7 +46,7 @@ public class HudTests : HudWorld
     public void J4_medallion_arcs_numbers_pulse_eitr_food_and_power()
     {
         Assert.NotNull(Root.GetComponent<VikingHud>());
-        Assert.NotNull(Root.parent.GetComponent<Canvas>());
+        Assert.Equal(0, Root.GetSiblingIndex());
         Assert.Equal(new Vector2(24, 24), Rt("Medalhao").anchoredPosition);
         Assert.Equal("Ragnar", Txt(Ring + "Retrato/Nome"));
         Assert.Equal("25", Txt(Ring + "TextoVida/Texto"));
@@ -409,13 +409,18 @@ public class HudTests : HudWorld
     {
         var path = Path.Combine(Host.ModDir, "hud_dump.txt");
         File.Delete(path);
-        Set(Plugin.DumpHud, true);
+        File.WriteAllText(Host.CfgPath, File.ReadAllText(Host.CfgPath).Replace("GerarMapaDoHud = false", "GerarMapaDoHud = true"));
+        Plugin.Cfg.Reload();
         Assert.False(Plugin.DumpHud.Value);
+        Assert.Contains("GerarMapaDoHud = false", File.ReadAllText(Host.CfgPath));
         var dump = File.ReadAllText(path);
         Assert.Contains("===== HUD", dump);
         Assert.Contains("Hud.m_healthBarRoot", dump);
         Assert.Contains("Minimap.m_smallRoot", dump);
         Assert.DoesNotContain("Medalhao", dump);
+        File.Delete(path);
+        Plugin.Cfg.Reload();
+        Assert.False(File.Exists(path));
     }
 }
 
@@ -445,6 +450,37 @@ public class HudRuleTests : HudWorld
         Assert.Same(mm.m_smallRoot.transform, mm.m_pinRootSmall.parent);
         Assert.Equal(1, mm.m_pinRootSmall.GetSiblingIndex());
         Assert.Equal(Vector3.one, mm.m_smallRoot.transform.localScale);
+    }
+
+    [Fact]
+    public void The_HUD_hides_with_the_games_hud_on_the_hide_key_and_in_death_until_the_respawn()
+    {
+        Press(KeyCode.R);
+        Assert.False(On("Medalhao") || On("Hotbar"));
+        Press(KeyCode.R);
+        Assert.True(On("Medalhao") && On("Hotbar"));
+        P.Damage(new HitData(100));
+        Engine.Run(2);
+        Assert.False(On("Medalhao"));
+        Seconds(11f);
+        Assert.NotSame(P, Player.m_localPlayer);
+        Assert.True(On("Medalhao"));
+    }
+
+    [Fact]
+    public void Every_part_of_the_bars_layout_lies_on_the_screen_at_the_defaults()
+    {
+        Set(Plugin.LayoutMode, HudLayout.Barras);
+        Set(Plugin.EitrAlways, true);
+        P.EquipItem(Item("TrinketBronzeHealth"));
+        P.Damage(new HitData(1));
+        Engine.Run(60);
+        Assert.True(On("Barras/Retrato/Adrenalina/Numero"));
+        foreach (var g in T("Barras").GetComponentsInChildren<Graphic>())
+        {
+            var b = Box(g.transform);
+            Assert.True(b.xMin >= 0 && b.yMin >= 0 && b.xMax <= UnityEngine.Screen.width && b.yMax <= UnityEngine.Screen.height, g.name + " at " + b);
+        }
     }
 
     [Fact]

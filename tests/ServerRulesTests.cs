@@ -86,5 +86,13 @@ public class ServerRulesTests : World
         Assert.Equal(new[] { false }, SentTo(8));
         Assert.Equal(new[] { true }, SentTo(7));
         Assert.False(ExtraSlots.Active);
+
+        // Astrid leaves as Sigrid joins, then comes back: she gets the rule again.
+        ZNet.instance.RemovePeer(7);
+        ZNet.instance.AddPeer(9, "Sigrid");
+        Engine.Run(1);
+        ZNet.instance.AddPeer(7, "Astrid");
+        Engine.Run(1);
+        Assert.Equal(new[] { true, false }, SentTo(7));
     }
 }

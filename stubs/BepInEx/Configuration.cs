@@ -246,6 +246,8 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(object sender, ConfigEntryBase entry)
         {
+            var loaded = entry == _loading;
+            if (loaded) _loading = null;
             var args = new SettingChangedEventArgs(entry);
             var handlers = new List<Action> { () => entry.RaiseChanged(sender, args) };
             if (SettingChanged != null)
@@ -255,7 +257,7 @@ namespace BepInEx.Configuration
                 try { h(); }
                 catch (Exception e) { Log.LogError(e); }
             }
-            if (SaveOnConfigSet && entry != _loading) Save();
+            if (SaveOnConfigSet && !loaded) Save();
         }
     }
 
