@@ -8,6 +8,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
+using EpicMMOSystem;
+using LevelingSystemRevival;
+using PathOfValheiman;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -24,6 +27,7 @@ static class Program
         + "health|stamina|eitr|adrenaline|damage V | give ITEM [N] | use ITEM | move ITEM X Y [chest] | items\n"
         + "effect NAME [TTL|off] | gp NAME [COOLDOWN] | ride | dismount | action [SECONDS] [TEXT] | biome NAME | time 0..1 [DAY]\n"
         + "event [NAME] | inventory [open|close] | chest | click NAME [right] [double] | hover [NAME] | drag NAME DX DY | scroll NAME DY\n"
+        + "xp N | invite NAME | language NAME | loot\n"
         + "server-slots on|off | state | print [FILTER] | quit     (NAME: a UI object's name or path end, NAME#2 the 2nd; \"quote spaces\")";
     static Player P => Player.m_localPlayer;
     static string _cfg;
@@ -45,7 +49,10 @@ static class Program
         Paths.ConfigPath = Path.Combine(dir, "config");
         _cfg = Path.Combine(Paths.ConfigPath, "ValheimHUD", "ValheimHUD.cfg");
         // The stand-in mods load first, as BepInEx loads the plugin's soft dependencies first.
-        foreach (var t in typeof(PartyHud.PartyHudPlugin).Assembly.GetTypes().Where(t => mods != null && t.IsSubclassOf(typeof(BaseUnityPlugin))))
+        var stand = typeof(PartyHud.PartyHudPlugin).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin))).ToList();
+        if (mods is not (null or "" or "all") && mods.Split(',').FirstOrDefault(n => !stand.Any(t => t.Namespace.Equals(n, OrdinalIgnoreCase))) is { } bad)
+        { Con.WriteLine($"--mods: no stand-in mod \"{bad}\" (all, or some of {string.Join(",", stand.Select(t => t.Namespace))})"); return 2; }
+        foreach (var t in stand.Where(t => mods != null))
             if (mods == "" ? !(t.Namespace is "AzuExtendedPlayerInventory" or "GlitnirInventory") : mods == "all" || mods.Split(',').Contains(t.Namespace.ToLowerInvariant()))
                 Chainloader.LoadPlugin(t);
         if (Chainloader.LoadPlugin(typeof(ValheimHUD.Plugin)) == null) return 1;
@@ -129,8 +136,8 @@ static class Program
                 se.m_ttl = F(1, se.m_ttl);
                 P.GetSEMan().AddStatusEffect(se, true); break;
             case "gp":
+                if (a.Length > 0 && ObjectDB.instance.GetStatusEffect(a[0].GetStableHashCode()) == null) throw new ArgumentException($"unknown guardian power {a[0]} (GP_Eikthyr, GP_TheElder...)");
                 P.SetGuardianPower(a.Length > 0 ? a[0] : "");
-                if (a.Length > 0 && P.m_guardianSE == null) Con.WriteLine($"unknown guardian power {a[0]} (GP_Eikthyr, GP_TheElder...)");
                 P.m_guardianPowerCooldown = F(1, 0); break;
             case "ride": if (!P.IsRiding()) (_mount ??= GameScene.SpawnMount()).Interact(P, false, false); break;
             case "dismount": P.StopDoodadControl(); break;
@@ -171,9 +178,40 @@ static class Program
                 Execute(d.pointerDrag, d, dragHandler);
                 Execute(d.pointerDrag, d, endDragHandler);
                 break;
+            case "xp":  // as a kill gives it, to each loaded level plugin
+                int xp = int.Parse(a[0]);
+                var lsr = P.GetComponent<PlayerLevelProgression>();
+                var pov = P.GetComponent<ExileProgress>();
+                bool mmo = Chainloader.PluginInfos.ContainsKey(EpicMMOSystemPlugin.ModGuid);
+                if (lsr == null && pov == null && !mmo) { Con.WriteLine("no level plugin is loaded (start with --mods all)"); return; }
+                if (xp <= 0) throw new ArgumentException("a kill gives a positive amount");
+                if (lsr != null) lsr.AddExperience(xp); if (mmo) LevelSystem.Instance.AddExp(xp); if (pov != null) pov.AddExperience(xp);
+                Engine.Frame();
+                Con.WriteLine(string.Join("; ", new[] { lsr != null ? $"Leveling System Revival level {lsr.GetLevel()} ({lsr.GetTotalExperience()} XP)" : null,
+                    mmo ? $"EpicMMOSystem level {LevelSystem.Instance.getLevel()} ({LevelSystem.Instance.getCurrentExp()}/{LevelSystem.Instance.getNeedExp()})" : null,
+                    pov != null ? $"Path of Valheiman level {pov.Level} ({pov.Experience}/{pov.ExperienceToNext})" : null }.Where(x => x != null))); return;
+            case "invite":
+                if (!Chainloader.PluginInfos.ContainsKey(EpicMMOSystemPlugin.ModGuid)) throw new ArgumentException("EpicMMOSystem is not loaded (start with --mods EpicMMOSystem)");
+                MyUI.ReceiveInvite(a[0].Length > 0 ? a[0] : throw new FormatException());
+                Engine.Frame();
+                Con.WriteLine($"{a[0]} invites you to a group; invites [{string.Join(" ", MyUI.invites)}] friends [{string.Join(" ", MyUI.friends)}]"); return;
+            case "language":  // as the game's settings do
+                var lang = Localization.instance.GetLanguages().Find(l => l.Equals(a[0], OrdinalIgnoreCase)) ?? throw new ArgumentException($"the game has no language {a[0]} ({string.Join(", ", Localization.instance.GetLanguages())})");
+                Localization.instance.SetLanguage(lang);
+                Engine.Frame();
+                Con.WriteLine($"the game's language is {Localization.instance.GetSelectedLanguage()}"); return;
+            case "loot":  // the player takes back their tombstone
+                var tomb = UnityEngine.Object.FindObjectsOfType<TombStone>().FirstOrDefault(t => t.IsOwner());
+                if (P.IsDead() || tomb == null) throw new ArgumentException(P.IsDead() ? "the player is dead; the respawn comes 10 s after the death (frames 600)" : "no tombstone of yours (die first: damage 100, frames 600)");
+                var grave = tomb.GetContainer().GetInventory();
+                int got = grave.NrOfItems();
+                tomb.Interact(P, false, false);
+                Engine.Run(30);
+                Con.WriteLine(grave.NrOfItems() > 0 ? "no room to take it all: the tombstone opens as a chest" : $"took back {got} items; worn: {string.Join(", ", inv.GetAllItems().Where(P.IsItemEquiped).Select(i => $"{i.m_dropPrefab?.name} {i.m_gridPos}"))}"); return;
             case "server-slots":
+                if (!(a[0] is "on" or "off")) throw new ArgumentException("the rule is on or off");
                 var pkg = new ZPackage();
-                pkg.Write(a[0] is "on" or "true");
+                pkg.Write(a[0] == "on");
                 bool heard = ZRoutedRpc.instance.Deliver(Server, "ValheimHUD_SlotsRule", pkg);
                 Engine.Run(2);
                 Con.WriteLine(!heard ? "nobody listens to ValheimHUD_SlotsRule" : _client ? "the server's rule arrived: slots " + a[0] : "delivered; a solo game follows its own cfg (start with --client)"); return;
@@ -242,16 +280,36 @@ static class Program
             ((RectTransform)go.transform).GetWorldCorners(c);
             if (alpha < 0.005f || Mathf.Abs((c[2].x - c[0].x) * (c[2].y - c[0].y)) < 1f || filter != null && path.IndexOf(filter, OrdinalIgnoreCase) < 0) continue;
             var sb = new StringBuilder($"{path}  [{c[0].x:0},{c[0].y:0} {c[2].x - c[0].x:0}x{c[2].y - c[0].y:0}]");
-            if (g is Image img && img.overrideSprite != null) sb.Append(" sprite=" + img.overrideSprite.name);
+            if (g is Image img && img.overrideSprite != null) sb.Append($" sprite={img.overrideSprite.name} {img.overrideSprite.rect.width:0}x{img.overrideSprite.rect.height:0}");
             if (g is Image { type: Image.Type.Filled } fill) sb.Append($" fill={fill.fillAmount:0.00}");
-            if (g is RawImage { texture: { } tex }) sb.Append(" texture=" + tex.name);
-            if (!(g is Image || g is RawImage || g is TMP_Text)) sb.Append($" {g.GetType().Name} texture={g.mainTexture?.name}");
+            if (g is RawImage { texture: { } tex }) sb.Append($" texture={tex.name} {tex.width}x{tex.height}");
+            if (!(g is Image || g is RawImage || g is TMP_Text)) sb.Append($" {g.GetType().Name} texture={g.mainTexture?.name} {g.mainTexture?.width}x{g.mainTexture?.height}");
+            if (g.GetType().Name == "ArcGraphic") sb.Append($" arc={Arc(g):0.00}");
+            if (go.GetComponents<MonoBehaviour>().Any(m => m.GetType().Name == "CharacterStage") && g is RawImage { texture: RenderTexture rt }
+                && UnityEngine.Object.FindObjectsOfType<Camera>().FirstOrDefault(k => k.targetTexture == rt) is { } cam)
+            {   // the stage camera round the player: its turn from the player's facing and its distance
+                Vector3 v = cam.transform.position - P.transform.position, f = P.transform.forward;
+                sb.Append($" camera turn={Math.IEEERemainder((Mathf.Atan2(v.x, v.z) - Mathf.Atan2(f.x, f.z)) * Mathf.Rad2Deg, 360):0} distance={new Vector2(v.x, v.z).magnitude:0.00}");
+            }
             if (alpha < 0.995f) sb.Append($" alpha={alpha:0.00}");
             if (g is TMP_Text txt) sb.Append(" text=\"" + txt.text.Replace("\n", "\\n") + "\"");
             Con.WriteLine(sb);
             n++;
         }
         Con.WriteLine($"({n} visible elements{(filter != null ? " matching " + filter : "")})");
+    }
+
+    // The share of the full circle an arc covers, read from the mesh it builds: its steps times the angle of one step.
+    static float Arc(Graphic g)
+    {
+        var m = g.mesh;
+        if (m.currentVertCount < 4) return 0f;
+        UIVertex a = default, b = default;
+        m.PopulateUIVertex(ref a, 0);
+        m.PopulateUIVertex(ref b, 2);
+        var c = g.rectTransform.rect.center;
+        float Ang(UIVertex u) => Mathf.Atan2(u.position.x - c.x, u.position.y - c.y) * Mathf.Rad2Deg;
+        return Mathf.Abs((m.currentVertCount / 2 - 1) * (float)Math.IEEERemainder(Ang(b) - Ang(a), 360) / 360f);
     }
 
     // As a user would: the line `Key = value` under [Section] is rewritten and saved; the plugin's watcher notices the save.

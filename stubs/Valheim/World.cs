@@ -137,6 +137,7 @@ public partial class Localization
 
     public void SetLanguage(string language) { PlatformPrefs.SetString("language", language); SetupLanguage(language); }
     public string GetSelectedLanguage() => m_language;
+    public List<string> GetLanguages() => new List<string> { "English", "Portuguese_Brazilian" };
     public string Translate(string word) => m_translations.TryGetValue(word, out var s) ? s : "[" + word + "]";
 
     public string Localize(string text)
