@@ -118,7 +118,7 @@ namespace ValheimHUD
                     float across = Mathf.Clamp01(1.6f - Mathf.Abs(x + 0.5f - w / 2f));
                     // The first 65% of the height stays fully opaque, then alpha eases to almost 0
                     // at the far end.
-                    float along  = 1f - Mathf.SmoothStep(0.65f, 1f, (y + .5f) / h);
+                    float along  = 1f - Mathf.SmoothStep(0f, 1f, ((y + .5f) / h - 0.65f) / 0.35f);
                     byte a = (byte)Mathf.RoundToInt(255f * across * along);
                     px[y * w + x] = new Color32(255, 255, 255, a);
                 }

@@ -36,6 +36,7 @@ namespace ValheimHUD
             public Color Color;
             public float PpuMultiplier;
             public Material Material;
+            public bool FillCenter;
         }
         private struct OriginalButton
         {
@@ -192,7 +193,7 @@ namespace ValheimHUD
                     // as the original.
                     if (!Originals.ContainsKey(img))
                         Originals[img] = new Original { Sprite = img.sprite, Type = img.type, Color = img.color,
-                            PpuMultiplier = img.pixelsPerUnitMultiplier, Material = img.material };
+                            PpuMultiplier = img.pixelsPerUnitMultiplier, Material = img.material, FillCenter = img.fillCenter };
                     img.sprite = s;
                     // An override sprite would be drawn in place of ours.
                     img.overrideSprite = null;
@@ -343,6 +344,7 @@ namespace ValheimHUD
                 p.Key.color = p.Value.Color;
                 p.Key.pixelsPerUnitMultiplier = p.Value.PpuMultiplier;
                 p.Key.material = p.Value.Material;
+                p.Key.fillCenter = p.Value.FillCenter;
             }
             Originals.Clear();
             foreach (var p in Buttons)

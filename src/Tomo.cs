@@ -400,10 +400,9 @@ namespace ValheimHUD
                 txt.overflowMode = TextOverflowModes.Ellipsis;
                 // Level plus the difference to the effective level while an effect changes it
                 string lvl = Lang.T("tomo.level", "Level ") + level;
-                // The effective level is checked against the floored base level, which is the
-                // number shown. The difference below uses the unfloored level and is rounded by
-                // the "0" format.
-                if (Mathf.Abs(effective - Mathf.Floor(skill.m_level)) > 0.01f)
+                // The effective level is checked against the unfloored base level, so a fractional
+                // level with no effect shows no bonus. The difference is rounded by the "0" format.
+                if (Mathf.Abs(effective - skill.m_level) > 0.01f)
                 {
                     float d = effective - skill.m_level;
                     lvl += "  <color=#8cf28c>" + (d >= 0 ? "+" : "") + d.ToString("0") + "</color>";

@@ -52,6 +52,12 @@ public class HudTests : HudWorld
         Assert.Equal("25", Txt(Ring + "TextoVida/Texto"));
         Assert.Same(Hud.instance.m_healthText.font, C<TMP_Text>(Ring + "TextoVida/Texto").font);
         Assert.Equal(128f, Span(Ring + "Cheio_med_fill_health"), 1);
+        // The spoke is opaque from the hub to 65% of its length, then fades out: the PNG's rows
+        // run from the far end down to the hub, each a filter byte and 8 RGBA pixels.
+        var png = C<Image>(Ring + "Divisao/Cima").sprite.texture.EncodeToPNG();
+        var rows = new MemoryStream();
+        using (var z = new System.IO.Compression.ZLibStream(new MemoryStream(png, 41, png.Length - 57), System.IO.Compression.CompressionMode.Decompress)) z.CopyTo(rows);
+        Assert.Equal(new byte[] { 255, 255, 0 }, new[] { 127, 50, 0 }.Select(r => rows.ToArray()[r * 33 + 16]));
 
         P.Damage(new HitData(20));
         Engine.Run(1);
