@@ -265,7 +265,7 @@ namespace ValheimHUD
 
             // Derived sizes with the default 64 px cell, 4 bag rows and the fallback crafting
             // size: innerW 512, leftW max(600, 600) = 600, lx 44, centerX 664, rightX 1268, rightW
-            // 602, top 414 and cW 412. That makes the screen 1870 wide and max(860, 866, 607) =
+            // 602, top 414 and chestH 412. That makes the screen 1870 wide and max(860, 866, 607) =
             // 866 tall.
             float leftW = Mathf.Max(600f, innerW + EmblemSize);
             float lx = (leftW - innerW) / 2f;
@@ -277,13 +277,12 @@ namespace ValheimHUD
             float rightW = 72f + crS.x + 9f + 4f;
             float povExtraH = PovExtrasHeight(space);
             float top = GridTop + bagH + HotGap + BtnSize + povExtraH;
-            float cW = GridTop + chestGridH + GridTop;
+            float chestH = GridTop + chestGridH + GridTop;
 
             _sw = rightX + rightW;
-            _sh = Mathf.Max(new[] { MinH, top + StackGap + cW, crS.y + 18f });
+            _sh = Mathf.Max(MinH, top + StackGap + chestH, crS.y + 18f);
             _screen = UI.Rect("ValheimHUD_TelaInventario", root, 0f, 0f, _sw, _sh);
-            RectTransform st = _screen;
-            st.pivot = st.anchorMin = st.anchorMax = new Vector2(0.5f, 1f);
+            _screen.pivot = _screen.anchorMin = _screen.anchorMax = new Vector2(0.5f, 1f);
             _screen.anchoredPosition = new Vector2(0f, -TopMargin);
 
             // The screen is inserted just after the drop button, or first if there is none, so it
@@ -326,7 +325,7 @@ namespace ValheimHUD
                 60f, GridTop + bagH + HotGap + 12f + povExtraH, leftW - 120f, 24f, 15f, TextAlignmentOptions.Center, Dim)
                 .text = Lang.T("screen.hint", "1–8: hotbar  •  drag the character to rotate");
 
-            _chest = Panel(_left, "Bau", 0f, top + StackGap, leftW, cW, true);
+            _chest = Panel(_left, "Bau", 0f, top + StackGap, leftW, chestH, true);
             _chestTitle = Title(_chest, "", leftW);
 
             if (chest != null)
@@ -356,7 +355,7 @@ namespace ValheimHUD
 
             Sliced(UI.Img("PlacaNome", _center, null, 110f, 18f, 320f, 54f), "ui_flik", new Vector4(16f, 16f, 16f, 16f));
             _name = Txt(_center, "Nome",
-                0f, 18f, CenterW, 54f, EmblemOut, TextAlignmentOptions.Center, UI.GoldText);
+                0f, 18f, CenterW, 54f, 30f, TextAlignmentOptions.Center, UI.GoldText);
 
             const float palcoW = 300f, palcoH = 380f;
             CharacterStage.Create(UI.Rect("Palco", _center, (CenterW - palcoW) / 2f, 84f, palcoW, palcoH), palcoW, palcoH);
@@ -370,15 +369,15 @@ namespace ValheimHUD
                 BuildOurSlots();
             }
 
-            const float statsX = 584f;
-            const float statsY = 156f;
-            const float statsH = 240f;
-            Sliced(UI.Img("Atributos", _center, null, EmblemOut, statsX, 480f, statsY), "ui_inset", new Vector4(16f, 16f, 16f, 16f));
+            const float statsY = 584f;
+            const float statsH = 156f;
+            const float colW = 240f;
+            Sliced(UI.Img("Atributos", _center, null, EmblemOut, statsY, 480f, statsH), "ui_inset", new Vector4(16f, 16f, 16f, 16f));
             Txt(_center, "TitAtributos",
-                EmblemOut, statsX + 8f, statsH, 24f, 17f, TextAlignmentOptions.Center, UI.GoldText)
+                EmblemOut, statsY + 8f, colW, 24f, 17f, TextAlignmentOptions.Center, UI.GoldText)
                 .text = Lang.T("screen.attributes", "Attributes");
             Txt(_center, "TitCombate",
-                EmblemOut + statsH, statsX + 8f, statsH, 24f, 17f, TextAlignmentOptions.Center, UI.GoldText)
+                EmblemOut + colW, statsY + 8f, colW, 24f, 17f, TextAlignmentOptions.Center, UI.GoldText)
                 .text = Lang.T("screen.combat", "Combat");
 
             string[] leftOrder = { Lang.T("stat.health", "Health"), Lang.T("stat.stamina", "Stamina"), Lang.T("stat.eitr", "Eitr"), Lang.T("stat.armor", "Armor") };
@@ -387,16 +386,16 @@ namespace ValheimHUD
             {
                 // The four stat rows sit at 622, 650, 678 and 706. The right column has only
                 // three, so Weight lines up with Eitr.
-                float x = statsX + 38f + s * 28;
-                Txt(_center, "RotA" + s, 46f, x, statsH - EmblemOut, 26f, 16f, TextAlignmentOptions.MidlineLeft, Dim)
+                float y = statsY + 38f + s * 28;
+                Txt(_center, "RotA" + s, 46f, y, colW - EmblemOut, 26f, 16f, TextAlignmentOptions.MidlineLeft, Dim)
                     .text = leftOrder[s];
-                _statL[s] = Txt(_center, "ValA" + s, 46f, x, statsH - 34f, 26f, 16f,
+                _statL[s] = Txt(_center, "ValA" + s, 46f, y, colW - 34f, 26f, 16f,
                     TextAlignmentOptions.MidlineRight, UI.TextColor);
                 if (s < rightOrder.Length)
                 {
-                    Txt(_center, "RotC" + s, EmblemOut + statsH + 16f, x, statsH - EmblemOut, 26f, 16f,
+                    Txt(_center, "RotC" + s, EmblemOut + colW + 16f, y, colW - EmblemOut, 26f, 16f,
                         TextAlignmentOptions.MidlineLeft, Dim).text = rightOrder[s];
-                    _statR[s] = Txt(_center, "ValC" + s, EmblemOut + statsH + 16f, x, statsH - 34f, 26f, 16f,
+                    _statR[s] = Txt(_center, "ValC" + s, EmblemOut + colW + 16f, y, colW - 34f, 26f, 16f,
                         TextAlignmentOptions.MidlineRight, UI.TextColor);
                 }
             }
@@ -405,13 +404,13 @@ namespace ValheimHUD
             _armor = _statL[3];
             _weight = _statR[2];
 
-            // The bar background is 204 px by 10 px. The fill is inset 1 px on each side, so it is
-            // at most 202 by 8.
-            _weightBarW = statsH - 34f;
+            // The bar background is 206 px by 10 px. The fill is inset 1 px on each side, so it is
+            // at most 204 by 8.
+            _weightBarW = colW - 34f;
             // The bar sits at y 710, just below the Weight row, which spans 678 to 704.
-            var weightBg = UI.Img("PesoFundo", _center, null, EmblemOut + statsH + 16f, statsX + 38f + 84f + 4f, _weightBarW, 10f);
+            var weightBg = UI.Img("PesoFundo", _center, null, EmblemOut + colW + 16f, statsY + 38f + 84f + 4f, _weightBarW, 10f);
             weightBg.color = new Color(0f, 0f, 0f, 0.75f);
-            _weightBar = UI.Img("PesoBarra", _center, null, EmblemOut + statsH + 17f, statsX + 38f + 84f + 5f,
+            _weightBar = UI.Img("PesoBarra", _center, null, EmblemOut + colW + 17f, statsY + 38f + 84f + 5f,
                 _weightBarW - 2f, 8f);
 
             Sprite[] tomo = TomoIcons(gui);
@@ -433,9 +432,9 @@ namespace ValheimHUD
             // tomes, then PvP. Its 500 px is split evenly, so with level and friends there are 7
             // buttons of about 71.4 px; with neither there are 5 of 100 px.
             int extra = (hasLevel ? 1 : 0) + (hasFriends ? 1 : 0);
-            int tomoCount = 5 + extra;
+            int btnCount = 5 + extra;
             const float tomoY = 756f;
-            float btnW = 500f / tomoCount;
+            float btnW = 500f / btnCount;
 
             _levelNum = null;
             _friendsDot = null;
@@ -447,7 +446,7 @@ namespace ValheimHUD
                     TextAlignmentOptions.Center, UI.GoldText);
                 _levelNum.fontStyle = FontStyles.Bold;
                 _levelPts = Badge(level.transform, "TemPontos", new Color(0.4f, 0.95f, 0.35f, 1f));
-                _levelPtsNum = Txt(_levelPts.transform, "Pontos", 0f, 0f, 22f, 22f, 13f,
+                _levelPtsNum = Txt(_levelPts.transform, "Pontos", 0f, 0f, BadgeSize, BadgeSize, 13f,
                     TextAlignmentOptions.Center, new Color(0.08f, 0.16f, 0.05f, 1f));
                 _levelPtsNum.fontStyle = FontStyles.Bold;
             }
@@ -456,7 +455,7 @@ namespace ValheimHUD
                 Image friends = RoundButton(_center, 20f + (hasLevel ? 1 : 0) * btnW, tomoY, btnW,
                     EpicMmoCompat.FriendsIcon(), Lang.T("screen.friends", "Friends"), EpicMmoCompat.OpenFriends);
                 _friendsDot = Badge(friends.transform, "Convite", new Color(1f, 0.62f, 0.2f, 1f));
-                Txt(_friendsDot.transform, "Exclama", 0f, 0f, 22f, 22f, 14f, TextAlignmentOptions.Center,
+                Txt(_friendsDot.transform, "Exclama", 0f, 0f, BadgeSize, BadgeSize, 14f, TextAlignmentOptions.Center,
                     new Color(0.22f, 0.1f, 0.02f, 1f)).text = "!";
             }
             for (int i = 0; i < 4; i++)
@@ -496,8 +495,8 @@ namespace ValheimHUD
 
             if (gui.m_crafting != null && gui.m_repairButton != null)
             {
-                RectTransform psz = gui.m_repairButton.transform.parent as RectTransform;
-                if (psz != null)
+                RectTransform btnParent = gui.m_repairButton.transform.parent as RectTransform;
+                if (btnParent != null)
                 {
                     RectTransform btn = (RectTransform)gui.m_repairButton.transform;
                     RectTransform plate = RepairPlate(gui.m_crafting, btn);
@@ -507,15 +506,15 @@ namespace ValheimHUD
                         // measured from the top-left, because Move takes top-left x and y with y
                         // pointing down. The button is then centred on the plate.
                         plate.GetWorldCorners(_corners);
-                        Vector3 bl = psz.InverseTransformPoint(_corners[0]);
-                        Vector3 tr = psz.InverseTransformPoint(_corners[2]);
-                        Rect r = psz.rect;
+                        Vector3 bl = btnParent.InverseTransformPoint(_corners[0]);
+                        Vector3 tr = btnParent.InverseTransformPoint(_corners[2]);
+                        Rect r = btnParent.rect;
                         float x = bl.x - r.xMin;
                         float y = r.yMax - tr.y;
                         float w = tr.x - bl.x;
                         float h = tr.y - bl.y;
                         Vector2 bs = btn.rect.size;
-                        Move(btn, psz, x + (w - bs.x) / 2f, y + (h - bs.y) / 2f, bs.x, bs.y);
+                        Move(btn, btnParent, x + (w - bs.x) / 2f, y + (h - bs.y) / 2f, bs.x, bs.y);
                     }
                 }
             }
@@ -527,7 +526,7 @@ namespace ValheimHUD
         static void BuildOurSlots()
         {
             string utility = Lang.T("slot.utility", "Utility");
-            string[] rune =
+            string[] labels =
             {
                 Lang.T("slot.helmet", "Helmet"), Lang.T("slot.chest", "Chest"), Lang.T("slot.legs", "Legs"),
                 Lang.T("slot.cape", "Cape"), utility, Lang.T("slot.trinket", "Trinket"), utility, utility
@@ -547,7 +546,7 @@ namespace ValheimHUD
                 {
                     Txt(_center, "Rotulo_" + i,
                         x - 8f, y + EquipSize + 2f, 86f, 22f, 15f, TextAlignmentOptions.Center, Dim)
-                        .text = rune[i];
+                        .text = labels[i];
                 }
             }
 
@@ -1116,13 +1115,13 @@ namespace ValheimHUD
                 src.GetWorldCorners(_corners);
                 // The target is the point inside the placeholder's world rect that matches the
                 // object's pivot. With pivot (0.5, 0.5) that is the placeholder's centre.
-                Vector3 corner = new Vector3(
+                Vector3 target = new Vector3(
                     Mathf.Lerp(_corners[0].x, _corners[2].x, rt.pivot.x),
                     Mathf.Lerp(_corners[0].y, _corners[2].y, rt.pivot.y),
                     _corners[0].z);
-                if ((rt.position - corner).sqrMagnitude > 0.0001f)
+                if ((rt.position - target).sqrMagnitude > 0.0001f)
                 {
-                    rt.position = corner;
+                    rt.position = target;
                 }
                 // When the pinned object shares _screen's parent, it is kept after _screen so it
                 // draws on top of the screen panels.
@@ -1170,7 +1169,7 @@ namespace ValheimHUD
             if (emblems)
             {
                 // The emblems hang 30 px out past the panel's top corners.
-                Emblem(rt, "ui_emblem_l", new Vector2(0f, 1f), new Vector2(-30f, EmblemOut));
+                Emblem(rt, "ui_emblem_l", new Vector2(0f, 1f), new Vector2(-EmblemOut, EmblemOut));
                 Emblem(rt, "ui_emblem_r", new Vector2(1f, 1f), new Vector2(EmblemOut, EmblemOut));
             }
             return rt;
@@ -1179,7 +1178,7 @@ namespace ValheimHUD
         static TextMeshProUGUI Title(RectTransform panel, string text, float w)
         {
             TextMeshProUGUI t = Txt(panel, "Titulo",
-                0f, 20f, w, 44f, TopMargin, TextAlignmentOptions.Center, UI.GoldText);
+                0f, 20f, w, 44f, 28f, TextAlignmentOptions.Center, UI.GoldText);
             t.text = text;
             return t;
         }
@@ -1261,9 +1260,9 @@ namespace ValheimHUD
             back.raycastTarget = true;
             if (icon != null)
             {
-                Image stim = UI.Img("Icone", back.transform, null, 13f, 13f, 32f, 32f);
-                stim.sprite = icon;
-                stim.preserveAspect = true;
+                Image iconImg = UI.Img("Icone", back.transform, null, 13f, 13f, 32f, 32f);
+                iconImg.sprite = icon;
+                iconImg.preserveAspect = true;
             }
             Button b = back.gameObject.AddComponent<Button>();
             b.targetGraphic = back;
