@@ -251,21 +251,21 @@ namespace ValheimHUD
             // A click that ends a drag neither equips nor resets the view.
             if (e.dragging) return;
             // Clique com um item do próprio inventário arrastado: equipa e solta o item.
-            var inv = InventoryGui.instance;
+            var gui = InventoryGui.instance;
             var p = Player.m_localPlayer;
-            if (inv != null && p != null && e.button == PointerEventData.InputButton.Left)
+            if (gui != null && p != null && e.button == PointerEventData.InputButton.Left)
             {
-                var tome = _dragItem(inv);
-                var from = _dragInv(inv);
-                if (tome != null && from != null)
+                var item = _dragItem(gui);
+                var from = _dragInv(gui);
+                if (item != null && from != null)
                 {
                     // Only items dragged from the player's own inventory are equipped. Any other
                     // dragged item still consumes the click, because of the return below.
-                    if (tome.IsEquipable() && from == p.GetInventory())
+                    if (item.IsEquipable() && from == p.GetInventory())
                     {
-                        p.UseItem(from, tome, true);
+                        p.UseItem(from, item, true);
                         // Passing null item and inventory clears the drag state.
-                        Traverse.Create(inv).Method("SetupDragItem", new[] { typeof(ItemDrop.ItemData), typeof(Inventory), typeof(int) }).GetValue(null, null, 1);
+                        Traverse.Create(gui).Method("SetupDragItem", new[] { typeof(ItemDrop.ItemData), typeof(Inventory), typeof(int) }).GetValue(null, null, 1);
                     }
                     return;
                 }

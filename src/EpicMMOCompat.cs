@@ -160,7 +160,7 @@ namespace ValheimHUD
                 // Ignora as imagens dentro do primeiro filho do botão.
                 var glyph = btn.childCount > 0 ? btn.GetChild(0) : null;
                 Sprite s = null;
-                foreach (var img in btn.GetComponentsInChildren<UnityEngine.UI.Image>(true))
+                foreach (var img in btn.GetComponentsInChildren<Image>(true))
                 {
                     if (img.sprite == null) continue;
                     if (glyph != null && img.transform.IsChildOf(glyph)) continue;

@@ -1,7 +1,5 @@
 using System;
 using HarmonyLib;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace ValheimHUD;
 

@@ -17,7 +17,7 @@ internal class MiniBar
 
     private Image _fill;
     private ShadowText _text;
-    private int _lc = -1, _lm = -1;
+    private int _lastCur = -1, _lastMax = -1;
 
     public static MiniBar Create(Transform parent, string fill, float x, float y, float w, float h,
         float textSize)
@@ -47,7 +47,7 @@ internal class MiniBar
         SetFill(max > 0 ? cur / max : 0);
         int c = Mathf.CeilToInt(cur), m = Mathf.CeilToInt(max);
         // The text is rebuilt only when the rounded-up numbers change.
-        if (c != _lc || m != _lm) { _lc = c; _lm = m; _text.Set(c + " / " + m); }
+        if (c != _lastCur || m != _lastMax) { _lastCur = c; _lastMax = m; _text.Set(c + " / " + m); }
     }
 
     public void SetText(string t) { _text.Set(t); }

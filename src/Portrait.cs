@@ -74,18 +74,18 @@ internal class Portrait
         a.Root = UI.Rect("Retrato", parent, 0, 0, plate ? 190 : 170, 220);
 
         // Máscara redonda: recorta a imagem da câmara.
-        var maskGo = UI.Img("Mascara", a.Root, "portrait_mask", x0, 0, 170, 170);
+        var maskImg = UI.Img("Mascara", a.Root, "portrait_mask", x0, 0, 170, 170);
         // The mask shape only clips the face and flash and is not drawn itself.
-        maskGo.gameObject.AddComponent<Mask>().showMaskGraphic = false;
+        maskImg.gameObject.AddComponent<Mask>().showMaskGraphic = false;
 
         // A câmara fotografa para um RenderTexture, que aqui se pinta.
-        var viewGo = UI.Rect("Rosto", maskGo.transform, 0, 0, 170, 170);
-        a._view = viewGo.gameObject.AddComponent<RawImage>();
+        var viewRt = UI.Rect("Rosto", maskImg.transform, 0, 0, 170, 170);
+        a._view = viewRt.gameObject.AddComponent<RawImage>();
         a._view.raycastTarget = false;
         a._view.color = new Color(0.07f, 0.08f, 0.11f, 1f);
 
         // Flash vermelho de dano, dentro da máscara.
-        a._flash = UI.Img("FlashDano", maskGo.transform, "portrait_mask", 0, 0, 170, 170);
+        a._flash = UI.Img("FlashDano", maskImg.transform, "portrait_mask", 0, 0, 170, 170);
         a._flash.color = new Color(0.9f, 0.05f, 0.02f, 0f);
 
         // Moldura em cima.
@@ -385,7 +385,7 @@ internal class Portrait
         _nameLang = Lang.Revision;
         _lastName = name;
         _lastLevel = level;
-        _name.Set(level >= 0 ? name + "  " + Lang.F("hud.level", "Lv {0}", new object[] { level }) : name);
+        _name.Set(level >= 0 ? name + "  " + Lang.F("hud.level", "Lv {0}", level) : name);
     }
 
     private static bool Standing(Player p)

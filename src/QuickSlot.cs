@@ -12,18 +12,18 @@ namespace ValheimHUD
         string _kind;
         bool _silDone;
 
-        public static QuickSlot Create(Transform parent, float x, float y, string sil, string key)
+        public static QuickSlot Create(Transform parent, float x, float y, string kind, string key)
         {
             var s = new QuickSlot();
             s._normal = Tex.Get("slot");
             s._selected = Tex.Get("slot_selected");
             s._frame = UI.Img("Rapido", parent, "slot", x, y, 80, 80);
             s.Root = s._frame.rectTransform;
-            s._kind = sil;
+            s._kind = kind;
 
             // Created before the icon, so the icon draws on top.
             s._sil = UI.Img("Silhueta", s.Root, null, 16, 16, 48, 48);
-            s._sil.sprite = Tex.Silhouette(sil, out s._silDone);
+            s._sil.sprite = Tex.Silhouette(kind, out s._silDone);
             s._sil.color = new Color(1f, 1f, 1f, 0.22f);
             s._sil.preserveAspect = true;
 

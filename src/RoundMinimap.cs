@@ -59,15 +59,15 @@ namespace ValheimHUD
             UI.Img("Anel", m.Root, "minimap_ring", 0f, 0f, 320f, 320f);
 
             // Direções cardeais na borda interna.
-            string[] L = {"N", "E", "S", "W"};
-            Vector2[] S = {new Vector2(0f, -1f), new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(-1f, 0f)};
+            string[] letters = {"N", "E", "S", "W"};
+            Vector2[] dirs = {new Vector2(0f, -1f), new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(-1f, 0f)};
             for (int i = 0; i < 4; i++)
             {
                 // The letters sit 138 from the centre at 160. N is placed at (160, 22), and its
                 // 30x26 box starts at (145, 9).
-                float x = 160f + S[i].x * 138f; float y = 160f + S[i].y * 138f;
-                UI.Text(m.Root, "Letra_" + L[i], x - 15f, y - 13f, 30f, 26f, 17f, TextAlignmentOptions.Center,
-                    UI.GoldText).Set(L[i]);
+                float x = 160f + dirs[i].x * 138f; float y = 160f + dirs[i].y * 138f;
+                UI.Text(m.Root, "Letra_" + letters[i], x - 15f, y - 13f, 30f, 26f, 17f, TextAlignmentOptions.Center,
+                    UI.GoldText).Set(letters[i]);
             }
 
             m._info = UI.Text(m.Root, "Info", 0f, 322f, 320f, 30f, 22f, TextAlignmentOptions.Center, UI.TextColor);
@@ -282,7 +282,7 @@ namespace ValheimHUD
             catch { }
             if (ZNet.instance == null) return 0;
             // The clamp to at least 1 second avoids dividing by zero when the day length is 0.
-            double len = System.Math.Max(1d, (double)em.m_dayLengthSec);
+            double len = System.Math.Max(1d, em.m_dayLengthSec);
             return (int)(ZNet.instance.GetTimeSeconds() / len);
         }
 

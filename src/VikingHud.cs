@@ -322,8 +322,7 @@ namespace ValheimHUD
                 sig = sig * 31 + (it == null ? 0 : it.GetHashCode() + it.m_stack * 7 + (it.m_equipped ? 1 : 0));
             }
             Pos(_hotbar, new Vector2(0f, Plugin.HotbarY.Value + _lift));
-            var hs = Plugin.HotbarScale.Value;
-            Scl(_hotbar, hs);
+            Scl(_hotbar, Plugin.HotbarScale.Value);
 
             // Apaga depois de uns segundos sem troca, uso ou dano; volta de uma vez com atividade.
             if (sig != _hotSig || hurt) { _hotSig = sig; _idle = 0f; }
