@@ -58,7 +58,7 @@ namespace ValheimHUD
 
                 var px = new Color32[s * s];
                 Color soot = new Color(0.24f, 0.19f, 0.14f);
-                Color char1 = new Color(0.06f, 0.05f, 0.04f);
+                Color charcoal = new Color(0.06f, 0.05f, 0.04f);
                 Color ochre = new Color(0.80f, 0.62f, 0.34f);
 
                 for (int y = 0; y < s; y++)
@@ -72,7 +72,7 @@ namespace ValheimHUD
                         float r = Mathf.Sqrt(nx * nx + ny * ny);
 
                         // Flat-ish soot body, a dark char toward the rim.
-                        Color c = Color.Lerp(soot, char1, Mathf.SmoothStep(0.05f, 1f, r));
+                        Color c = Color.Lerp(soot, charcoal, Mathf.SmoothStep(0.05f, 1f, r));
 
                         // Fire-kiln mottle: low-frequency value noise keeps it from reading flat.
                         float n = (Mathf.PerlinNoise(x * 0.09f, y * 0.09f) - 0.5f) * 0.05f

@@ -141,7 +141,7 @@ namespace ValheimHUD
                     // The old description's acceptable values and tags are carried over. A null
                     // description gives neither.
                     backing.SetValue(entry, new ConfigDescription(T("cfg." + kv.Value.Key, kv.Value.Value),
-                        old?.AcceptableValues, (object[])old?.Tags ?? new object[0]));
+                        old?.AcceptableValues, old?.Tags ?? new object[0]));
                 }
                 // Saving writes the translated descriptions into the config file.
                 cfg.Save();
@@ -227,7 +227,7 @@ namespace ValheimHUD
         [HarmonyPatch]
         static class SetupLanguage_Patch
         {
-            static System.Reflection.MethodBase TargetMethod() =>
+            static MethodBase TargetMethod() =>
                 LocType != null ? AccessTools.Method(LocType, "SetupLanguage") : null;
             /// <summary>
             /// When the method isn't found, Prepare returns false and Harmony skips the patch.

@@ -121,7 +121,7 @@ namespace ValheimHUD
               .Append(" | ").Append(t.gameObject.activeInHierarchy ? "on" : "off").Append(" | ");
             foreach (var c in t.GetComponents<Component>())
                 if (c != null && !(c is Transform)) sb.Append(c.GetType().Name).Append(' ');
-            var img = t.GetComponent<UnityEngine.UI.Image>();
+            var img = t.GetComponent<Image>();
             if (img != null) sb.Append("[img=").Append(img.sprite != null ? img.sprite.name : "-")
               .Append(" tipo=").Append(img.type).Append(" cor=")
               .Append(ColorUtility.ToHtmlStringRGBA(img.color)).Append("] ");
@@ -307,7 +307,7 @@ namespace ValheimHUD
             SetVerticesDirty();
         }
 
-        protected override void OnPopulateMesh(UnityEngine.UI.VertexHelper vh)
+        protected override void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
             var span = _a1 - _a0;
@@ -462,16 +462,16 @@ namespace ValheimHUD
 
         private static GameObject Spoke(Transform parent, string name, float angle)
         {
-            var i = UI.Img(name, parent, null, 0f, 0f, 3f, 70f);
-            var r = i.rectTransform;
+            var img = UI.Img(name, parent, null, 0f, 0f, 3f, 70f);
+            var r = img.rectTransform;
             // Bottom-center pivot placed on the ring center (150, -150); negating the angle makes
             // it clockwise from the top, as in ArcGraphic.
             r.pivot = new Vector2(0.5f, 0f);
             r.anchoredPosition = new Vector2(150f, -150f);
             r.localEulerAngles = new Vector3(0f, 0f, -angle);
-            i.sprite = UI.Spoke;
-            i.color = SpokeColor;
-            return i.gameObject;
+            img.sprite = UI.Spoke;
+            img.color = SpokeColor;
+            return img.gameObject;
         }
 
         // Centraliza o texto em (cx, cy)
@@ -545,15 +545,15 @@ namespace ValheimHUD
             m._eitrIcon = UI.Img("IconeEitr", ring, "icon_eitr", 127f, 250f, 46f, 46f).gameObject;
 
             // === Raios do centro ===
-            var rayos = UI.Rect("Divisao", ring, 0f, 0f, 300f, 300f);
-            m._spokes = rayos.gameObject.AddComponent<CanvasGroup>();
+            var raios = UI.Rect("Divisao", ring, 0f, 0f, 300f, 300f);
+            m._spokes = raios.gameObject.AddComponent<CanvasGroup>();
             m._spokes.blocksRaycasts = false;
-            Spoke(rayos, "Cima", 0f);
-            m._base = Spoke(rayos, "Baixo", 180f);
-            m._armR = Spoke(rayos, "BracoDireito", 120f);
-            m._armL = Spoke(rayos, "BracoEsquerdo", 240f);
+            Spoke(raios, "Cima", 0f);
+            m._base = Spoke(raios, "Baixo", 180f);
+            m._armR = Spoke(raios, "BracoDireito", 120f);
+            m._armL = Spoke(raios, "BracoEsquerdo", 240f);
             // No central girado 45 graus
-            var no = UI.Img("No", rayos, null, 150f, 150f, 11f, 11f);
+            var no = UI.Img("No", raios, null, 150f, 150f, 11f, 11f);
             no.rectTransform.pivot = new Vector2(0.5f, 0.5f);
             no.rectTransform.anchoredPosition = new Vector2(150f, -150f);
             no.rectTransform.localEulerAngles = new Vector3(0f, 0f, 45f);

@@ -135,8 +135,8 @@ namespace ValheimHUD
 
         private static void Build(InventoryGui gui)
         {
-            Transform vparent = gui.m_inventoryRoot != null ? gui.m_inventoryRoot : gui.transform;
-            _root = UI.Rect("ValheimHUD_Tomo", vparent, 0, 0, 0, 0);
+            Transform parent = gui.m_inventoryRoot != null ? gui.m_inventoryRoot : gui.transform;
+            _root = UI.Rect("ValheimHUD_Tomo", parent, 0, 0, 0, 0);
             UI.Stretch(_root);
 
             // Dims the game and cancels clicks on the world, without closing it.
@@ -159,17 +159,16 @@ namespace ValheimHUD
             Emblem(window, "ui_emblem_r", new Vector2(1, 1), new Vector2(30, 30));
 
             // The title spans x 300..801.6 and the counter spans 634.4..1126. They overlap, but
-            // one is left-aligned and the other right-aligned, so they share the row. Font size
-            // reuses TabX (34).
-            _title = Txt(window, "Titulo", CX, TabX, CW * 0.6f,
-                44f, TabX, TextAlignmentOptions.MidlineLeft, UI.GoldText);
+            // one is left-aligned and the other right-aligned, so they share the row.
+            _title = Txt(window, "Titulo", CX, 34, CW * 0.6f,
+                44f, 34, TextAlignmentOptions.MidlineLeft, UI.GoldText);
             _counter = Txt(window, "Contador", CX + CW * 0.4f, 40, CW * 0.6f - 10, 36, 22,
                 TextAlignmentOptions.MidlineRight, UI.TextColor);
 
             // Divider plate between the page title and its entries.
-            var divider = UI.Img("Divisor", window, null, TabX + 260, TabY - 22, CW + 12, ScrollBarW);
-            // x = 34 + 260 = 294 and width = 836 + 12 = 848, so the plate overhangs the content
-            // area (300..1136) by 6 px on each side. Its height reuses ScrollBarW (16 px).
+            var divider = UI.Img("Divisor", window, null, CX - 6, TabY - 22, CW + 12, 16);
+            // x = 300 - 6 = 294 and width = 836 + 12 = 848, so the 16 px plate overhangs the
+            // content area (300..1136) by 6 px on each side.
             Sliced(divider, "ui_divider", new Vector4(24, 0, 24, 0));
 
             // Close button, below the tabs.
@@ -232,7 +231,7 @@ namespace ValheimHUD
             _footerDefault = Lang.T("tomo.hover", "<color=#9a8f80>Hover an entry to see its details.</color>");
             // fy = 104 + 504 + 16 = 624 and fh = 720 - 38 - 624 = 58 px. Longer descriptions wrap
             // and are cut with an ellipsis.
-            float fy = TabY + CH + 16, fh = H - 38 - fy;
+            float fy = CY + CH + 16, fh = H - 38 - fy;
             Sliced(UI.Img("Rodape", window, null, CX - 10, fy - 4, CW + 20, fh + 8),
                 "ui_inset", new Vector4(16, 16, 16, 16));
             _footer = Txt(window, "Descricao", CX + 6, fy, CW - 12, fh, 18,
@@ -280,8 +279,8 @@ namespace ValheimHUD
                 return;
             }
 
-            var topics = new System.Collections.Generic.List<string>();
-            var bodies = new System.Collections.Generic.List<string>();
+            var topics = new List<string>();
+            var bodies = new List<string>();
             foreach (object t in list)
             {
                 // Entries are read by field name. A missing or null topic or text becomes an empty
@@ -306,7 +305,7 @@ namespace ValheimHUD
             txt.textWrappingMode = TextWrappingModes.Normal;
             var head = Txt(body, "Topico", TabGap, 6, textW, TabX, 26, TextAlignmentOptions.TopLeft, UI.GoldText);
 
-            var rows = new System.Collections.Generic.List<Image>();
+            var rows = new List<Image>();
             Action<int> select = (int idx) =>
             {
                 for (int i = 0; i < rows.Count; i++)
@@ -318,12 +317,12 @@ namespace ValheimHUD
                 txt.text = bodies[idx];
                 // A height of 0 measures the wrapped height of the body at width textW.
                 Vector2 needed = txt.GetPreferredValues(bodies[idx], textW, 0);
-                // -16 - 32 = -48 places the body below the 34 px heading.
-                txt.rectTransform.anchoredPosition = new Vector2(TabGap, -ScrollBarW - 32f);
+                // -48 places the body below the 34 px heading.
+                txt.rectTransform.anchoredPosition = new Vector2(TabGap, -48f);
                 txt.rectTransform.sizeDelta = new Vector2(textW, needed.y + 10);
                 // The scroll content is the measured text plus 70 px: the 48 px offset, the 10 px
                 // added above, and 12 px of margin.
-                body.sizeDelta = new Vector2(body.sizeDelta.x, needed.y + ScrollBarW + 54f);
+                body.sizeDelta = new Vector2(body.sizeDelta.x, needed.y + 70f);
                 // Each new selection scrolls back to the top.
                 body.anchoredPosition = Vector2.zero;
             };
@@ -377,7 +376,7 @@ namespace ValheimHUD
                 float x = 4 + (i % 3) * (cell + TabGap);
                 // Tiles are 104 px tall on a 116 px step.
                 float y = 4 + (i / 3) * 116;
-                var tile = Sliced(UI.Img("Hab_" + i, c, null, x, y, cell, 104), "ui_inset", new Vector4(ScrollBarW, ScrollBarW, ScrollBarW, ScrollBarW));
+                var tile = Sliced(UI.Img("Hab_" + i, c, null, x, y, cell, 104), "ui_inset", new Vector4(16, 16, 16, 16));
                 tile.raycastTarget = true;
                 // Level ring: the frame plus an arc filled up to the skill level.
                 UI.Img("Anel", tile.transform, "skill_ring", 8, 8, 88, 88);
@@ -392,10 +391,10 @@ namespace ValheimHUD
                 string name = SkillName(skill);
                 float effective = skills.GetSkillLevel(skill.m_info.m_skill);
                 int level = Mathf.FloorToInt(skill.m_level);
-                float px = 106f;
+                float textX = 106f;
                 // Example: 260 - 106 - 12 = 142 px.
-                float tx = cell - px - TabGap;   // text width from the gap after the ring to the gap before the right edge
-                var txt = Txt(tile.transform, "Nome", px, TabGap, tx, 26, 20, TextAlignmentOptions.MidlineLeft, UI.TextColor);
+                float textW = cell - textX - TabGap;   // text width from the gap after the ring to the gap before the right edge
+                var txt = Txt(tile.transform, "Nome", textX, TabGap, textW, 26, 20, TextAlignmentOptions.MidlineLeft, UI.TextColor);
                 txt.text = name;
                 txt.overflowMode = TextOverflowModes.Ellipsis;
                 // Level plus the difference to the effective level while an effect changes it
@@ -407,19 +406,18 @@ namespace ValheimHUD
                     float d = effective - skill.m_level;
                     lvl += "  <color=#8cf28c>" + (d >= 0 ? "+" : "") + d.ToString("0") + "</color>";
                 }
-                Txt(tile.transform, "Nivel", px, 40, tx, 26, 20, TextAlignmentOptions.MidlineLeft, UI.GoldText).text = lvl;
+                Txt(tile.transform, "Nivel", textX, 40, textW, 26, 20, TextAlignmentOptions.MidlineLeft, UI.GoldText).text = lvl;
 
                 // Progress to the next level, with the percentage right of the bar.
                 float pct = Mathf.Clamp01(skill.GetLevelPercentage());
                 // The background is 94 px wide. The fill is inset 1 px and reaches at most (142 -
                 // 50) = 92 px.
-                var pbg = UI.Img("ProxFundo", tile.transform, null, px, 74, tx - 48, 10);
+                var pbg = UI.Img("ProxFundo", tile.transform, null, textX, 74, textW - 48, 10);
                 pbg.color = new Color(0f, 0f, 0f, 0.7f);
-                var pbar = UI.Img("Prox", tile.transform, null, px + 1, 75, (tx - 50) * pct, 8);
+                var pbar = UI.Img("Prox", tile.transform, null, textX + 1, 75, (textW - 50) * pct, 8);
                 pbar.color = new Color(0.86f, 0.62f, 0.25f, 1f);
-                // The label starts at 106 + 142 - 44 = 204 and ends at 248 = cell - 12. Font size
-                // reuses ScrollBarW (16).
-                Txt(tile.transform, "Pct", px + tx - 44, 68, 44, 22, ScrollBarW, TextAlignmentOptions.MidlineRight, Dim).text =
+                // The label starts at 106 + 142 - 44 = 204 and ends at 248 = cell - 12.
+                Txt(tile.transform, "Pct", textX + textW - 44, 68, 44, 22, 16, TextAlignmentOptions.MidlineRight, Dim).text =
                     Mathf.FloorToInt(pct * 100f) + "%";
 
                 string desc = "<color=#f0cc85><b>" + name + "</b></color>  " + Loc(skill.m_info.m_description);
@@ -477,7 +475,7 @@ namespace ValheimHUD
             for (int i = 0; i < items.Count; i++)
             {
                 var d = items[i];
-                bool got1 = earned.Contains(d.gameObject.name);
+                bool found = earned.Contains(d.gameObject.name);
                 float x = 4 + (i % columns) * (132f + spareW);
                 float y = 6 + (i / columns) * 168;
                 var box = UI.Rect("Trofeu_" + i, c, x, y, 132, 168);
@@ -487,22 +485,22 @@ namespace ValheimHUD
 
                 // Plaque behind the trophy, greyed out while not found
                 var plate = UI.Img("Placa", box, "trophy_plaque", 10, 0, 112, 112);
-                if (!got1) { plate.color = new Color(0.55f, 0.55f, 0.55f, 1f); }
+                if (!found) { plate.color = new Color(0.55f, 0.55f, 0.55f, 1f); }
 
                 // Trophy icon, with the item's own sprite
                 var icon = UI.Img("Icone", box, null, 30, 20, 72, 72);
                 icon.sprite = d.m_itemData.GetIcon();
                 icon.preserveAspect = true;
                 // Trophies not yet found show as a dark silhouette.
-                icon.color = got1 ? Color.white : new Color(0, 0, 0, 0.8f);
+                icon.color = found ? Color.white : new Color(0, 0, 0, 0.8f);
 
-                string tname = got1 ? TrophyName(d) : "???";
-                var label = Txt(box, "Nome", 0, 116, 132, 46, 16, TextAlignmentOptions.Top, got1 ? UI.TextColor : Dim);
+                string tname = found ? TrophyName(d) : "???";
+                var label = Txt(box, "Nome", 0, 116, 132, 46, 16, TextAlignmentOptions.Top, found ? UI.TextColor : Dim);
                 label.textWrappingMode = TextWrappingModes.Normal;
                 label.overflowMode = TextOverflowModes.Ellipsis;
                 label.text = tname;
 
-                Hover(box.gameObject, got1
+                Hover(box.gameObject, found
                     ? "<color=#f0cc85><b>" + tname + "</b></color>  " + Loc(d.m_itemData.m_shared.m_name + "_lore")
                     : Lang.T("tomo.trophy_not_found", "<color=#9a8f80>Trophy not found yet.</color>"));
             }
@@ -665,9 +663,9 @@ namespace ValheimHUD
         private static TextMeshProUGUI Txt(Transform parent, string name, float x, float y, float w, float h,
             float size, TextAlignmentOptions align, Color color)
         {
-            var go = UI.Rect(name, parent, x, y, w, h);
-            go.gameObject.SetActive(false);
-            var t = go.gameObject.AddComponent<TextMeshProUGUI>();
+            var rt = UI.Rect(name, parent, x, y, w, h);
+            rt.gameObject.SetActive(false);
+            var t = rt.gameObject.AddComponent<TextMeshProUGUI>();
             // Falls back to the font of the game's recipe description when UI.Font is not usable.
             TMP_FontAsset font = UI.Usable(UI.Font) ? UI.Font
                 : (InventoryGui.instance != null && InventoryGui.instance.m_recipeDecription != null
@@ -682,7 +680,7 @@ namespace ValheimHUD
             // No wrapping and no clipping by default. Callers opt in to wrapping or ellipsis.
             t.textWrappingMode = TextWrappingModes.NoWrap;
             t.overflowMode = TextOverflowModes.Overflow;
-            go.gameObject.SetActive(true);
+            rt.gameObject.SetActive(true);
             return t;
         }
 
@@ -704,7 +702,7 @@ namespace ValheimHUD
             // The bar sits in the last 16 px of the given width, leaving 4 px between it and the
             // viewport.
             var bar = UI.Rect("Barra", parent, x + w - ScrollBarW, y, ScrollBarW, h);
-            Sliced(bar.gameObject.AddComponent<Image>(), "ui_scroll_track", new Vector4(6, TabGap, 6, TabGap));
+            Sliced(bar.gameObject.AddComponent<Image>(), "ui_scroll_track", new Vector4(6, 12, 6, 12));
 
             var area = UI.Rect("Area", bar, 0, 0, 0, 0);
             UI.Stretch(area);
