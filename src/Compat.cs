@@ -37,7 +37,7 @@ namespace ValheimHUD
 
         private static bool? _npcs;
         private static CanvasGroup _npcClock;
-        private static float _npcLookup;
+        private static float _npcNextLookup;
 
         // Esconde o relógio do ValheimNPCs por alpha. A busca pelo objeto só roda quando é
         // pra esconder, no máximo a cada 2 segundos.
@@ -48,8 +48,8 @@ namespace ValheimHUD
             {
                 // While the clock is being shown and was never found, nothing needs restoring. The
                 // search waits at least 2 seconds between attempts.
-                if (!hide || Time.unscaledTime < _npcLookup) return;
-                _npcLookup = Time.unscaledTime + 2f;
+                if (!hide || Time.unscaledTime < _npcNextLookup) return;
+                _npcNextLookup = Time.unscaledTime + 2f;
                 var go = GameObject.Find(NpcClockName);
                 if (go == null) return;
                 _npcClock = go.GetComponent<CanvasGroup>() ?? go.AddComponent<CanvasGroup>();

@@ -114,7 +114,7 @@ namespace ValheimHUD
             if (Active && !p.IsDead())
             {
                 var inv = p.GetInventory();
-                for (int x = 6; x < 8; x++)
+                for (int x = ExtraUtilX; x < ExtraUtilX + UtilitySlots; x++)
                 {
                     var it = inv.GetItemAt(x, EquipRow);
                     var se = IsUtility(it) && !Compat.LockedByProgression(it)
@@ -149,7 +149,7 @@ namespace ValheimHUD
 
         /// <summary>Inventário do jogador atual (null fora do jogo).</summary>
         public static Inventory PlayerInv => Player.m_localPlayer
-            ? ((Humanoid)Player.m_localPlayer).GetInventory() : null;
+            ? Player.m_localPlayer.GetInventory() : null;
         public static bool IsPlayerInv(Inventory inv) => Active && inv != null && ReferenceEquals(inv, PlayerInv);
         public static bool IsSpecial(Vector2i p)      => p.y >= NormalRows;
         public static int  EquipIndex(ItemDrop.ItemData item)
@@ -331,8 +331,7 @@ namespace ValheimHUD
                 _timer = 2f;
                 // Inactive means the height is just the normal rows, so items at or below it are
                 // pulled into free normal cells.
-                int desiredLocal = inv.GetHeight();
-                if (RescueBeforeShrink(p, desiredLocal) > 0) Changed(inv);
+                if (RescueBeforeShrink(p, inv.GetHeight()) > 0) Changed(inv);
                 // Still run while inactive so the effects given to extra utilities get removed.
                 UpdateExtraUtilities(p);
                 return;
@@ -766,10 +765,10 @@ namespace ValheimHUD
             _panel.SetParent(container, false);
             // pivot (0,1): posicionado pelo canto superior-esquerdo em LayoutGrid.
             _panel.anchorMin = _panel.anchorMax = new Vector2(0.5f, 0.5f);
-                _panel.pivot = new Vector2(0f, 1f);
+            _panel.pivot = new Vector2(0f, 1f);
             _panel.SetAsLastSibling();               // por cima dos irmãos
-                // With space 70: width 28 + 210 = 238, height 28 + 350 + 10 = 388.
-                _panel.sizeDelta = new Vector2(Pad * 2 + 3 * space, Pad * 2 + 5 * space + GroupGap);
+            // With space 70: width 28 + 210 = 238, height 28 + 350 + 10 = 388.
+            _panel.sizeDelta = new Vector2(Pad * 2 + 3 * space, Pad * 2 + 5 * space + GroupGap);
             _panelGrid = grid;
             Silhouettes.Clear();
             _panelBg = go.AddComponent<Image>();

@@ -160,14 +160,14 @@ namespace ValheimHUD
         private static void Apply(Transform root)
         {
             // Vanilla look: keep the game's sprites and only add the panel emblems.
-            var reclaim = _appliedVanilla;
+            var vanilla = _appliedVanilla;
             // Classify by tree context (the sprite can't tell a slot from a scrollbar)
-            if (!reclaim) CollectContext(root);
+            if (!vanilla) CollectContext(root);
             root.GetComponentsInChildren(true, Imgs);
             foreach (var img in Imgs)
             {
                 if (img == null) continue;
-                if (reclaim)
+                if (vanilla)
                 {
                     if (img.sprite != null && Rules.TryGetValue(img.sprite.name, out var rec))
                     {
@@ -310,10 +310,10 @@ namespace ValheimHUD
             var sprite = Tex.Get(tex);
             if (sprite == null) return;
             var go = new GameObject("VHUD_" + tex, typeof(RectTransform), typeof(Image),
-                typeof(UnityEngine.UI.LayoutElement));
+                typeof(LayoutElement));
             // corner accents sit OUTSIDE the panel, so a layout group (e.g. the recipe list's
             // VerticalLayoutGroup) must not mistake them for content
-            go.GetComponent<UnityEngine.UI.LayoutElement>().ignoreLayout = true;
+            go.GetComponent<LayoutElement>().ignoreLayout = true;
             var rt = (RectTransform)go.transform;
             rt.SetParent(panel, false);
             // Anchor and pivot both sit on the corner, so the offset moves the emblem's own corner

@@ -24,7 +24,7 @@ namespace ValheimHUD
                 Plugin.Log.LogWarning(Compat.OtherInventoryName + " detectado: os slots extras do ValheimHUD ficam desligados pra não conflitar.");
 
             if (ExtraSlots.Active)
-                ExtraSlots.SetHeight(__instance.GetInventory(), ExtraSlots.NormalRows + 2);
+                ExtraSlots.SetHeight(__instance.GetInventory(), ExtraSlots.NormalRows + ExtraSlots.ExtraRows);
         }
     }
 
@@ -120,7 +120,7 @@ namespace ValheimHUD
         /// Edits the private list directly, which skips the inventory's change notification. The
         /// Finalizer raises it.
         /// </summary>
-        private static readonly AccessTools.FieldRef<Inventory, List<ItemDrop.ItemData>> List =
+        private static readonly AccessTools.FieldRef<Inventory, List<ItemDrop.ItemData>> InvList =
             AccessTools.FieldRefAccess<Inventory, List<ItemDrop.ItemData>>("m_inventory");
 
         private static void Prefix(Inventory fromInventory, out List<ItemDrop.ItemData> __state)
@@ -128,7 +128,7 @@ namespace ValheimHUD
             __state = null;
             if (!ExtraSlots.IsPlayerInv(fromInventory)) return;
 
-            List<ItemDrop.ItemData> all = List(fromInventory);
+            List<ItemDrop.ItemData> all = InvList(fromInventory);
             // Any row at or below NormalRows counts as extra, not just the two added ones.
             __state = all.FindAll(it => it.m_gridPos.y >= ExtraSlots.NormalRows);
             if (__state.Count > 0) all.RemoveAll(it => it.m_gridPos.y >= ExtraSlots.NormalRows);
@@ -140,7 +140,7 @@ namespace ValheimHUD
         private static void Finalizer(Inventory fromInventory, List<ItemDrop.ItemData> __state)
         {
             if (__state == null || __state.Count == 0 || fromInventory == null) return;
-            List<ItemDrop.ItemData> all = List(fromInventory);
+            List<ItemDrop.ItemData> all = InvList(fromInventory);
             foreach (ItemDrop.ItemData it in __state)
                 if (!all.Contains(it)) all.Add(it);
             ExtraSlots.Changed(fromInventory);
@@ -288,16 +288,16 @@ namespace ValheimHUD
             if (pl == null || item == null || !ExtraSlots.Active) return;
 
             Inventory inv = pl.GetInventory();
-            int normalIdx = ExtraSlots.EquipIndex(item);
+            int equipIdx = ExtraSlots.EquipIndex(item);
             // A negative index means the item has no equipment slot.
-            if (normalIdx < 0) return;
+            if (equipIdx < 0) return;
 
             // In the slot only when the item is in the player's inventory and sits at column
-            // normalIdx of EquipRow.
-            bool inGrid  = inv.ContainsItem(item) && item.m_gridPos.x == normalIdx && item.m_gridPos.y == ExtraSlots.EquipRow;
+            // equipIdx of EquipRow.
+            bool inSlot = inv.ContainsItem(item) && item.m_gridPos.x == equipIdx && item.m_gridPos.y == ExtraSlots.EquipRow;
             // These calls go through the EquipItem and UnequipItem patches above.
-            if (inGrid && !pl.IsItemEquiped(item)) pl.EquipItem(item, triggerEquipEffects: true);
-            else if (!inGrid && pl.IsItemEquiped(item)) pl.UnequipItem(item, triggerEquipEffects: true);
+            if (inSlot && !pl.IsItemEquiped(item)) pl.EquipItem(item, triggerEquipEffects: true);
+            else if (!inSlot && pl.IsItemEquiped(item)) pl.UnequipItem(item, triggerEquipEffects: true);
         }
     }
 
